@@ -106,6 +106,8 @@ namespace PowerDesktop
 
     internal static class Native
     {
+        internal const uint WM_LBUTTONDOWN = 0x0201, WM_LBUTTONUP = 0x0202;
+
         [StructLayout(LayoutKind.Sequential)]
         internal struct Point
         {

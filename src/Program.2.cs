@@ -4,6 +4,9 @@ using System.Windows.Forms;
 
 namespace PowerDesktop
 {
+    public enum ActivityLevel { Quiet, Balanced, Lively }
+    public enum DragReaction { Random, Struggle, Calm }
+
     public sealed class PetBrain
     {
         const double JumpReadyDuration = 0.16;
@@ -494,7 +497,7 @@ namespace PowerDesktop
             // Checked on every qualifying frame while idle. It requires more than 4 s of idling, a
             // moving cursor within 260 px, and a horizontal offset over 55 px, and then succeeds
             // with 25 % probability.
-            if (ChaseEnabled && Activity != ActivityLevel.Ambient && cursorMoved && stateTime > 4 && chaseCooldown <= 0)
+            if (ChaseEnabled && Activity != ActivityLevel.Quiet && cursorMoved && stateTime > 4 && chaseCooldown <= 0)
             {
                 double dx = cursor.X - (X + Width * 0.5), dy = cursor.Y - (Y + Height * 0.5);
                 double chaseRange = 260 * SafeScale;
@@ -509,7 +512,7 @@ namespace PowerDesktop
 
         void ChooseAction()
         {
-            if (BloodHammerEnabled && Activity != ActivityLevel.Ambient && bloodHammerCooldown <= 0 &&
+            if (BloodHammerEnabled && Activity != ActivityLevel.Quiet && bloodHammerCooldown <= 0 &&
                 hammerRandom.NextDouble() < 0.25)
             {
                 // Spin is picked one time in three. If the effect does not fit on this monitor,
@@ -962,14 +965,14 @@ namespace PowerDesktop
         }
         void ResetRoamCooldown()
         {
-            double minimum = Activity == ActivityLevel.Ambient ? 360 : (Activity == ActivityLevel.Lively ? 70 : 150);
-            double maximum = Activity == ActivityLevel.Ambient ? 600 : (Activity == ActivityLevel.Lively ? 140 : 270);
+            double minimum = Activity == ActivityLevel.Quiet ? 360 : (Activity == ActivityLevel.Lively ? 70 : 150);
+            double maximum = Activity == ActivityLevel.Quiet ? 600 : (Activity == ActivityLevel.Lively ? 140 : 270);
             roamCooldown = minimum + random.NextDouble() * (maximum - minimum);
         }
         void ResetHideCooldown()
         {
-            double minimum = Activity == ActivityLevel.Ambient ? 480 : (Activity == ActivityLevel.Lively ? 100 : 220);
-            double maximum = Activity == ActivityLevel.Ambient ? 720 : (Activity == ActivityLevel.Lively ? 200 : 380);
+            double minimum = Activity == ActivityLevel.Quiet ? 480 : (Activity == ActivityLevel.Lively ? 100 : 220);
+            double maximum = Activity == ActivityLevel.Quiet ? 720 : (Activity == ActivityLevel.Lively ? 200 : 380);
             hideCooldown = minimum + random.NextDouble() * (maximum - minimum);
         }
 
@@ -984,8 +987,8 @@ namespace PowerDesktop
         void EnterIdle()
         {
             hopping = false; SetState("idle", 0); afterWalk = null;
-            double minimum = Activity == ActivityLevel.Ambient ? 38 : (Activity == ActivityLevel.Lively ? 9 : 18);
-            double maximum = Activity == ActivityLevel.Ambient ? 85 : (Activity == ActivityLevel.Lively ? 20 : 45);
+            double minimum = Activity == ActivityLevel.Quiet ? 38 : (Activity == ActivityLevel.Lively ? 9 : 18);
+            double maximum = Activity == ActivityLevel.Quiet ? 85 : (Activity == ActivityLevel.Lively ? 20 : 45);
             idleRemaining = minimum + random.NextDouble() * (maximum - minimum);
         }
         void SetState(string next, double duration) { state = next; stateTime = 0; stateDuration = duration; }

@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Builds PowerDesktop.exe, runs each self-test suite under Xvfb and prints PASS/FAIL per suite,
+# then "N passed, N failed". Exits non-zero if any failed.
+set -uo pipefail
+cd "$(dirname "$0")/.."
+dotnet build PowerDesktop/PowerDesktop.csproj -c Release -v q -nologo >/tmp/power-build.log 2>&1 || { cat /tmp/power-build.log; echo "0 passed, 1 failed"; exit 1; }
+exe=out/PowerDesktop/PowerDesktop.exe
+passed=0; failed=0
+result() { if [ "$2" = 0 ]; then echo "PASS $1"; passed=$((passed+1)); else echo "FAIL $1: $3"; failed=$((failed+1)); fi; }
+# One suite: PowerDesktop.exe --self-test NAME [ARG...] prints its PASS line or the failure.
+suite() {
+  local out rc
+  out=$(cd /tmp && HOME=$(mktemp -d) timeout 300 xvfb-run -a mono "$OLDPWD/$exe" --self-test "$@" 2>&1); rc=$?
+  result "$1" $rc "$(echo "$out" | grep -m1 -E 'FAIL|Exception' || echo "$out" | tail -n 3)"
+}
+for s in motion hop chase hammer-behavior dialogue drag-facing speech sprites renderers; do suite $s; done
+# The pet starts, stays up and closes cleanly: a start under Xvfb that is still running after a
+# few seconds, with its assets verified first.
+out=$(timeout 60 xvfb-run -a mono $exe --verify-assets 2>&1); result verify-assets $? "$out"
+home=$(mktemp -d); (HOME=$home timeout 20 xvfb-run -a mono $exe >/tmp/power-start.log 2>&1) & pid=$!
+sleep 12; if kill -0 $pid 2>/dev/null; then result start 0; else result start 1 "$(tail -n 5 /tmp/power-start.log)"; fi
+wait $pid 2>/dev/null
+echo "$passed passed, $failed failed"
+[ $failed -eq 0 ]
