@@ -428,43 +428,6 @@ namespace PowerDesktop
         public List<BattleHistory> history = new List<BattleHistory>();
     }
 
-    internal sealed class MailBattleInvite
-    {
-        public string id;
-        public string sender;
-        public string recipient;
-        public string status;
-        public string battleId;
-        public string petName;
-        public string species;
-        public string mode;
-        public long expires;
-        public int level;
-        /// <summary>
-        /// True only for an id that parses as a GUID and one of the five known statuses.
-        /// </summary>
-        public bool Valid
-        {
-            get
-            {
-                Guid parsed;
-                return Guid.TryParse(id, out parsed) && new[] { "pending", "accepted", "rejected", "cancelled", "expired" }.Contains(status);
-            }
-        }
-        public string StatusLabel
-        {
-            get
-            {
-                // Any status not listed here, including null, is labelled as expired.
-                return status == "pending" ? "等待回应"
-                    : status == "accepted" ? "已同意"
-                    : status == "rejected" ? "已拒绝"
-                    : status == "cancelled" ? "已取消"
-                    : "已过期";
-            }
-        }
-    }
-
     internal sealed class BattleFrame
     {
         public int hp;

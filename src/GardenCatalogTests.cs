@@ -22,10 +22,10 @@ namespace PowerDesktop {
                 var controller = new GardenController(model, new GardenFiles(view, desktopPath, null, "--plant"));
                 await controller.RefreshAsync();
                 Check(model.State.Level == 3 && model.State.PlotLimit == 7 && model.State.Catalog.Count == 15, "real catalog/level wire");
-                await controller.BuyAsync("mint_seed", 2);
+                await controller.BuyItemAsync("mint_seed", 2);
                 Check(model.State.Wallet == 80 && model.State.Catalog.First(s => s.Species == "mint").Seeds == 2, "actual shop purchase wire");
                 bool locked = false;
-                try { await controller.BuyAsync("dream_seed", 1); }
+                try { await controller.BuyItemAsync("dream_seed", 1); }
                 catch (GardenApiException error) { locked = error.Code == "seed_locked"; }
                 Check(locked, "real server locked seed");
                 GardenItem planted = await controller.PlantAsync(desktopPath, "mint_seed");

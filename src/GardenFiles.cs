@@ -42,7 +42,9 @@ internal sealed class GardenFiles {
   /// of ours.
   /// </summary>
   static bool Regular(string path) { return File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint)==0; }
-  static object Shell() { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); }
+  // Mono cannot activate COM (NotImplementedException); there the stand-in stubs/WScriptShell.cs takes the same calls.
+  static object Shell() { try { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); } catch(NotImplementedException) { return new WScriptShell(); } }
+  static void Release(object value) { if(Marshal.IsComObject(value))Marshal.ReleaseComObject(value); }
   static object Link(object shell, string path) { return shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path }); }
   static object Get(object link, string name) { return link.GetType().InvokeMember(name, BindingFlags.GetProperty, null, link, null); }
   static void Set(object link, string name, object value) { link.GetType().InvokeMember(name, BindingFlags.SetProperty, null, link, new[] { value }); }
@@ -65,7 +67,7 @@ internal sealed class GardenFiles {
       return ((String.Equals(target,Target(item),StringComparison.OrdinalIgnoreCase) && arguments == "")
         || (String.Equals(target,launcher,StringComparison.OrdinalIgnoreCase) && arguments == Arguments(item))) && (string)Get(link, "Description") == "PowerGarden:"+item.Id+":"+item.Proof;
     } catch { return false; }
-    finally { if(link!=null)Marshal.ReleaseComObject(link); Marshal.ReleaseComObject(shell); }
+    finally { if(link!=null)Release(link); Release(shell); }
   }
 
   internal void Create(GardenItem item, string stage) {
@@ -85,25 +87,25 @@ internal sealed class GardenFiles {
     // The shortcut is first written under a unique hidden name on the same desktop, so the real
     // shortcut only ever changes by whole-file replace or move.
     var shell=Shell(); object link=null; string temp=Path.Combine(desktop,"帕瓦菜园-暂存-"+item.Id+"-"+Guid.NewGuid().ToString("N")+".lnk");
-    try { link=Link(shell,temp); Set(link,"TargetPath",launcher); Set(link,"Arguments",Arguments(item)); Set(link,"Description","PowerGarden:"+item.Id+":"+item.Proof); Set(link,"IconLocation",IconPath(item,stage)+",0"); link.GetType().InvokeMember("Save",BindingFlags.InvokeMethod,null,link,null); Marshal.ReleaseComObject(link); link=null; File.SetAttributes(temp,FileAttributes.Hidden);
+    try { link=Link(shell,temp); Set(link,"TargetPath",launcher); Set(link,"Arguments",Arguments(item)); Set(link,"Description","PowerGarden:"+item.Id+":"+item.Proof); Set(link,"IconLocation",IconPath(item,stage)+",0"); link.GetType().InvokeMember("Save",BindingFlags.InvokeMethod,null,link,null); Release(link); link=null; File.SetAttributes(temp,FileAttributes.Hidden);
       // Ownership is rechecked before each replace. Only sharing and lock violations (Win32 32 and
       // 33) are retried: up to 6 attempts with 75 ms pauses, about 375 ms at most. Normal clears
       // the Hidden flag carried over from the temporary file.
       if(File.Exists(item.DesktopPath)){for(int i=0;;i++){if(!Owned(item))throw new IOException("桌面物品身份改变，已停止更新。");try{File.Replace(temp,item.DesktopPath,null);break;}catch(IOException e){if(i>=5||((e.HResult&0xffff)!=32&&(e.HResult&0xffff)!=33))throw;Thread.Sleep(75);}}}else File.Move(temp,item.DesktopPath); File.SetAttributes(item.DesktopPath, FileAttributes.Normal); }
-    finally { if(link!=null)Marshal.ReleaseComObject(link); Marshal.ReleaseComObject(shell); if(Matches(item,temp))File.Delete(temp); }
+    finally { if(link!=null)Release(link); Release(shell); if(Matches(item,temp))File.Delete(temp); }
   }
 
   internal string IconLocation(GardenItem item) {
     if(!Owned(item))return null;
     var shell=Shell(); object link=Link(shell,item.DesktopPath);
     try { return (string)Get(link,"IconLocation"); }
-    finally { Marshal.ReleaseComObject(link); Marshal.ReleaseComObject(shell); }
+    finally { Release(link); Release(shell); }
   }
 
   internal bool LaunchesPanel(GardenItem item) {
     if(!Owned(item))return false; var shell=Shell(); object link=Link(shell,item.DesktopPath);
     try { return String.Equals((string)Get(link,"TargetPath"),launcher,StringComparison.OrdinalIgnoreCase)&&(string)Get(link,"Arguments")==Arguments(item); }
-    finally { Marshal.ReleaseComObject(link); Marshal.ReleaseComObject(shell); }
+    finally { Release(link); Release(shell); }
   }
 
   internal void RemoveDesktopProjection(GardenItem item) { if(Owned(item)) { File.Delete(item.DesktopPath); DesktopShell.Removed(item.DesktopPath); } }

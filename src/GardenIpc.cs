@@ -36,7 +36,9 @@ namespace PowerDesktop
                     PipeSecurity security = new PipeSecurity();
                     // Drop inherited rules so the current-user rule below is the only grant.
                     security.SetAccessRuleProtection(true, false);
-                    security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    // Mono has no Windows identities (NotImplementedException), so it gets a plain pipe.
+                    try { security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow)); }
+                    catch (NotImplementedException) { security = null; }
                     using (NamedPipeServerStream item = new NamedPipeServerStream(
                         name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                         PipeOptions.None, 256, 256, security))

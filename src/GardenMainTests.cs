@@ -16,7 +16,7 @@ static class GardenMainTests {
       if(request.RequestUri.AbsolutePath=="/v1/sessions"){
         var body=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(request.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         string user=(string)body["username"];
-        payload=new{account=new{id=Accounts[user],username=user,friend_code="fixture-code-"+user,display_name=user},device=new{instance_id=Guid.NewGuid().ToString(),name="fixture",platform="windows"},session_token=user+new string('A',40)};
+        payload=new{account=new{id=Accounts[user],username=user,friendCode="fixture-code-"+user,displayName=user},device=new{id=Guid.NewGuid().ToString(),name="fixture",platform="windows"},deviceToken=user+new string('A',40)};
       } else {
         GardenCalls++;
         string actual=request.Headers.Authorization==null?"":request.Headers.Authorization.Parameter;

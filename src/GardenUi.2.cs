@@ -5,6 +5,43 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PowerDesktop {
+/// <summary>
+/// Shared building blocks of the garden windows: themed labels, buttons and cards, reusable tool
+/// windows, the Chinese stage and time texts, plant pictures, and the two modal pickers.
+/// </summary>
+internal static class GardenUi {
+ internal static Label Label(Control parent,string text,int x,int y,int w,int h,float size,bool bold){var label=new Label{Text=text,Font=new Font("Microsoft YaHei UI",size,bold?FontStyle.Bold:FontStyle.Regular),AutoEllipsis=true};label.SetBounds(x,y,w,h);parent.Controls.Add(label);return label;}
+ /// <summary>
+ /// Tests find buttons by Name, so every button gets one.
+ /// </summary>
+ internal static PowerButton Button(Control parent,string name,string text,int x,int y,int w,int h,Action click){var button=new PowerButton{Name=name,Text=text};button.SetBounds(x,y,w,h);button.Click+=delegate{click();};parent.Controls.Add(button);return button;}
+ internal static PowerBubble Card(Control parent,int x,int y,int w,int h){var card=new PowerBubble{BackColor=PowerTheme.Surface};card.SetBounds(x,y,w,h);parent.Controls.Add(card);return card;}
+ /// <summary>
+ /// A window kept for reuse: on top, out of the taskbar, placed by its host, and hidden rather than
+ /// disposed when the user closes it, so the host can show the same window again.
+ /// </summary>
+ internal static void Keep(Form form){form.TopMost=true;form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.FormClosing+=(sender,e)=>{if(e.CloseReason==CloseReason.UserClosing){e.Cancel=true;form.Hide();}};}
+ internal static string Stage(string stage){switch(stage){case "seed":return "种子";case "sprout":return "发芽";case "grown":return "长叶";case "bud":return "花苞";case "flower":return "开花";case "ripe":return "成熟";case "fruit":return "已收获";case "eaten":return "已吃掉";default:return stage;}}
+ /// <summary>
+ /// 13500 gives "3小时45分", 90 gives "1分30秒", 35 gives "35秒".
+ /// </summary>
+ internal static string Duration(int seconds){int h=seconds/3600,m=seconds%3600/60,s=seconds%60;return h>0?h+"小时"+(m>0?m+"分":""):m>0?m+"分"+(s>0?s+"秒":""):s+"秒";}
+ internal static string Stamp(long utcMs){return DateTimeOffset.FromUnixTimeMilliseconds(utcMs).ToLocalTime().ToString("MM-dd HH:mm");}
+ /// <summary>
+ /// GardenArt.Draw under the stage-first order the windows use. The caller disposes the bitmap.
+ /// </summary>
+ internal static Bitmap Picture(string stage,string species){return GardenArt.Draw(species,stage);}
+ /// <summary>
+ /// Runs every second, so the picture is redrawn only when stage or species changed; the old
+ /// image is disposed after the new one is in place.
+ /// </summary>
+ internal static void SetPicture(PictureBox box,string stage,string species){string key=stage+"|"+species;if(box.Image!=null&&Equals(box.Tag,key))return;Image old=box.Image;box.Image=Picture(stage,species);box.Tag=key;if(old!=null)old.Dispose();}
+ /// <summary>
+ /// Both pickers are modal, so callers can refresh as soon as they return.
+ /// </summary>
+ internal static void Shop(GardenController controller,Form owner){using(var shop=new GardenShop(controller))shop.ShowDialog(owner);}
+ internal static void ChooseSeed(GardenController controller,Form owner,Action<string> openPlant){using(var picker=new GardenSeedPicker(controller,openPlant))picker.ShowDialog(owner);}
+}
 internal sealed class GardenPlantWindow : PowerWindow {
  private readonly GardenController controller;
  private string id;

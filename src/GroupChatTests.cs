@@ -67,7 +67,7 @@ internal static class GroupChatTests{
  reader.RefreshMail();Application.DoEvents();Check(input.Text=="保留下来的群草稿"&&input.SelectionStart==2&&input.SelectionLength==3,"incoming preserves draft and caret");}
  using(var details=new GroupWindow(c1,c1.Snapshot().groups.First(g=>g.id==conversationId))){details.Show();Application.DoEvents();Shot(details,"group-details.png");Check(Field<FlowLayoutPanel>(details,"body").AutoScroll,"long group settings are scrollable");}
  // Only the removed account syncs here, and its copy of the group must turn inactive.
- c1.GroupCommand(conversationId,new qc<string,string,string>(Guid.NewGuid().ToString(),"remove",clients[2].AccountId)).GetAwaiter().GetResult();clients[2].SyncOnce().GetAwaiter().GetResult();
+ c1.GroupCommand(conversationId,new{requestId=Guid.NewGuid().ToString(),action="remove",accountId=clients[2].AccountId}).GetAwaiter().GetResult();clients[2].SyncOnce().GetAwaiter().GetResult();
  Check(!clients[2].Snapshot().groups.First(g=>g.id==conversationId).active,"removed member becomes read-only without breaking sync");
  // A 640×320 source checks that cropping a non-square image still gives 256×256. The size limit is
  // 131072 bytes (128 × 1024).

@@ -151,7 +151,7 @@ namespace PowerDesktop {
                 }
             }
         }
-        internal async Task<T> BattlePets<T>(string path, object body) {
+        internal async Task<T> BattlePets<T>(string path, object body = null) {
             using (var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)) {
                 linked.CancelAfter(TimeSpan.FromSeconds(12));
                 T result = await Request<T>(body == null ? "GET" : "POST", "/battle-pets" + path, body, false, null, linked.Token).ConfigureAwait(false);

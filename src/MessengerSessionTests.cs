@@ -349,17 +349,17 @@ namespace PowerDesktop
                     }
                     else if (path == "/v1/devices/self/event-cursor")
                     {
-                        result = new MailCursor();
+                        result = new { };
                     }
                     else if (path == "/v1/friend-invite")
                     {
                         string token = request.Headers.Authorization.Parameter;
                         string account = token.Split('-')[2];
-                        result = new MailCodeResult<string>("FIXED-" + account);
+                        result = new { code = "FIXED-" + account };
                     }
                     else if (path.StartsWith("/v1/devices/") && request.Method == HttpMethod.Delete)
                     {
-                        result = new MailCursor();
+                        result = new { };
                     }
                     else throw new Exception("Unexpected fake account request.");
                     HttpResponseMessage response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);

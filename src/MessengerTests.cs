@@ -47,7 +47,7 @@ static class MessengerTests
                 // Only the first page, read from cursor 0, carries event seq 3. Every later page
                 // is empty but still reports cursor "3", so repeated syncs add nothing.
                 if (path.Contains("after=0&"))
-                    payload = new { events = new[] { new { eventId = "evt-3", seq = "3", type = "message.created", message = MessengerTests.Message("3") } }, nextCursor = "3", latestSeq = "3", hasMore = false };
+                    payload = new { events = new[] { new { cursor = "3", type = "message.created", data = MessengerTests.Message("3") } }, nextCursor = "3", latestSeq = "3", hasMore = false };
                 else
                     payload = new { events = new object[0], nextCursor = "3", latestSeq = "3", hasMore = false };
             }

@@ -28,6 +28,9 @@ namespace PowerDesktop
         private readonly NotifyIcon tray;
         private readonly ContextMenuStrip menu;
         private readonly Timer timer = new Timer { Interval = 30 };
+        private readonly MessengerSession session = new MessengerSession(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowerDesktop", "messenger"));
+        private readonly GardenUI garden;
+        private MailManager manager;
         private readonly Stopwatch clock = Stopwatch.StartNew();
         /// <summary>
         /// A live desktop diagnostic (--diagnose KIND REPORT) hooks in around each frame; its
@@ -55,6 +58,9 @@ namespace PowerDesktop
             hammerV2 = new HammerV2Renderer(assets, sprites);
             spin = new HammerSpinRenderer(assets, sprites);
             speech.Owner = this;
+            garden = new GardenUI(this, () => session, (text, mood) => { dialogue.SayGarden(text, Now); brain.Trigger(mood); });
+            // The session reports from worker threads; an open settings window refreshes on ours.
+            session.Changed += () => { try { BeginInvoke(new Action(() => { if (manager != null && !manager.IsDisposed) manager.RefreshStatus(); })); } catch (InvalidOperationException) { } };
             speech.ChoiceSelected += choice => { dialogue.Respond(choice, Now); ShowLine(); speech.Follow(PetBounds, brain.Bounds, brain.Scale); };
             brain.SetMonitors(WorkAreas());
             Apply();
@@ -70,7 +76,7 @@ namespace PowerDesktop
             tray.DoubleClick += (sender, e) => { brain.Trigger("emerge"); Act("wave"); };
             if (args.Length == 3 && args[0] == "--diagnose") Diagnose(args[1], args[2], out diagnoseBefore, out diagnoseAfter);
             timer.Tick += (sender, e) => Frame();
-            Shown += (sender, e) => { last = Now; Frame(); timer.Start(); };
+            Shown += (sender, e) => { session.Start(); garden.Start(args); last = Now; Frame(); timer.Start(); };
         }
 
         private double Now { get { return clock.Elapsed.TotalSeconds; } }
@@ -118,6 +124,8 @@ namespace PowerDesktop
                 new[] { "躲到屏幕边", "hide" }, new[] { "出来", "emerge" }, new[] { "走到另一块屏幕", "cross-walk" }, new[] { "跳到另一块屏幕", "cross-jump" } })
             { string action = a[1]; actions.DropDownItems.Add(a[0], null, (sender, e) => Act(action)); }
             menu.Items.Add(actions);
+            garden.AddMenu(menu.Items);
+            menu.Items.Add("信使设置", null, (sender, e) => { if (manager == null || manager.IsDisposed) manager = new MailManager(session); manager.Show(); manager.Activate(); });
             ToolStripMenuItem options = new ToolStripMenuItem("设置");
             options.DropDownItems.Add(Choice("活跃度", settings.Activity, new[] { "安静", "Quiet", "平衡", "Balanced", "活泼", "Lively" }, v => settings.Activity = v));
             options.DropDownItems.Add(Choice("拖动反应", settings.DragMode, new[] { "随机", "Random", "挣扎", "Struggle", "乖巧", "Calm" }, v => settings.DragMode = v));
@@ -172,6 +180,7 @@ namespace PowerDesktop
                 Render();
                 if (boss.Enabled) speech.Hide(); else speech.Follow(PetBounds, brain.Bounds, brain.Scale);
                 if (speech.Visible && speech.PlacedBounds.Contains(Cursor.Position)) dialogue.KeepAlive(now);
+                garden.Tick();
                 if (diagnoseAfter != null && diagnoseAfter(now, frame, Left, Top)) { timer.Stop(); Close(); }
             }
             catch (Exception error) when (diagnoseAfter != null)
@@ -315,6 +324,7 @@ namespace PowerDesktop
             if (disposing)
             {
                 timer.Stop(); timer.Dispose();
+                garden.Dispose(); if (manager != null) manager.Dispose(); session.Dispose();
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= DisplayChanged;
                 tray.Dispose(); menu.Dispose(); trayIcon.Dispose(); speech.Dispose();
                 spin.Dispose(); hammerV2.Dispose(); hammer.Dispose(); sleep.Dispose(); sprites.Dispose();

@@ -28,6 +28,11 @@ sealed class GardenWheelArt:Control{readonly Image atlas;readonly static Color[]
     /// </summary>
     internal static Bitmap CoinIcon(){var bitmap=new Bitmap(128,128);using(var g=Graphics.FromImage(bitmap)){g.SmoothingMode=SmoothingMode.AntiAlias;using(var fill=new SolidBrush(Color.FromArgb(255,205,65)))using(var edge=new Pen(Color.FromArgb(190,122,35),4))using(var shine=new Pen(Color.FromArgb(255,241,156),4)){for(int i=0;i<3;i++){var r=new Rectangle(16,76-i*17,82,30);g.FillEllipse(fill,r);g.DrawEllipse(edge,r);}var top=new Rectangle(48,17,64,77);g.FillEllipse(fill,top);g.DrawEllipse(edge,top);g.DrawEllipse(shine,57,27,46,56);var star=new PointF[10];for(int i=0;i<10;i++){double a=(-90+i*36)*Math.PI/180;double rr=i%2==0?19:8;star[i]=new PointF(80+(float)(Math.Cos(a)*rr),55+(float)(Math.Sin(a)*rr));}using(var brush=new SolidBrush(Color.FromArgb(255,245,183)))g.FillPolygon(brush,star);}}return bitmap;}
     /// <summary>
+    /// The garden wheel: the seven standard slots, coins on white and the three fertilizer tiers on
+    /// blue, purple and gold.
+    /// </summary>
+    internal GardenWheelArt():this(GardenWheelLayout.Slots,new[]{"white","blue","purple","gold"},new Image[]{CoinIcon(),GardenArt.Fertilizer("fertilizer_basic"),GardenArt.Fertilizer("fertilizer_medium"),GardenArt.Fertilizer("fertilizer_advanced")},Colors,"幸运转盘"){}
+    /// <summary>
     /// The atlas is copied and the loaded image disposed, so the file is not held open. If the file
     /// is missing, the wheel is painted without it.
     /// </summary>

@@ -26,15 +26,17 @@ namespace PowerDesktop
         /// </summary>
         internal static readonly Dictionary<string, Func<string[], string>> Suites = new Dictionary<string, Func<string[], string>>
         {
-            { "motion", a => MotionBehaviorTests.Run() },
-            { "hop", a => HopBehaviorTests.Run() },
-            { "chase", a => ChaseBehaviorTests.Run() },
+            { "brain", a => BrainTests.Run() },
             { "hammer-behavior", a => HammerBehaviorTests.Run() },
             { "dialogue", a => DialogueTests.Run() },
             { "drag-facing", a => DragFacingTests.Run() },
             { "speech", a => SpeechBubbleTests.RunTests() },
             { "sprites", a => WithSprites(s => MovementSpriteTests.Run(s) + "\n" + HopSpriteTests.Run(s, Assets) + "\n" + SpriteMirrorTests.Run(s)) },
             { "renderers", a => WithSprites(s => { using (SleepRenderer sleep = new SleepRenderer(s)) using (HammerRenderer hammer = new HammerRenderer(Assets, s)) using (HammerV2Renderer v2 = new HammerV2Renderer(Assets, s)) using (HammerSpinRenderer spin = new HammerSpinRenderer(Assets, s)) return sleep.RunTests() + "\n" + hammer.RunTests() + "\n" + v2.RunTests() + "\n" + spin.RunTests(); }) },
+            { "garden-main", a => GardenMainTests.Run() },
+            { "garden-catalog", a => GardenCatalogTests.Run() },
+            { "garden-fertilizer-wire", a => { GardenFertilizerTests.Wire(a[0]).GetAwaiter().GetResult(); return "PASS: " + a[0]; } },
+            { "messenger-session", a => MessengerSessionTests.Run() },
             { "speech-native", a => SpeechBubbleTests.RunNativeTests() },
             { "preview-sprites", a => WithSprites(s => { s.Preview(a[0]); SpriteMirrorTests.Preview(s, Path.ChangeExtension(a[0], ".mirror.png")); return a[0]; }) },
             { "preview-renderers", a => WithSprites(s => { using (SleepRenderer sleep = new SleepRenderer(s)) using (HammerRenderer hammer = new HammerRenderer(Assets, s)) using (HammerV2Renderer v2 = new HammerV2Renderer(Assets, s)) using (HammerSpinRenderer spin = new HammerSpinRenderer(Assets, s)) { sleep.Preview(Path.Combine(a[0], "sleep.png")); hammer.Preview(Path.Combine(a[0], "hammer.png")); v2.Preview(Path.Combine(a[0], "hammer-v2.png")); spin.Preview(Path.Combine(a[0], "hammer-spin.png")); } return a[0]; }) },
@@ -50,14 +52,20 @@ namespace PowerDesktop
             try
             {
                 if (args.Length == 1 && args[0] == "--verify-assets") return VerifyAssets();
+                // Logs in from a file {serverUrl, username, password, deviceName} and writes the
+                // result beside it.
+                if (args.Length == 2 && args[0] == "--login") return MessengerSession.LoginFile(args[1]);
                 if (args.Length >= 2 && args[0] == "--self-test") return SelfTest(args[1], args.Skip(2).ToArray());
                 // A desktop diagnostic (Windows only) runs inside the live pet window and ends it.
                 bool diagnose = args.Length == 3 && args[0] == "--diagnose";
-                if (args.Length != 0 && !diagnose) throw new ArgumentException("未知参数。");
+                // A plant shortcut on the desktop opens its plant; a second launch hands it to the
+                // running pet and exits.
+                bool plant = args.Length == 3 && args[0] == "--garden-plant";
+                if (args.Length != 0 && !diagnose && !plant) throw new ArgumentException("未知参数。");
                 bool createdNew;
                 using (Mutex mutex = new Mutex(true, "Local\\PowerDesktop-Pet-v1", out createdNew))
                 {
-                    if (!createdNew) return 0;
+                    if (!createdNew) { if (plant) GardenUI.Forward(args[1], args[2]); return 0; }
                     using (PetWindow pet = new PetWindow(Settings.Load(), args)) Application.Run(pet);
                 }
                 return 0;

@@ -36,6 +36,8 @@ API H SetWindowsHookEx(int id, void *callback, H module, unsigned thread) { retu
 API H SetWindowsHookExW(int id, void *callback, H module, unsigned thread) { return 1; }
 API int UnhookWindowsHookEx(H hook) { return 1; }
 API H CallNextHookEx(H hook, int code, H w, H l) { return 0; }
+API int ClientToScreen(H w, void *point) { return 1; }
+API int IsChild(H parent, H w) { return 0; }
 
 /* gdi32: the memory DC around UpdateLayeredWindow */
 API H CreateCompatibleDC(H dc) { return 1; }
@@ -55,9 +57,11 @@ API unsigned GetCurrentThreadId(void) { return 1; }
 API H GetModuleHandle(const void *name) { return 1; }
 API H GetModuleHandleW(const void *name) { return 1; }
 
-/* shell32: no shell icons here */
+/* shell32: no shell icons, item paths or change notices here */
 API H SHGetFileInfo(const void *path, unsigned attributes, void *info, unsigned size, unsigned flags) { return 0; }
 API H SHGetFileInfoW(const void *path, unsigned attributes, void *info, unsigned size, unsigned flags) { return 0; }
+API int SHGetPathFromIDListW(const void *list, uint16_t *path) { if (path) path[0] = 0; return 0; }
+API void SHChangeNotify(int change, unsigned flags, const void *item1, const void *item2) { }
 
 /* oleacc: no accessible object under the pointer (E_FAIL) */
 API int AccessibleObjectFromPoint(int64_t point, void **accessible, void *child) { if (accessible) *accessible = 0; return (int)0x80004005u; }

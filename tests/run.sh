@@ -3,7 +3,9 @@
 # then "N passed, N failed". Exits non-zero if any failed.
 set -uo pipefail
 cd "$(dirname "$0")/.."
-dotnet build PowerDesktop/PowerDesktop.csproj -c Release -v q -nologo >/tmp/power-build.log 2>&1 || { cat /tmp/power-build.log; echo "0 passed, 1 failed"; exit 1; }
+for p in PowerDesktop GardenPet; do
+  dotnet build $p/$p.csproj -c Release -v q -nologo >/tmp/power-build.log 2>&1 || { cat /tmp/power-build.log; echo "0 passed, 1 failed"; exit 1; }
+done
 exe=out/PowerDesktop/PowerDesktop.exe
 passed=0; failed=0
 result() { if [ "$2" = 0 ]; then echo "PASS $1"; passed=$((passed+1)); else echo "FAIL $1: $3"; failed=$((failed+1)); fi; }
@@ -13,7 +15,16 @@ suite() {
   out=$(cd /tmp && HOME=$(mktemp -d) timeout 300 xvfb-run -a mono "$OLDPWD/$exe" --self-test "$@" 2>&1); rc=$?
   result "$1" $rc "$(echo "$out" | grep -m1 -E 'FAIL|Exception' || echo "$out" | tail -n 3)"
 }
-for s in motion hop chase hammer-behavior dialogue drag-facing speech sprites renderers; do suite $s; done
+for s in brain hammer-behavior dialogue drag-facing speech sprites renderers garden-main garden-catalog messenger-session; do suite $s; done
+# The garden prototype: GardenPet.exe FLAG [FILE] exits 0, or 1 with its error in
+# playground/garden-error.log.
+garden() {
+  local name=$1 rc; shift; rm -f playground/garden-error.log
+  HOME=$(mktemp -d) timeout 300 xvfb-run -a mono out/GardenPet/GardenPet.exe "$@" >/dev/null 2>&1; rc=$?
+  result "$name" $rc "$(head -c 400 playground/garden-error.log 2>/dev/null)"
+}
+garden garden-self-test --self-test
+garden garden-ui-test --ui-test
 # The pet starts, stays up and closes cleanly: a start under Xvfb that is still running after a
 # few seconds, with its assets verified first.
 out=$(timeout 60 xvfb-run -a mono $exe --verify-assets 2>&1); result verify-assets $? "$out"
