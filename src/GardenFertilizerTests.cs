@@ -30,9 +30,9 @@ internal static class GardenFertilizerTests {
       // Prices come from the server, so this wallet figure holds only for the test account in the
       // fixture.
       Check(model.State.Wallet == 50 && model.ShopCatalog().First(p => p.ItemId == "fertilizer_basic").Stock == 2, "generic seed and fertilizer purchases use server prices");
-      // A fresh request_id per call keeps this plant command from counting as a repeat of an
+      // A fresh requestId per call keeps this plant command from counting as a repeat of an
       // earlier one.
-      GardenReply purchased = await model.CommandAsync("/plant", new { request_id = Guid.NewGuid().ToString(), payload = "mint_seed" });
+      GardenReply purchased = await model.CommandAsync("/plant", new { requestId = Guid.NewGuid().ToString(), seedItemId = "mint_seed" });
       GardenItem item = model.Find(purchased.CropId);
       model.AcknowledgeProjection(item.Id);
       await controller.FertilizeAsync(item.Id, "fertilizer_basic");

@@ -27,6 +27,18 @@ namespace PowerDesktop
             thread = new Thread(Listen); thread.IsBackground = true; thread.Name = "Garden panel requests"; thread.Start();
         }
 
+        /// <summary>
+        /// Named mutexes reach only their own process under Mono, so there an advisory lock on a
+        /// file in the temp folder tells a second launch that the pet already runs. Windows keeps
+        /// the mutex alone (null).
+        /// </summary>
+        internal static IDisposable Claim(string mutexName, ref bool createdNew)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) return null;
+            FileStream file = new FileStream(Path.Combine(Path.GetTempPath(), mutexName.Replace('\\', '-') + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try { file.Lock(0, 1); return file; } catch (IOException) { file.Dispose(); createdNew = false; return null; }
+        }
+
         private void Listen()
         {
             while (!disposed)

@@ -17,7 +17,7 @@ internal sealed class GardenOverview : PowerWindow {
  internal GardenOverview(GardenController actions,Action<string> open,Action openBackpack,Action openWheel=null){
   controller=actions;openPlant=open;Text="帕瓦 · 菜园";AllowResize=false;ClientSize=new Size(440,594);GardenUi.Keep(this);
   progress=GardenUi.Label(this,"",16,50,408,22,9F,true);unlock=GardenUi.Label(this,"",16,74,408,38,8F,false);
-  // Plots step 138 px across and 100 px down: plot 7 (row 2, column 1) sits at (152,320).
+  // Plots step 138 px across and 100 px down: plot 7 (row 2, column 1) sits at (152,318).
   for(int i=0;i<plots.Length;i++){int index=i;plots[i]=new GardenPlot{Name="plot"+i};plots[i].SetBounds(14+i%3*138,118+i/3*100,132,94);plots[i].Click+=delegate{Choose(index);};Controls.Add(plots[i]);}
   tip=GardenUi.Label(this,"",16,518,408,22,8F,false);
   // Without a wheel the two remaining buttons share the row.
@@ -38,11 +38,11 @@ internal sealed class GardenOverview : PowerWindow {
   return slots;
  }
  /// <summary>
- /// A plot opens at its level in PlotUnlockLevels; without that table, the first PlotLimit plots
- /// are open.
+ /// The first PlotLimit plots are open, the cap the counter shows and planting checks; the others
+ /// open at their level in PlotUnlockLevels (Lv.3 with 7 plots: plots 8 to 12 at Lv.5 to Lv.10).
  /// </summary>
- private bool Locked(int index){var levels=controller.Model.State.PlotUnlockLevels;return levels!=null&&index<levels.Length?levels[index]>controller.Model.State.Level:index>=controller.Model.State.PlotLimit;}
- private int UnlockLevel(int index){var levels=controller.Model.State.PlotUnlockLevels;return levels!=null&&index<levels.Length?levels[index]:controller.Model.State.Level+1;}
+ private bool Locked(int index){return index>=controller.Model.State.PlotLimit;}
+ private int UnlockLevel(int index){var levels=controller.Model.State.PlotUnlockLevels;return levels!=null&&index<levels.Length?levels[index]:controller.Model.State.NextPlotLevel;}
  private void Choose(int index){
   GardenPlot plot=plots[index];
   if(plot.Locked)hint="第 "+(index+1)+" 块地 · Lv."+UnlockLevel(index)+" 解锁（当前 Lv."+controller.Model.State.Level+"）";
@@ -164,7 +164,7 @@ internal sealed class GardenGiftPicker : PowerWindow {
  /// </summary>
  internal void RefreshState(){
   if(IsDisposed)return;
-  quota.Text="今日还可赠送 "+controller.Model.State.GiftRemaining+" 次 · 金币 "+controller.Model.State.Wallet;
+  quota.Text="今日还可赠送 "+controller.Model.State.GiftRemaining+" 次";
   GardenBagRow[] rows=controller.Model.SeedCatalog().Where(s=>s.Seeds>0).Select(s=>new GardenBagRow{Seed=s}).Concat(controller.Model.Inventory().Select(f=>new GardenBagRow{Fruit=f})).ToArray();
   if(!list.Items.Cast<GardenBagRow>().Select(r=>Key(r)+r.Title).SequenceEqual(rows.Select(r=>Key(r)+r.Title))){
    string previous=list.SelectedItem is GardenBagRow?Key((GardenBagRow)list.SelectedItem):null;

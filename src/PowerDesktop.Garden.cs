@@ -44,7 +44,7 @@ namespace PowerDesktop {
                 // The session-local mutex allows one pet per logon session. A second launch
                 // forwards a --plant request to the running instance over IPC and exits. A window
                 // test refuses to run beside a live instance.
-                bool createdNew; using (var mutex = new Mutex(true, "Local\\PowerGarden-Prototype-v1", out createdNew)) {
+                bool createdNew; using (var mutex = new Mutex(true, "Local\\PowerGarden-Prototype-v1", out createdNew)) using (GardenIpc.Claim("Local\\PowerGarden-Prototype-v1", ref createdNew)) {
                     if (!createdNew) {
                         if (plant) GardenIpc.Send(args[1], args[2], "PowerGardenPrototypeOpen-v2");
                         else if (test) throw new IOException("请先关闭实验版再运行窗口测试。");

@@ -64,6 +64,7 @@ namespace PowerDesktop
                 if (args.Length != 0 && !diagnose && !plant) throw new ArgumentException("未知参数。");
                 bool createdNew;
                 using (Mutex mutex = new Mutex(true, "Local\\PowerDesktop-Pet-v1", out createdNew))
+                using (GardenIpc.Claim("Local\\PowerDesktop-Pet-v1", ref createdNew))
                 {
                     if (!createdNew) { if (plant) GardenUI.Forward(args[1], args[2]); return 0; }
                     using (PetWindow pet = new PetWindow(Settings.Load(), args)) Application.Run(pet);

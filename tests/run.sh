@@ -6,7 +6,15 @@ cd "$(dirname "$0")/.."
 for p in PowerDesktop GardenPet; do
   dotnet build $p/$p.csproj -c Release -v q -nologo >/tmp/power-build.log 2>&1 || { cat /tmp/power-build.log; echo "0 passed, 1 failed"; exit 1; }
 done
+dotnet build stubs/server -c Release -v q -nologo >/tmp/power-build.log 2>&1 || { cat /tmp/power-build.log; echo "0 passed, 1 failed"; exit 1; }
 exe=out/PowerDesktop/PowerDesktop.exe
+# The stand-in server (stubs/server) on free loopback ports; it writes a connection file per
+# wire-test account into $conn.
+bash stubs/server/setup.sh >/dev/null
+conn=$(mktemp -d)
+dotnet stubs/server/bin/Release/net10.0/PowerServer.dll --http-port 0 --https-port 0 --connections "$conn" >/tmp/power-server.log 2>&1 & server=$!
+trap 'kill $server 2>/dev/null' EXIT
+for i in $(seq 60); do grep -q "PowerServer listening" /tmp/power-server.log && break; sleep 0.5; done
 passed=0; failed=0
 result() { if [ "$2" = 0 ]; then echo "PASS $1"; passed=$((passed+1)); else echo "FAIL $1: $3"; failed=$((failed+1)); fi; }
 # One suite: PowerDesktop.exe --self-test NAME [ARG...] prints its PASS line or the failure.
@@ -25,6 +33,9 @@ garden() {
 }
 garden garden-self-test --self-test
 garden garden-ui-test --ui-test
+garden garden-authority-wire --authority-test "$conn/garden/authority/garden-test-connection.json"
+garden garden-catalog-wire --catalog-authority-test "$conn/garden/catalog/garden-test-connection.json"
+suite garden-fertilizer-wire "$conn/garden/fertilizer/garden-test-connection.json"
 # The pet starts, stays up and closes cleanly: a start under Xvfb that is still running after a
 # few seconds, with its assets verified first.
 out=$(timeout 60 xvfb-run -a mono $exe --verify-assets 2>&1); result verify-assets $? "$out"
