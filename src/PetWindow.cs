@@ -31,6 +31,7 @@ namespace PowerDesktop
         private readonly MessengerSession session = new MessengerSession(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowerDesktop", "messenger"));
         private readonly GardenUI garden;
         private MailManager manager;
+        private PokerWindow poker;
         private readonly Stopwatch clock = Stopwatch.StartNew();
         /// <summary>
         /// A live desktop diagnostic (--diagnose KIND REPORT) hooks in around each frame; its
@@ -125,7 +126,9 @@ namespace PowerDesktop
             { string action = a[1]; actions.DropDownItems.Add(a[0], null, (sender, e) => Act(action)); }
             menu.Items.Add(actions);
             garden.AddMenu(menu.Items);
+            menu.Items.Add("德州扑克", null, (sender, e) => { try { PokerWindow table = Poker(); if (!table.IsSeated) table.ShowLobby(); } catch (InvalidOperationException error) { MessageBox.Show(error.Message, "帕瓦 · 德州扑克"); } });
             menu.Items.Add("信使设置", null, (sender, e) => { if (manager == null || manager.IsDisposed) manager = new MailManager(session); manager.Show(); manager.Activate(); });
+            menu.Items.Add("检查更新", null, (sender, e) => UpdateInstaller.Check(this, text => MessageBox.Show(text, "帕瓦")));
             ToolStripMenuItem options = new ToolStripMenuItem("设置");
             options.DropDownItems.Add(Choice("活跃度", settings.Activity, new[] { "安静", "Quiet", "平衡", "Balanced", "活泼", "Lively" }, v => settings.Activity = v));
             options.DropDownItems.Add(Choice("拖动反应", settings.DragMode, new[] { "随机", "Random", "挣扎", "Struggle", "乖巧", "Calm" }, v => settings.DragMode = v));
@@ -159,6 +162,19 @@ namespace PowerDesktop
                 item.DropDownItems.Add(new ToolStripMenuItem(pairs[i], null, (sender, e) => Change(s => set(value))) { Checked = value == current });
             }
             return item;
+        }
+
+        /// <summary>
+        /// The one poker window, from the menu or a chat invite's 加入; a closed one (a login change
+        /// closes it) is made anew.
+        /// </summary>
+        private PokerWindow Poker()
+        {
+            if (poker == null || poker.IsDisposed) poker = new PokerWindow(session);
+            poker.Show();
+            if (poker.WindowState == FormWindowState.Minimized) poker.WindowState = FormWindowState.Normal;
+            poker.Activate();
+            return poker;
         }
 
         private void Act(string action) { brain.Trigger(action); dialogue.Trigger(action, Now, false); }
@@ -324,7 +340,7 @@ namespace PowerDesktop
             if (disposing)
             {
                 timer.Stop(); timer.Dispose();
-                garden.Dispose(); if (manager != null) manager.Dispose(); session.Dispose();
+                garden.Dispose(); if (manager != null) manager.Dispose(); if (poker != null) poker.Dispose(); session.Dispose();
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= DisplayChanged;
                 tray.Dispose(); menu.Dispose(); trayIcon.Dispose(); speech.Dispose();
                 spin.Dispose(); hammerV2.Dispose(); hammer.Dispose(); sleep.Dispose(); sprites.Dispose();

@@ -937,10 +937,10 @@ namespace PowerDesktop
             if (!table.handActive && table.last != null && table.last.revealed != null) {
                 foreach (PokerShow show in table.last.revealed) {
                     if (ShowsCards(table, show)) {
-                        Point point = SeatPoint(RelativeSeat(show.seat, table.you.seat), w, h);
+                        Point point = SeatPoint(RelativeSeat(show.seat, table.you == null ? 0 : table.you.seat), w, h);
                         // The top-centre seat shows revealed cards below its box; every other seat
                         // shows them above.
-                        int y = RelativeSeat(show.seat, table.you.seat) == 3 ? point.Y + 64 : point.Y - 77;
+                        int y = RelativeSeat(show.seat, table.you == null ? 0 : table.you.seat) == 3 ? point.Y + 64 : point.Y - 77;
                         for (int i = 0; i < show.hole.Count; i++) {
                             DrawCard(g, new Rectangle(point.X - 32 + i * 34, y, 32, 44), show.hole[i], false);
                         }
@@ -958,7 +958,7 @@ namespace PowerDesktop
                     continue;
                 }
                 float eased = 1 - (float)Math.Pow(1 - progress, 3);
-                Point from = SeatPoint(RelativeSeat(flight.Seat, table.you.seat), w, h);
+                Point from = SeatPoint(RelativeSeat(flight.Seat, table.you == null ? 0 : table.you.seat), w, h);
                 int x = (int)(from.X + (w / 2 - from.X) * eased);
                 int y = (int)(from.Y + (h * 0.55 - from.Y) * eased);
                 Bitmap chip = PokerArt.Shared("chips/chip-gold.png");
@@ -1060,8 +1060,8 @@ namespace PowerDesktop
             long until = PokerReadyPolicy.Delay(state, age, Environment.TickCount - resultReceived);
             autoNote.Text = autoPaused ? "自动准备已暂停，请重新勾选"
                 : !autoReady.Checked ? "本桌生效 · 结果展示 5 秒"
-                : table != null && table.you.chips <= 0 ? "筹码不足，请先补码"
-                : table != null && table.you.ready ? "已准备 · 等待其他玩家"
+                : table != null && table.you != null && table.you.chips <= 0 ? "筹码不足，请先补码"
+                : table != null && table.you != null && table.you.ready ? "已准备 · 等待其他玩家"
                 : until > 0 ? "展示结果 · " + ((until + 999) / 1000) + " 秒后准备"
                 : table != null && table.handActive ? "本手结束后自动准备"
                 : "等待同步 / 自动准备";
@@ -1090,7 +1090,7 @@ namespace PowerDesktop
             PokerSeat actor = table == null || table.seats == null ? null : table.seats.Find(delegate(PokerSeat seat) { return seat.isActor; });
             bool mine = actor != null && table.you != null && actor.seat == table.you.seat;
             turnNotice.Text = actor == null ? "准备阶段 · 可邀请好友"
-                : (mine ? "轮到你出牌" : actor.name + " 出牌中") + " · " + SecondsFor(actor) + " 秒";
+                : (mine ? "轮到你出牌" : actor.name + " 出牌中") + (SecondsFor(actor) >= 0 ? " · " + SecondsFor(actor) + " 秒" : "");
             turnNotice.BackColor = mine ? Color.FromArgb(255, 224, 138) : PowerTheme.Paper;
         }
 
@@ -1207,10 +1207,10 @@ namespace PowerDesktop
                 return;
             }
             PokerTable table = state.table;
-            int relative = RelativeSeat(seat.seat, table.you.seat);
+            int relative = RelativeSeat(seat.seat, table.you == null ? 0 : table.you.seat);
             Point point = SeatPoint(relative, w, h);
             Rectangle box = new Rectangle(point.X - 66, point.Y - 30, 132, 96);
-            bool mine = seat.seat == table.you.seat;
+            bool mine = table.you != null && seat.seat == table.you.seat;
             PokerWinner winner = WinnerOf(table, seat);
             if (seat.empty) {
                 Bitmap empty = PokerArt.Shared("table/seat-empty.png");

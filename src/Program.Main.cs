@@ -37,6 +37,7 @@ namespace PowerDesktop
             { "garden-catalog", a => GardenCatalogTests.Run() },
             { "garden-fertilizer-wire", a => { GardenFertilizerTests.Wire(a[0]).GetAwaiter().GetResult(); return "PASS: " + a[0]; } },
             { "messenger-session", a => MessengerSessionTests.Run() },
+            { "update-download", a => UpdateDownloadTests.Run(a[0]) },
             { "speech-native", a => SpeechBubbleTests.RunNativeTests() },
             { "preview-sprites", a => WithSprites(s => { s.Preview(a[0]); SpriteMirrorTests.Preview(s, Path.ChangeExtension(a[0], ".mirror.png")); return a[0]; }) },
             { "preview-renderers", a => WithSprites(s => { using (SleepRenderer sleep = new SleepRenderer(s)) using (HammerRenderer hammer = new HammerRenderer(Assets, s)) using (HammerV2Renderer v2 = new HammerV2Renderer(Assets, s)) using (HammerSpinRenderer spin = new HammerSpinRenderer(Assets, s)) { sleep.Preview(Path.Combine(a[0], "sleep.png")); hammer.Preview(Path.Combine(a[0], "hammer.png")); v2.Preview(Path.Combine(a[0], "hammer-v2.png")); spin.Preview(Path.Combine(a[0], "hammer-spin.png")); } return a[0]; }) },
@@ -51,7 +52,13 @@ namespace PowerDesktop
             Application.SetCompatibleTextRenderingDefault(false);
             try
             {
+                // The new version, started by the update helper, marks itself healthy and then
+                // runs as the pet (without the launch recovery below: its helper holds the job).
+                bool health = args.Length == 3 && args[0] == "--update-health";
+                if (health) UpdateInstaller.WriteHealth(args);
                 if (args.Length == 1 && args[0] == "--verify-assets") return VerifyAssets();
+                // The update helper: a copy of this exe in its job folder (UpdateInstaller.Check).
+                if (args.Length >= 2 && (args[0] == "--apply-update" || args[0] == "--recover-update")) return UpdateInstaller.RunHelper(args);
                 // Logs in from a file {serverUrl, username, password, deviceName} and writes the
                 // result beside it.
                 if (args.Length == 2 && args[0] == "--login") return MessengerSession.LoginFile(args[1]);
@@ -61,7 +68,10 @@ namespace PowerDesktop
                 // A plant shortcut on the desktop opens its plant; a second launch hands it to the
                 // running pet and exits.
                 bool plant = args.Length == 3 && args[0] == "--garden-plant";
-                if (args.Length != 0 && !diagnose && !plant) throw new ArgumentException("未知参数。");
+                if (args.Length != 0 && !diagnose && !plant && !health) throw new ArgumentException("未知参数。");
+                // An update cut short is rolled back by a recovery helper first; old jobs go.
+                if (!health && !UpdateInstaller.RecoverBeforeLaunch(Root)) return 0;
+                UpdateInstaller.Cleanup(Root);
                 bool createdNew;
                 using (Mutex mutex = new Mutex(true, "Local\\PowerDesktop-Pet-v1", out createdNew))
                 using (GardenIpc.Claim("Local\\PowerDesktop-Pet-v1", ref createdNew))

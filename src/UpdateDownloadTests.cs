@@ -55,7 +55,7 @@ internal static class UpdateDownloadTests {
     // hash.
     byte[] data = new byte[8192]; for(int i=0;i<data.Length;i++) data[i]=(byte)(i % 251);
     string hash; using(var m=new MemoryStream(data)) hash=UpdateSecurity.Hash(m);
-    var pkg=new UpdatePackage{url="https://updates.example/updates/releases/1.17.0/windows.zip",size=data.Length,sha256=hash};
+    var pkg=new UpdatePackage{url="https://power.example/updates/releases/1.17.0/windows.zip",size=data.Length,sha256=hash};
     // reply is captured by reference so each scenario can swap it; the infinite client timeout
     // leaves all timing to the options.
     int calls=0; Func<HttpRequestMessage,HttpResponseMessage> reply=null; HttpClient Client(){ var h=new Handler{Reply=r=>{calls++;return reply(r);}}; return new HttpClient(h){Timeout=Timeout.InfiniteTimeSpan}; }

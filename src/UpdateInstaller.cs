@@ -4,12 +4,15 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 namespace PowerDesktop
 {
 internal static class UpdateInstaller
@@ -145,11 +148,18 @@ internal static class UpdateInstaller
     static void WaitForOld(int id,long started,string expectedPath)
     {
         // A missing process counts as already exited. Start time and executable path guard against
-        // a reused id.
+        // a reused id. The exit is polled: under Mono WaitForExit returns at once for a process
+        // that is not a child.
         Process old=null;try{old=Process.GetProcessById(id);}catch(ArgumentException){return;}using(old)
-        {try{if(old.HasExited)return;var actual=old.StartTime;if(actual.ToUniversalTime().Ticks!=started||!string.Equals(Path.GetFullPath(old.MainModule.FileName),Path.GetFullPath(expectedPath),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("旧进程身份不匹配。");if(!old.WaitForExit(45000))throw new IOException("旧桌宠尚未退出，更新已停止。");}
+        {try{if(old.HasExited)return;if(!Same(old,started,expectedPath))throw new InvalidDataException("旧进程身份不匹配。");for(var wait=Stopwatch.StartNew();!old.HasExited;Thread.Sleep(100))if(wait.ElapsedMilliseconds>45000)throw new IOException("旧桌宠尚未退出，更新已停止。");}
         catch(InvalidOperationException){if(!old.HasExited)throw;}}
     }
+    /// <summary>
+    /// Whether this is the process started at those UTC ticks from exe. Under Mono MainModule is the
+    /// runtime (mono-sgen) and StartTime is recomputed from the boot time on each read (it moves by
+    /// a few ms), so there the pid and a start within a second name it.
+    /// </summary>
+    static bool Same(Process process,long started,string exe){long ticks=process.StartTime.ToUniversalTime().Ticks;return Type.GetType("Mono.Runtime")!=null?Math.Abs(ticks-started)<TimeSpan.TicksPerSecond:ticks==started&&string.Equals(Path.GetFullPath(process.MainModule.FileName),Path.GetFullPath(exe),StringComparison.OrdinalIgnoreCase);}
     static Process StartPet(string root,string arguments="")
     {
         return Process.Start(new ProcessStartInfo(Path.Combine(root,"PowerDesktop.exe"),arguments){UseShellExecute=false,WorkingDirectory=root});
@@ -176,7 +186,7 @@ internal static class UpdateInstaller
         if(pid==0&&File.Exists(marker)){var h=Read<UpdateHealth>(marker);if(h.nonce==plan.nonce&&h.version==plan.version){pid=h.pid;started=h.started;}}
         if(pid<=0||started<=0)return;
         Process process;try{process=Process.GetProcessById(pid);}catch(ArgumentException){return;}
-        using(process){try{if(!process.HasExited&&process.StartTime.ToUniversalTime().Ticks==started&&string.Equals(Path.GetFullPath(process.MainModule.FileName),Path.GetFullPath(Path.Combine(plan.root,"PowerDesktop.exe")),StringComparison.OrdinalIgnoreCase))StopCandidate(process);}
+        using(process){try{if(!process.HasExited&&Same(process,started,Path.Combine(plan.root,"PowerDesktop.exe")))StopCandidate(process);}
         catch(InvalidOperationException){if(!process.HasExited)throw;}}
     }
     internal static void VerifyStaged(string staging,string version)
@@ -256,6 +266,36 @@ internal static class UpdateInstaller
             }
             finally{if(started!=null)started.Dispose();if(locked)mutex.ReleaseMutex();}
         }
+    }
+    /// <summary>
+    /// 检查更新: fetches the signed manifest and, when it names a newer version, downloads the
+    /// package behind UpdateProgress, writes the job RunHelper reads (plan, manifest, package and
+    /// Updater.exe: a copy of this exe with its config and, off Windows, the API stand-in, which the
+    /// staged exe finds through LD_LIBRARY_PATH), starts "Updater.exe --apply-update plan.json" and
+    /// closes the pet once the helper writes ready. An up-to-date, refused or failed check is told
+    /// in one sentence.
+    /// </summary>
+    internal static async void Check(Form pet,Action<string> tell)
+    {
+        UpdateProgress progress=null;
+        try
+        {
+            string envelope;using(var http=new HttpClient())envelope=await http.GetStringAsync(UpdateSecurity.ManifestUrl);
+            var manifest=UpdateSecurity.Verify(envelope,UpdateSecurity.PublicKey(),UpdateSecurity.CurrentVersion);var package=manifest.packages.windows;
+            if(UpdateSecurity.VersionOf(manifest.version)<=UpdateSecurity.VersionOf(UpdateSecurity.CurrentVersion)){tell("帕瓦已是最新版本（"+UpdateSecurity.CurrentVersion+"）。");return;}
+            var job=Path.Combine(WorkRoot,"jobs",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(job);progress=new UpdateProgress();
+            await UpdateDownload.Run(package,Path.Combine(job,"package.zip"),CancellationToken.None,(received,attempt)=>progress.Report("正在下载帕瓦 "+manifest.version+"…",received,package.size));
+            File.WriteAllText(Path.Combine(job,"manifest.json"),envelope);
+            foreach(var name in new[]{"PowerDesktop.exe","PowerDesktop.exe.config","libwin32stub.so"})if(File.Exists(Path.Combine(Program.Root,name)))File.Copy(Path.Combine(Program.Root,name),Path.Combine(job,name.Replace("PowerDesktop","Updater")));
+            var plan=new UpdatePlan{root=Program.Root,job=job,version=manifest.version,currentVersion=UpdateSecurity.CurrentVersion,nonce=Guid.NewGuid().ToString("N"),oldExeHash=UpdateSecurity.HashFile(Path.Combine(Program.Root,"PowerDesktop.exe")),helperHash=UpdateSecurity.HashFile(Path.Combine(job,"Updater.exe"))};
+            using(var self=Process.GetCurrentProcess()){plan.parentPid=self.Id;plan.parentStart=self.StartTime.ToUniversalTime().Ticks;}
+            Save(Path.Combine(job,"plan.json"),plan);progress.Report("正在校验并安装帕瓦 "+manifest.version+"…",package.size,package.size);
+            string ready=Path.Combine(job,"ready"),result=Path.Combine(job,"result.json");
+            using(var helper=Process.Start(new ProcessStartInfo(Path.Combine(job,"Updater.exe"),"--apply-update \""+Path.Combine(job,"plan.json")+"\""){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=job,EnvironmentVariables={["LD_LIBRARY_PATH"]=Program.Root}}))
+                while(!File.Exists(ready)||File.ReadAllText(ready)!=plan.nonce){if(helper.HasExited)throw new IOException(File.Exists(result)?(string)Read<Dictionary<string,object>>(result)["message"]:"更新助手意外退出。");await Task.Delay(200);}
+            progress.Dispose();pet.Close();
+        }
+        catch(Exception error){if(progress!=null)progress.Dispose();tell("更新没有完成："+error.Message);}
     }
     static UpdateJournal ReadJournal(string job,string root)
     {

@@ -24,6 +24,8 @@ suite() {
   result "$1" $rc "$(echo "$out" | grep -m1 -E 'FAIL|Exception' || echo "$out" | tail -n 3)"
 }
 for s in brain hammer-behavior dialogue drag-facing speech sprites renderers garden-main garden-catalog messenger-session; do suite $s; done
+# The update download (resume, retries, hash) against a fake handler; it writes under the folder given.
+suite update-download "$(mktemp -d)"
 # The garden prototype: GardenPet.exe FLAG [FILE] exits 0, or 1 with its error in
 # playground/garden-error.log.
 garden() {
@@ -39,6 +41,10 @@ suite garden-fertilizer-wire "$conn/garden/fertilizer/garden-test-connection.jso
 # The pet starts, stays up and closes cleanly: a start under Xvfb that is still running after a
 # few seconds, with its assets verified first.
 out=$(timeout 60 xvfb-run -a mono $exe --verify-assets 2>&1); result verify-assets $? "$out"
+# ... and refused (non-zero) by a copy with one asset missing, as a staged update would be.
+copy=$(mktemp -d); cp -r out/PowerDesktop/. "$copy"; rm "$copy/assets/power-atlas.png"
+timeout 60 xvfb-run -a mono "$copy/PowerDesktop.exe" --verify-assets >/dev/null 2>&1; rc=$?
+[ $rc = 1 ]; result verify-assets-missing $? "exit $rc without assets/power-atlas.png"
 home=$(mktemp -d); (HOME=$home timeout 20 xvfb-run -a mono $exe >/tmp/power-start.log 2>&1) & pid=$!
 sleep 12; if kill -0 $pid 2>/dev/null; then result start 0; else result start 1 "$(tail -n 5 /tmp/power-start.log)"; fi
 wait $pid 2>/dev/null

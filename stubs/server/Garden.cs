@@ -66,7 +66,7 @@ namespace PowerServer {
         /// <summary>Starting gardens. "player" is every new account's; the others are the wire tests'
         /// (GardenRemoteTests, GardenCatalogTests, GardenFertilizerTests), each with fast growth.</summary>
         static readonly Dictionary<string, GardenStart> Starts = new() {
-            ["player"] = new(30, 0, new() { ["tomato_seed"] = 3, ["fertilizer_basic"] = 1 }),
+            ["player"] = new(100, 0, new() { ["tomato_seed"] = 3, ["fertilizer_basic"] = 1 }),
             ["authority"] = new(0, 0, new() { ["tomato_seed"] = 2 }, 1),
             ["catalog"] = new(100, 960, new(), 1),
             ["fertilizer"] = new(100, 960, new(), 1200),
@@ -74,8 +74,11 @@ namespace PowerServer {
         /// <summary>Who receives a gift sent into a conversation (null: relation_unavailable). Until the
         /// messenger stand-in replaces it, the conversation id is taken as the friend's account id.</summary>
         public static Func<string, string, string> GiftRecipient = (from, conversation) => Accounts.Exists(conversation) ? conversation : null;
+        /// <summary>Told of each gift that went through (sender, conversation, kind seed|fertilizer|fruit,
+        /// species, name), so the messenger (Messenger.cs) posts its card into the conversation.</summary>
+        public static Action<string, string, string, string, string> GiftSent = (from, conversation, kind, species, name) => { };
 
-        static readonly object Gate = new();
+        internal static readonly object Gate = new();
         static readonly Dictionary<string, GardenAccount> gardens = new();
 
         // ---------- routes ----------
@@ -123,7 +126,7 @@ namespace PowerServer {
         }
         static GardenAccount New(string id, GardenStart start) =>
             gardens[id] = new GardenAccount { Id = id, Wallet = start.Wallet, Experience = start.Experience, Growth = start.GrowthSeconds, Stock = new(start.Stock), Day = DayOf(Api.Now()) };
-        static GardenAccount For(string id) => gardens.TryGetValue(id, out var g) ? g : New(id, Starts["player"]);
+        internal static GardenAccount For(string id) => gardens.TryGetValue(id, out var g) ? g : New(id, Starts["player"]);
 
         static Outcome Run(GardenAccount g, string[] path, JsonObject body, string requestId, long now) => path switch {
             ["plant"] => Plant(g, body, now),
@@ -271,7 +274,7 @@ namespace PowerServer {
         static Outcome Gift(GardenAccount g, JsonObject body, long now) {
             string item = Api.Str(body, "itemId") ?? throw new ApiError(400, "invalid_request");
             if (g.GiftsSent >= GiftsPerDay) throw new ApiError(409, "gift_limit");
-            string to = GiftRecipient(g.Id, Api.Str(body, "conversation", "conversationId", "to"));
+            string conversation = Api.Str(body, "conversation", "conversationId", "to"), to = GiftRecipient(g.Id, conversation);
             if (to == null || to == g.Id) throw new ApiError(403, "relation_unavailable");
             var good = Goods.FirstOrDefault(x => x.ItemId == item);
             var crop = good == null ? g.Crops.FirstOrDefault(c => c.Id == item) ?? throw new ApiError(404, "invalid_item") : null;
@@ -292,6 +295,7 @@ namespace PowerServer {
                 friend.Crops.Add(present); name = crop.Name;
             }
             g.GiftsSent++; friend.Revision++;
+            GiftSent(g.Id, conversation, good != null ? good.Kind : "fruit", good != null ? good.Species : crop.Species, good != null ? good.Name : crop.Name);
             return new Outcome($"已把{name}送给好友，今天还能送 {GiftsPerDay - g.GiftsSent} 次。", null, null);
         }
 

@@ -38,6 +38,7 @@ builder.Logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Warning);
 bool https = File.Exists(certFile) && File.Exists(keyFile);
 builder.WebHost.ConfigureKestrel(k => {
     k.Listen(IPAddress.Loopback, httpPort);
+    if (https && options.ContainsKey("update-port")) k.Listen(IPAddress.Loopback, int.Parse(options["update-port"]), o => o.UseHttps(X509Certificate2.CreateFromPemFile(certFile, keyFile)));
     if (https) k.Listen(IPAddress.Loopback, httpsPort, o => o.UseHttps(X509Certificate2.CreateFromPemFile(certFile, keyFile)));
 });
 if (!https) Console.Error.WriteLine($"no certificate in {certDir} (run stubs/server/setup.sh): HTTPS is off");
@@ -49,6 +50,10 @@ app.Use(async (context, next) => {
     catch (JsonException) { await Api.Write(context, 400, new { code = "invalid_request" }); }
 });
 Garden.Map(app);
+Messenger.Map(app, options.GetValueOrDefault("connections"));
+BattlePets.Map(app, options.GetValueOrDefault("connections"));
+Poker.Map(app);
+Updates.Map(app, options, serverDir);
 app.MapFallback((HttpContext c) => Api.Write(c, 404, new { code = "not_found" }));
 
 await app.StartAsync();
@@ -76,6 +81,8 @@ namespace PowerServer {
             Bind(token, id); return (id, token);
         }
         public static void Bind(string token, string id) { byToken[token] = id; ids[id] = 0; }
+        /// <summary>Ends a token (a revoked messenger device): its requests get 401 from then on.</summary>
+        public static void Unbind(string token) => byToken.TryRemove(token, out _);
         public static bool Exists(string id) => id != null && ids.ContainsKey(id);
         /// <summary>The account of the request's "Authorization: Bearer" token; 401 otherwise.</summary>
         public static string Require(HttpContext c) {
