@@ -98,6 +98,7 @@ namespace PowerDesktop
             {
                 WithSprites(s => { new HammerRenderer(Assets, s).Dispose(); new HammerV2Renderer(Assets, s).Dispose(); new HammerSpinRenderer(Assets, s).Dispose(); new SleepRenderer(s).Dispose(); return ""; });
                 BossHand.VerifyAssets();
+                MessengerMedia.Verify();
                 new Icon(Path.Combine(Assets, "power.ico")).Dispose();
                 return 0;
             }
