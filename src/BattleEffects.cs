@@ -145,7 +145,7 @@ internal static class BattleEffects {
             add(e.cues!=null && e.cues.Any(c=>c.skill=="neurotoxin")?"neurotoxin":"poison",target,hit,0,"follow",0);
         foreach(BattleCue cue in e.cues??new List<BattleCue>()) {
             string id;
-            if(!manifest.cueEffects.TryGetValue(cue.skill,out id)) continue; bool focus=cue.skill=="pierce"||cue.skill=="breach"; int owner=focus?target:cue.actor;
+            if(manifest.cueEffects==null || cue.skill==null || !manifest.cueEffects.TryGetValue(cue.skill,out id)) continue; bool focus=cue.skill=="pierce"||cue.skill=="breach"; int owner=focus?target:cue.actor;
             // Pierce and breach cues show on the target and only when it lost hp.
             if(focus && e.state[target].hp>=before[target].hp) continue;
             add(id,owner,focus?hit:cue.phase=="before"?0:hit,0,"follow",2);
@@ -227,8 +227,11 @@ internal sealed class BattleFavorites {
     internal BattleFavorite Read(string id) {
         BattleFavorite f=MessengerStore.Json().Deserialize<BattleFavorite>(File.ReadAllText(FileFor(id),System.Text.Encoding.UTF8));
         // The file name, the stored id and the result id must all agree.
-        if(f==null || f.id!=id) throw new InvalidDataException("本地战报损坏。"); Validate(f.result); if(f.result.id!=id) throw new InvalidDataException("本地战报编号不匹配。"); return f;
+        // Ids are compared as GUIDs, so one stored in upper case or with braces still matches its
+        // lowercase file name.
+        if(f==null || !SameId(f.id,id)) throw new InvalidDataException("本地战报损坏。"); Validate(f.result); if(!SameId(f.result.id,id)) throw new InvalidDataException("本地战报编号不匹配。"); return f;
     }
+    static bool SameId(string a,string b) { Guid x,y; return Guid.TryParse(a,out x) && Guid.TryParse(b,out y) && x==y; }
     internal List<BattleFavorite> List() {
         var rows=new List<BattleFavorite>(); if(!Directory.Exists(directory)) return rows;
         foreach(string file in Directory.GetFiles(directory,"*.json")) {

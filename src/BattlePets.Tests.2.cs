@@ -229,7 +229,7 @@ namespace PowerDesktop
 					wheel.Show(); Pump(delegate { return wheel.IsHandleCreated; });
 					Shot(wheel, output, "03-reopened");
 				}
-				BattlePet beforePet = state.pets.First(p => p.id == state.activePet);
+				BattlePet beforePet = state.pets.First(p => p.id == state.selected);
 				int genes = state.inventory["gene_attack"];
 				int before = beforePet.aptitudes["attack"];
 				bool usedGene = false;
@@ -277,7 +277,7 @@ namespace PowerDesktop
 					done => state = done.Result));
 				// Stock must drop by exactly one and the aptitude must strictly rise.
 				Check(state.inventory["gene_attack"] == genes - 1 &&
-					state.pets.First(p => p.id == state.activePet).aptitudes["attack"] > before,
+					state.pets.First(p => p.id == state.selected).aptitudes["attack"] > before,
 					"gene use updates aptitude and stock");
 				using (var art = new GardenWheelArt())
 				{

@@ -400,7 +400,7 @@ namespace PowerDesktop
             Dictionary<string, long> timings = new Dictionary<string, long>();
 
             string profile = Path.Combine(output, "profile-" + Guid.NewGuid().ToString("N"));
-            using MessengerSession session = new MessengerSession(profile, () => new Transport(fixture));
+            using MessengerSession session = new MessengerSession(profile, () => new Transport(fixture.origin));
             Await(session.Login("https://battle-fixture.invalid", fixture.usernames[0], fixture.password));
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Func<bool> housePortraitsReady = null;
@@ -441,7 +441,7 @@ namespace PowerDesktop
                                       "active scrollbar has native height");
                             }
                             Shot(dialog, output, "skill-book-" + opening);
-                            AdventureClick(Find(dialog, EnumText.Close));
+                            AdventureClick(Find(dialog, "×"));
                         };
                         timer.Start();
                         clock.Restart();
@@ -453,13 +453,13 @@ namespace PowerDesktop
                     {
                         timer.Tick += itemTimer = (_, __) =>
                         {
-                            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "itemsDialog");
+                            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "growthItemDialog");
                             if (dialog == null) return;
                             opened = true; timer.Stop();
                             timings["items" + opening + "Ms"] = clock.ElapsedMilliseconds;
                             if (!dialog.Visible) return;
                             Shot(dialog, output, "items-" + opening);
-                            AdventureClick(Find(dialog, EnumText.Close));
+                            AdventureClick(Find(dialog, "×"));
                         };
                         timer.Start();
                         clock.Restart();

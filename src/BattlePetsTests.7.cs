@@ -22,7 +22,7 @@ namespace PowerDesktop {
    // A fresh directory per run, 32 hex digits from the Guid. Favourites start empty, so the 1 and
    // 0 counts below hold.
    string profile=Path.Combine(output,"profile-"+Guid.NewGuid().ToString("N"));
-   using(var session=new MessengerSession(profile,()=>new FixtureHandler(fixture))){
+   using(var session=new MessengerSession(profile,()=>new Transport(fixture.origin))){
     MessengerClient client=null;
     Await(session.Login("https://battle-fixture.invalid",fixture.usernames[0],fixture.password,null));
     Await(session.Current.SyncOnce());
@@ -124,7 +124,7 @@ namespace PowerDesktop {
     client=session.Current;
     MailFriend at=client.Snapshot().friends.First(f=>f.username==fixture.usernames[1]);
     string peerProfile=Path.Combine(output,"peer-"+Guid.NewGuid().ToString("N"));
-    using(var peer=new MessengerSession(peerProfile,()=>new FixtureHandler(fixture))){
+    using(var peer=new MessengerSession(peerProfile,()=>new Transport(fixture.origin))){
      SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
      Await(peer.Login("https://battle-fixture.invalid",fixture.usernames[1],fixture.password,null));
      MessengerClient peerClient=peer.Current;

@@ -202,7 +202,7 @@ namespace PowerDesktop {
                             Find(window,"跳过动画").AdventureClick();
                         }
                         // Waits for either outcome, then requires the run to still be active.
-                        Pump(delegate{return AdventureRewardCaptured || state().adventure.run.status=="defeat";});
+                        Pump(delegate{return AdventureRewardCaptured || state().adventure.run.status=="lost";});
                         Check(state().adventure.run.status=="active","preview pet survives initial five floors");
                     }
                     Check(state().adventure.run.phase=="buff","boss pauses for choice");
@@ -213,7 +213,7 @@ namespace PowerDesktop {
                     Await(Task.Delay(5500));
                     Check(state().adventure.run.floor==5,"boss never auto selects");
                     All(window).OfType<Button>().First(b=>b.Name.StartsWith("adventureBuff-")).AdventureClick();
-                    Pump(delegate{return AdventureRewardCaptured || state().adventure.run.status=="defeat";});
+                    Pump(delegate{return AdventureRewardCaptured || state().adventure.run.status=="lost";});
                     Check(state().adventure.run.buffs.Count==1,"buff saved");
                     Check(state().adventure.battles.Count==5,"five adventure reports");Shot(window,output,"06-rewards");
                     Steady(window,output,"adventure-ready");
@@ -241,11 +241,11 @@ namespace PowerDesktop {
                     Find(window,"跳过动画").AdventureClick();
                     // Either the reward phase or a defeat ends the wait, so a lost floor does not
                     // hang the loop.
-                    Pump(delegate{return state().adventure.run.phase=="reward" || state().adventure.run.status=="defeat";});
+                    Pump(delegate{return state().adventure.run.phase=="reward" || state().adventure.run.status=="lost";});
                     Pump(delegate{return AdventureRewardCaptured;});
                     Check(state().adventure.run.floor==7,"automatic reward confirmation continues to next floor");
                     Find(window,"跳过动画").AdventureClick();
-                    Pump(delegate{return state().adventure.run.status=="defeat";});
+                    Pump(delegate{return state().adventure.run.status=="lost";});
                     All(window).OfType<CheckBox>().Single(c=>c.Text=="继续挑战").Checked=false;Shot(window,output,"09-auto-continued");
                     Check(transitionChecks>0,"observed delayed battle transitions");
                 }

@@ -9,25 +9,13 @@ namespace PowerDesktop
     sealed partial class BattlePetsWindow : PowerWindow
     {
         /// <summary>
-        /// Builds and shows a non-modal skill-book dialog for one pet. All paging, filter and
+        /// Wires the skill-book dialog built by ShowSkillBooks for one pet: twenty books a page,
+        /// the filter chips, the owned skills and the two-click learn. All paging, filter and
         /// selection state lives in locals captured by the lambdas below, so each dialog keeps its
-        /// own state.
-        /// </summary>
-        private void BuildBookUi(string petId)
+        /// own state. Returns the handler it put on changed, for the caller to take off.
+        private EventHandler BuildBookUi(string petId, PowerWindow dialog, Label petName, Label ownedHeading, BattleFlow ownedGrid, FlowLayoutPanel filters, BattleFlow grid, BattleButton previous, Label pageText, BattleButton next, PictureBox art, Label title, Label stock, Label description, Label feedback, BattleButton use)
         {
-            PowerWindow dialog = new PowerWindow("宠物技能书", 880, 800);
-            int left = 28; Label header = Head("宠物技能书", "在下方送出带今日印记的技能书 · 有意派发天赋技能约 10% 高级概率", left, 18); header.Size = new Size(760, 48);
-            Label petName = Text("", left + 8, 66, 334, 94); Label ownedHeading = Head("已学技能", "", left + 8, 176); ownedHeading.Size = new Size(330, 24); BattleFlow ownedGrid = new BattleFlow { Location = new Point(left + 8, 202), Size = new Size(330, 190) };
-            dialog.Controls.Add(petName); dialog.Controls.Add(ownedHeading); dialog.Controls.Add(ownedGrid); dialog.Controls.Add(header);
-            Label heading = Head("技能书", "普通书可学同招式任意级别 · 高级书可把同招式一键提升 Lv.1-3", left + 372, 176); heading.Size = new Size(434, 24); dialog.Controls.Add(heading);
             string[] labels = { "全部", "普通", "高级" };
-            FlowLayoutPanel filters = new FlowLayoutPanel { Location = new Point(left + 372, 202), Size = new Size(434, 28), FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = dialog.BackColor, AutoScroll = true, Padding = new Padding(0, 0, 0, 0) }; dialog.Controls.Add(filters);
-            BattleFlow grid = new BattleFlow { Location = new Point(left + 372, 242), Size = new Size(434, 388) }; dialog.Controls.Add(grid);
-            BattleButton previous = Ghost("上一页", 690, 638); BattleButton next = Ghost("下一页", 786, 638); Label pageText = Text("", left + 372, 642, 300, 24); pageText.TextAlign = ContentAlignment.MiddleCenter;
-            Panel detail = new Panel { Location = new Point(left + 8, 456), Size = new Size(330, 270), BackColor = AddressBar.LightColor }; dialog.Controls.Add(detail);
-            PictureBox art = new PictureBox { Location = new Point(left + 30, 480), Size = new Size(86, 86), SizeMode = PictureBoxSizeMode.Zoom }; Label title = Text("", left + 126, 476, 205, 64); title.Font = new Font(Font, FontStyle.Bold); Label stock = Muted("", left + 126, 540, 205, 18); Label description = Muted("", left + 30, 556, 300, 110);
-            Label feedback = Text("", left + 8, 738, 690, 56, 12, false, PowerTheme.Accent); BattleButton use = Primary("学习技能", left + 516, 734, 140, 42);
-            detail.Controls.AddRange(new Control[] { art, title, stock, description }); dialog.Controls.AddRange(new Control[] { feedback, use, previous, pageText, next });
             // filter matches the chip index: 0 shows all books, 1 normal (tier 1), 2 advanced
             // (tier 2). selected holds a BookChoice Id, and "" means nothing is selected.
             int filter = 0; int page = 0; string selected = ""; string shownKey = null; string ownedKey = null;
@@ -120,7 +108,7 @@ namespace PowerDesktop
                 if (dialog.IsDisposed) return; sending = false; filters.Enabled = grid.Enabled = true; feedback.Text = notice.Text; draw();
             };
             for (int index = 0; index < labels.Length; index++) {
-                BattleButton chip = Segment(labels[index]); chip.Size = new Size(46, 28); chip.Tag = index; int value = index;
+                BattleButton chip = new BattleButton { Text = labels[index], Name = "booksFilter" + index, Size = new Size(90, 30), Margin = new Padding(3, 0, 4, 0), Tag = index }; int value = index;
                 chip.Click += (s, e) => { filter = value; page = 0; selected = ""; confirmed = false; feedback.Text = ""; draw(); }; filters.Controls.Add(chip);
             }
             // Changing page clears the selection, since the selected tile may no longer be shown.
@@ -128,9 +116,9 @@ namespace PowerDesktop
             // Closing is refused while a learn request is pending and the window is current. State
             // changes are not redrawn mid-request, because the click handler redraws once it
             // finishes.
-            dialog.FormClosing += (s, e) => { if (sending && Current) e.Cancel = true; }; changed += (s, e) => { if (!Current) dialog.Close(); else if (!sending && shownKey != stateKey) { confirmed = false; draw(); } };
+            dialog.FormClosing += (s, e) => { if (sending && Current) e.Cancel = true; }; EventHandler redraw = (s, e) => { if (!Current) dialog.Close(); else if (!sending && shownKey != stateKey) { confirmed = false; draw(); } }; changed += redraw;
             draw();
-            dialog.Show(this);
+            return redraw;
         }
     }
 }

@@ -91,29 +91,16 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
    FlowLayoutPanel preview = new FlowLayoutPanel { Name = "fusionPreview", Bounds = new Rectangle(20, 98, 780, dialog.ClientSize.Height - 214), AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
    Label warning = new Label { Name = "fusionWarning", Bounds = new Rectangle(22, dialog.ClientSize.Height - 108, 772, 54), ForeColor = PowerTheme.Accent, Text = "合宠将消耗两只宠物，请确认结果身份与等级。" };
    BattleButton submit = new BattleButton { Name = "fusionSubmit", Text = "合宠", Primary = true, Enabled = false, Bounds = new Rectangle(488, dialog.ClientSize.Height - 46, 286, 34) }, cancel = new BattleButton { Text = "取消", Bounds = new Rectangle(22, dialog.ClientSize.Height - 46, 150, 34) };
-   dialog.Controls.AddRange(new Control[] { first, second, preview, warning, submit, cancel }); cancel.Click += (s, e) => dialog.Close();
-   int sequence = 0; bool confirmed = false; bool submitting = false; FusionPreview data = null; string firstId = "", secondId = "";
-   Action<string, int> line = delegate(string text, int y) { Panel row = new Panel { Width = preview.ClientSize.Width - 24, Height = 50 }; row.Controls.Add(new Label { Text = text, Bounds = new Rectangle(Math.Max(0, row.Width - 214), y, 214, 50), ForeColor = PowerTheme.Accent, TextAlign = ContentAlignment.MiddleRight }); preview.Controls.Add(row); };
-   Func<Task> refresh = async delegate() {
-    FusionChoice left = first.SelectedItem as FusionChoice, right = second.SelectedItem as FusionChoice;
-    // State is reset before any await, so submit is disabled and the old preview data is cleared
-    // the moment the selection changes.
-    sequence++; int current = sequence; confirmed = false; data = null; firstId = left == null ? "" : left.Pet.id; secondId = right == null ? "" : right.Pet.id; preview.Controls.Clear(); warning.Text = "合宠将消耗两只宠物，请确认结果身份与等级。"; submit.Enabled = false;
-    if (left == null || right == null || !left.Pet.choice || !right.Pet.choice || firstId == secondId) { line("请选择两只不同的可选宠物", 10); return; }
-    line("正在本地验证候选结果...", 10);
-    // When the selection changed during the await, sequence has moved past current and this
-    // response is dropped. Only a valid preview sets confirmed and enables submit.
-    try { var result = await PostPreview("/api/fusion/preview", new { firstPetId = firstId, secondPetId = secondId }); if (current != sequence) return; data = result.ok ? result.data : null; preview.Controls.Clear(); if (!result.ok) line(result.message, 10); else if (!data.valid) line(data.message + (data.reasonCode == "no_candidate_pet" ? "（未检测到可保留资质的候选结果）" : ""), 10); else { FusionComparison(preview, data.aPet, data.bPet); FusionOutcome(preview, data); line(data.possiblePets.Count + " 种候选结果 · " + data.candidateSkills.Count + " 个可继承技能 · " + FusionIdentity(data), 18); confirmed = true; submit.Enabled = true; } }
-    catch (Exception error) { if (current == sequence) { preview.Controls.Clear(); line(error.Message, 10); } }
-   };
-   first.SelectedIndexChanged += delegate { var task = refresh(); }; second.SelectedIndexChanged += delegate { var task = refresh(); };
-   // Before posting, the ids the last preview was built for are compared with the current picker
-   // selection, so a stale preview cannot be confirmed. The submitting flag blocks a second post
-   // while the first is still awaited.
-   submit.Click += async (s, e) => { if (!confirmed || submitting || firstId != ((FusionChoice)first.SelectedItem).Pet.id || secondId != ((FusionChoice)second.SelectedItem).Pet.id) { warning.ForeColor = PowerTheme.Accent; warning.Text = "选择已变化，请重新查看结果预览"; return; } submitting = true; submit.Enabled = false; try { completedPet = Pet(await Post("/api/fusion", new { firstPetId = firstId, secondPetId = secondId })); dialog.Close(); } catch (Exception error) { warning.Text = error.Message; submit.Enabled = true; } finally { submitting = false; } };
+   // The closure classes hold the dialog's state and handlers: FusionForm previews the pair on every
+   // change, arms the confirmation on the first submit and sends the fusion on the second.
+   FusionScope fusion = new FusionScope { window = this }; FusionDialogScope scope = new FusionDialogScope { fusion = fusion, dialog = dialog };
+   FusionForm form = new FusionForm { dialogScope = scope, fusion = fusion, first = first, second = second, preview = preview, warning = warning, submit = submit, cancel = cancel, firstId = "", secondId = "" };
+   form.line = form.AddLine; form.refresh = form.RefreshPreview;
+   dialog.Controls.AddRange(new Control[] { first, second, preview, warning, submit, cancel }); cancel.Click += scope.CloseDialog;
+   first.SelectedIndexChanged += form.FirstChanged; second.SelectedIndexChanged += form.SecondChanged; submit.Click += form.Submit;
    // Closing is cancelled while a fusion request is in flight, so the dialog is not disposed under
    // the awaiting handler. The first preview runs on Shown, not when SelectedIndex is set.
-   dialog.FormClosing += (_, e) => { if (submitting) e.Cancel = true; }; dialog.Shown += async delegate { await refresh(); }; PowerTheme.Style(dialog); dialog.ShowDialog(this); }
+   dialog.FormClosing += form.Closing; dialog.Shown += form.Retry; PowerTheme.Style(dialog); dialog.ShowDialog(this); completedPet = fusion.completedPet; }
   if (completedPet != null && Current) ShowFusionResult(completedPet); }
  private void ShowFusionResult(BattlePet pet) {
   int height = 420 + (pet.skills.Count + 3) / 4 * 68;
@@ -136,7 +123,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
   for (int index = 0; index < keys.Length; index++) summary.Controls.Add(new Label { Name = "hatchStat-" + keys[index], Text = names[index] + "  " + pet.stats[keys[index]], Bounds = new Rectangle(176 + index % 2 * pairWidth, 33 + index / 2 * 29, pairWidth, 26) });
   panel.Controls.Add(summary);
   panel.Controls.Add(Label("资质", 25)); panel.Controls.Add(AptitudeGrid(pet, innerWidth));
-  panel.Controls.Add(Label("技能", 25)); BattleFlow skills = new BattleFlow { Name = "hatchSkills", Width = innerWidth, AutoSize = true, Margin = Padding.Empty };
+  panel.Controls.Add(Label("技能", 25)); BattleFlow skills = new BattleFlow { Name = "hatchSkills", Width = innerWidth, AutoSize = true, MaximumSize = new Size(innerWidth, 0), Margin = Padding.Empty };
   Label detail = new Label { Name = "hatchSkillDetail", Width = innerWidth, Height = 76, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false, ForeColor = PowerTheme.Ink };
   foreach (var owned in pet.skills) {
    // Skills not found in the catalog are left out here, unlike in FusionSkills, which shows the
@@ -164,49 +151,16 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
    BattleButton use = new BattleButton { Name = "useGrowthItem", Text = "使用 1 个", Primary = true, Bounds = new Rectangle(278, 585, 298, 38) };
    Label feedback = new Label { Name = "itemFeedback", Bounds = new Rectangle(24, 639, 560, 56), ForeColor = PowerTheme.Accent, TextAlign = ContentAlignment.MiddleCenter };
    dialog.Controls.AddRange(new Control[] { portrait, petTitle, filter, list, art, itemName, desc, preview, quota, use, feedback });
-   string selected = ""; bool sending = false, confirmingReset = false;
    NumericUpDown amount = new NumericUpDown { Name = "itemQuantity", Bounds = new Rectangle(326, 505, 128, 28), Minimum = 1, Maximum = 100000, Value = 1, TextAlign = HorizontalAlignment.Center };
    BattleButton less = new BattleButton { Text = "−", Name = "itemQuantityMinus", Bounds = new Rectangle(276, 502, 42, 32) }, more = new BattleButton { Text = "＋", Name = "itemQuantityPlus", Bounds = new Rectangle(462, 502, 42, 32) }; Panel quick = new Panel { Bounds = new Rectangle(276, 543, 298, 32) };
    dialog.Controls.AddRange(new Control[] { amount, less, more, quick });
-   int revision = 0; bool adjusting = false; GrowthItemBatchResult batch = null;
-   Func<Task> updateQuantity = async delegate {
-    ItemView item = (ItemView)list.Controls.OfType<BattleButton>().FirstOrDefault(b => ((BattleButton)b).Tag is ItemView && ((ItemView)((BattleButton)b).Tag).id == selected)?.Tag; int count = item == null ? 0 : (int)Math.Max(0, Math.Floor(item.count));
-    // revision is bumped before the await, which makes any earlier pending preview stale. Maximum
-    // stays at least 1 because Minimum is 1. For example, a count of 3.7 gives Maximum 3, and a
-    // count of 0 gives Maximum 1.
-    amount.Maximum = Math.Max(1, count); revision++; adjusting = true; amount.Value = Math.Max(1, Math.Min(count, (int)amount.Value)); adjusting = false;
-    // The server may report a different actualQuantity. It is clamped back into 1..count under
-    // adjusting, so it does not trigger another preview. A response whose token is older than
-    // revision is ignored.
-    preview.Text = "正在预览..."; int token = revision; try { var result = await PostPreview("/api/items/" + selected + "/use/preview", new { petId = id, quantity = (int)amount.Value }, dialog); if (token != revision || selected == "") return; adjusting = true; amount.Value = Math.Max(1, Math.Min(count, (int)result.data.actualQuantity)); adjusting = false; preview.Text = result.data.preview; quota.Text = "剩余配额：喂养 " + result.data.resources.feedQuota + "  技能 " + result.data.resources.skillQuota + "  特性 " + result.data.resources.traitQuota; use.Enabled = result.ok; use.Text = result.ok ? "使用 " + amount.Value + " 个" : "配额不足"; } catch (Exception error) { if (token == revision && selected != "") { preview.Text = error.Message; quota.Text = "剩余配额：喂养 0  技能 0  特性 0"; use.Enabled = false; use.Text = "无法使用"; } }
-   };
-   // Only user edits start a preview. Changes made by code are wrapped in adjusting and skipped
-   // here.
-   amount.ValueChanged += delegate { if (!adjusting && amount.Value == 0 && amount.Maximum >= 1) amount.Value = 1; if (!adjusting) { var task = updateQuantity(); } };
-   // Both buttons clamp to the allowed range because setting Value outside Minimum..Maximum throws
-   // ArgumentOutOfRangeException.
-   less.Click += delegate { amount.Value = Math.Max(amount.Minimum, amount.Value - 1); }; more.Click += delegate { amount.Value = Math.Min(amount.Maximum, amount.Value + 1); };
-   // The quick buttons are 1, 5, 10 and 0, where 0 means the owned maximum. The value is clamped
-   // to the owned count but never below 1. For example, choosing 10 with 3 owned sets 3.
-   int offset = 0; foreach (int chosenValue in new[] { 1, 5, 10, 0 }) { int chosen = chosenValue; BattleButton b2 = new BattleButton { Name = "itemQuantityQuick-" + chosen, Text = chosen == 0 ? "最大" : chosen.ToString(), Bounds = new Rectangle(offset, 0, 68, 30) }; b2.Click += async delegate { int count = (int)Math.Max(0, Math.Floor(state.items.FirstOrDefault(v => v.id == selected)?.count ?? 0)); amount.Value = chosen == 0 ? Math.Max(1, count) : Math.Max(1, Math.Min(count, chosen)); var task = updateQuantity(); }; quick.Controls.Add(b2); offset += 75; }
-   Action draw = null; draw = delegate {
-    list.Controls.Clear(); var filterName = filter.SelectedItem == null ? "全部道具" : filter.SelectedItem.ToString();
-    // item4Cost is 0 or 1. The tile is tinted when a usable, owned item meets four balances that
-    // sum below that cost.
-    foreach (var item in state.items.Where(v => filterName == "全部道具" || v.kind == filterName).OrderBy(v => v.sort)) { int item4Cost = item.usable ? Math.Min(1, (int)Math.Floor(item.count)) : 0; var tag = item; BattleButton b = new BattleButton { Text = item.name + " × " + FormatCoins(item.count), Icon = BattleImages.Load("items/" + item.id + ".png", 30), Tag = item, BackColor = item4Cost > 0 && state.player.balances.item1 + state.player.balances.item2 + state.player.balances.item3 + state.player.balances.item4 < item4Cost ? Color.FromArgb(248, 232, 232) : Color.White, Border = selected == item.id ? PowerTheme.Accent : PowerTheme.Line, Width = 218, Height = 58, Margin = new Padding(2) };
-     // Maximum is set before Value so that Value 1 is always in range. Both are wrapped in
-     // adjusting, so only the awaited updateQuantity call previews.
-     b.Click += async delegate { selected = item.id; confirmingReset = false; foreach (var v in list.Controls.OfType<BattleButton>()) { v.Border = v == b ? PowerTheme.Accent : PowerTheme.Line;} art.Image = BattleImages.Load("items/" + item.id + ".png", 76); itemName.Text = item.name; desc.Text = item.description; bool inactive = !item.usable || (int)Math.Floor(item.count) < 1; quota.Text = "剩余配额：喂养 " + item.remaining.feedQuota + "  技能 " + item.remaining.skillQuota + "  特性 " + item.remaining.traitQuota; adjusting = true; amount.Maximum = Math.Max(1, (int)Math.Floor(item.count)); amount.Value = 1; adjusting = false; use.Enabled = !inactive; use.Text = inactive ? "无法使用" : (item.id == "ItemEndodermPotion" ? "确认洗宠" : "使用 1 个"); await updateQuantity(); }; list.Controls.Add(b);
-     // While nothing is selected, the first button added is clicked. That sets selected, so later
-     // items are not clicked. A selection hidden by the filter stays selected.
-     if (selected == "") { BattleButton first = list.Controls.OfType<BattleButton>().FirstOrDefault(); if (first != null) first.PerformClick(); } }
-   if (list.Controls.Count == 0) list.Controls.Add(Label("暂无道具", 11));
-   };
-   // The reset potion takes two clicks. The first only arms confirmingReset and returns before the
-   // try. The second sends confirmReset true. The delayed reopen runs on the thread pool, so it
-   // marshals back with BeginInvoke and reopens only if the dialog is still open on the same pet.
-   filter.SelectedIndexChanged += delegate { draw(); }; use.Click += async delegate { if (selected == "" || sending || !use.Enabled) return; use.Enabled = false; bool reset = selected == "ItemEndodermPotion"; if (reset && !confirmingReset) { confirmingReset = true; feedback.ForeColor = PowerTheme.Accent; feedback.Text = "将把 " + petTitle.Text + " 的属性随机分给图鉴；再次点击确认。"; use.Text = "确认洗宠"; use.Enabled = true; return; } if (reset) { feedback.ForeColor = PowerTheme.Accent; feedback.Text = "确认后不可撤销"; } sending = true; try { batch = await Post("/api/items/" + selected + "/use", new { petId = id, quantity = (int)amount.Value, confirmReset = reset }); if (batch.results.Any(r => !r.compensated)) { await RefreshState(); itemName.Text = Items(batch).Trim(); desc.Text = "不会生成宠物，道具已返还。"; preview.Text = ""; feedback.ForeColor = PowerTheme.Accent; feedback.Text = "不会生成宠物，道具已返还。"; use.Text = "使用 1 个"; use.Enabled = true; confirmingReset = false; return; } await RefreshState(); if (dialog.IsDisposed || petId != id) { SaveState(); return; } ReloadPet(id); feedback.ForeColor = Color.FromArgb(63, 134, 82); string itemNames = Items(batch).Trim(); feedback.Text = "已使用 " + itemNames + "；至多 1 秒后刷新属性。"; itemName.Text = itemNames; desc.Text = "属性建议"; preview.Text = batch.guidance; quota.Text = "剩余配额：喂养 " + (int)batch.remaining.feedQuota + "  技能 " + (int)batch.remaining.skillQuota + "  特性 " + (int)batch.remaining.traitQuota; SaveState(); (reset ? Task.Delay(800) : Task.Delay(500)).ContinueWith(_ => BeginInvoke((Action)(() => { if (!dialog.IsDisposed && petId == id) { dialog.Close(); ShowGrowthItems(id); } }))); } catch (Exception error) { feedback.ForeColor = PowerTheme.Accent; feedback.Text = GameMessage(error.Message); use.Text = "重新尝试"; use.Enabled = true; } finally { sending = false; if (!feedback.Text.Contains("洗宠")) confirmingReset = false; } };
-   draw(); dialog.ShowDialog(this);
+   // ItemForm holds the dialog's state and handlers: Draw lists the growth items under the filter,
+   // the quantity and the quick buttons ask /feed-preview again, and use sends feed (or the resets).
+   ItemForm form = new ItemForm { dialogScope = new ItemDialogScope { dialog = dialog }, petScope = new ItemPetScope { window = this, id = id }, portrait = portrait, petTitle = petTitle, filter = filter, list = list, art = art, itemName = itemName, desc = desc, preview = preview, quota = quota, use = use, feedback = feedback, selected = "", amount = amount, less = less, more = more, quick = quick };
+   // The quick buttons are 1, 5, 10 and 0, where 0 means the allowed maximum.
+   int offset = 0; foreach (int chosenValue in new[] { 1, 5, 10, 0 }) { int chosen = chosenValue; BattleButton b2 = new BattleButton { Name = "itemQuantityQuick-" + chosen, Text = chosen == 0 ? "最大" : chosen.ToString(), Bounds = new Rectangle(offset, 0, 68, 30) }; b2.Click += new QuickAmount { items = form, chosen = chosen }.quick_Click; quick.Controls.Add(b2); offset += 75; }
+   form.Bind();
+   form.Draw(); dialog.ShowDialog(this);
    // The images loaded into the PictureBoxes are released here because the boxes do not dispose
    // them.
    if (portrait.Image != null) portrait.Image.Dispose(); if (art.Image != null) art.Image.Dispose();

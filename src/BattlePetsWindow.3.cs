@@ -127,73 +127,13 @@ namespace PowerDesktop
                 Name = "confirmPointReset", Text = "确认重置", Primary = true, Bounds = new Rectangle(222, 151, 168, 36)
             };
             var cancel = new BattleButton { Text = "取消", Bounds = new Rectangle(30, 151, 168, 36) };
-            accept.Click += async (_, __) =>
+            // ResetAccept sends the reset and closes the dialog with OK only when it went through;
+            // ResetConfirm closes it with Cancel.
+            accept.Click += new ResetAccept
             {
-                try
-                {
-                    var payload = await client.BattlePostAsync("/api/desktop/battle/pets/" + Uri.EscapeDataString(pet.id) + "/points/reset",
-                        new
-                        {
-                            revision = state.revision, version = state.version, petRevision = state.revision,
-                            actionId = state.revision.ToString("x") + ":points:reset:" + pet.id
-                        });
-                    // Marks success so ShowDialog returns OK, before the refresh awaits.
-                    confirm.DialogResult = DialogResult.OK;
-                    notice.Text = "已重置属性点。";
-                    if (Current) await Refresh();
-                    if (Current) confirm.Close();
-                }
-                catch (Exception exception)
-                {
-                    // When the client reports journal page 1, the reset is treated as applied and
-                    // state is re-read instead of the error being shown.
-                    var was = client.BattleHasJournalPage(1);
-                    if (was)
-                    {
-                        confirm.DialogResult = DialogResult.OK;
-                        var current = await client.BattleGetAsync("/api/desktop/battle/state");
-                        if (Current) ApplyResult(current, "已重置属性点。");
-                        if (Current) confirm.Close();
-                        return;
-                    }
-                    notice.Text = exception.Message;
-                    // For a failure that is not a state conflict, the outcome is looked up by the
-                    // same actionId that was sent, so the string built here must stay identical to
-                    // the one in the request.
-                    if (!client.BattleStateConflict(exception))
-                        try
-                        {
-                            var missed = await client.BattleActionStatusAsync(state.revision.ToString("x") + ":points:reset:" +
-                                                                              pet.id);
-                            if (missed != null)
-                            {
-                                confirm.DialogResult = DialogResult.OK;
-                                ApplyResult(missed["state"] as Dictionary<string, object>, "已重置属性点。");
-                                if (Current) confirm.Close();
-                                return;
-                            }
-                        }
-                        catch
-                        {
-                        }
-
-                    if (!Current) return;
-                    await Refresh();
-                    // Last check: after a refresh, the newest history entry for this pet at the
-                    // current revision counts as proof that the reset went through.
-                    if (Current && state.history.Count > 0)
-                    {
-                        var latest = state.history.First();
-                        if (latest.petId == pet.id && latest.petRevision == state.revision)
-                        {
-                            confirm.DialogResult = DialogResult.OK;
-                            notice.Text = "已重置属性点。";
-                            if (Current) confirm.Close();
-                        }
-                    }
-                }
-            };
-            cancel.Click += (_, __) => confirm.DialogResult = DialogResult.Cancel;
+                dialog = new ResetConfirm { confirm = confirm }, scope = new ResetScope { window = this, pet = pet }, accept = accept
+            }.accept_Click;
+            cancel.Click += new ResetConfirm { confirm = confirm }.cancel_Click;
             confirm.Controls.AddRange(new Control[]{accept,cancel});
             confirm.CancelButton = cancel;
             return confirm.ShowDialog(dialogOwner ?? this) == DialogResult.OK;
@@ -212,8 +152,10 @@ namespace PowerDesktop
 
         private BattleAptitudeBar AptitudeBar(BattlePet pet, string key, string label, int width)
         {
-            // Without a gene preview the bar's maximum is 0.
-            var cap = pet.genePreviews.TryGetValue("gene_" + key, out var preview) ? (int)preview.cap : 0;
+            // Without a gene preview the bar's maximum is the species' aptitude cap from the catalog.
+            var species = catalog == null ? null : catalog.species.FirstOrDefault(s => s.id == pet.species);
+            var cap = pet.genePreviews.TryGetValue("gene_" + key, out var preview) ? (int)preview.cap
+                : species != null && species.aptitudeCaps.TryGetValue(key, out var speciesCap) ? speciesCap : 0;
             return new BattleAptitudeBar
             {
                 Name = "aptitude-" + key, Caption = label, Value = pet.aptitudes[key], Maximum = cap, Width = width,
@@ -286,7 +228,7 @@ namespace PowerDesktop
                 var input = new NumericUpDown
                 {
                     Name = "point-" + key2, Minimum = 0, Maximum = pet.freePoints, Width = 90,
-                    Value = draft[key2]
+                    Value = Math.Min(draft[key2], pet.freePoints)
                 };
                 inputs[key2] = input;
                 row.Controls.Add(input);
@@ -302,89 +244,21 @@ namespace PowerDesktop
                 Size = new Size(112, 34), Margin = new Padding(3)
             };
             actions.Controls.Add(save);
-            FlowLayoutPanel preview = null;
-            long sequence = 0;
-            Func<Task> update = null;
-            update = async () =>
+            // AllocationCard asks /allocation-preview after every change (a late reply for an older
+            // draft is dropped) and shows the gains; saving sends allocate with the previewed revision.
+            var allocation = new AllocationCard
             {
-                // Nothing to do once the content was cleared or detached by a re-render.
-                if (content.Controls.Count == 0 || !Controls.Contains(content)) return;
-                sequence++;
-                // Each call advances the counter and keeps the value it ends on; a preview
-                // response is applied only if no later call has started since, so a slow reply
-                // never overwrites a newer one.
-                var current = ++sequence;
-                var total = inputs.Values.Sum(item => (int)item.Value);
-                remaining.Text = "可分配 " + (pet.freePoints - total) + "    已选 " + total + " 点";
-                save.Enabled = total > 0;
-                preview?.Controls.Clear();
-                // All gain labels share the widest measured width so the columns line up.
-                var maximum = gains.Values.Max(item => Measure(item.Text, item.Font).Width);
-                foreach (var item in gains.Values) item.Width = 0;
-                foreach (var item in gains.Values) item.Width = maximum;
-                foreach (var item in keys) gains[item].Text = keys.Contains(item) ? "＋0" : "＋0";
-                if (status.Text == "测算中…") status.Text = "";
-                // With nothing selected no request is sent and every gain stays at +0.
-                if (total == 0) return;
-                var body = new
-                {
-                    allocation = inputs.Where(item => item.Value.Value > 0).ToDictionary(item => item.Key, item => (int)item.Value.Value),
-                    revision = pet.allocationRevision, petRevision = state.revision
-                };
-                status.Text = "测算中…";
-                try
-                {
-                    var result = await client.BattlePostAsync("/api/desktop/battle/pets/" + Uri.EscapeDataString(pet.id) + "/points/preview", body);
-                    // Besides staleness, the allocation key is compared so a preview that returns
-                    // after a save, or after another pet was shown, is dropped.
-                    if (!Current || content.Controls.Count == 0 || !Controls.Contains(content) || current != sequence || allocationKey != key) return;
-                    foreach (var item in keys) gains[item].Text = "＋" + Number(result.after[item]-result.before[item]);
-                    PetStat(result.before, result.after);
-                    status.Text = "最终属性已刷新。";
-                }
-                catch (Exception exception)
-                {
-                    if (!Current || current != sequence) return;
-                    status.Text = exception.Message;
-                    // If the client recovered from a state conflict, the view is rebuilt from the
-                    // new state.
-                    if (await client.BattleRecoverStateConflictAsync(exception, refresh: false)) Render();
-                }
+                draft = draft, key = key, card = card, gains = gains, keys = keys, remaining = remaining, inputs = inputs,
+                status = status, save = save, window = this, pet = pet
             };
-            // Each change starts a new preview; the sequence check discards older replies.
-            foreach (var input in inputs.Values) input.ValueChanged += (_, __) => { _ = update(); };
-            save.Click += async (_, __) =>
-            {
-                var body = new
-                {
-                    allocation = inputs.Where(item => item.Value.Value > 0).ToDictionary(item => item.Key, item => (int)item.Value.Value),
-                    revision = pet.allocationRevision, petRevision = state.revision,
-                    actionId = state.revision+":points:"+pet.allocationRevision
-                };
-                status.Text = "正在保存…";
-                try
-                {
-                    var result = await client.BattlePostAsync("/api/desktop/battle/pets/" + Uri.EscapeDataString(pet.id) + "/points", body);
-                    if (!Current) return;
-                    ApplyResult(result, "属性点已保存。");
-                    if (!Current) return;
-                    // Clearing the key makes the next EnsureAllocation start a fresh zero draft
-                    // even if the revision did not change.
-                    allocationKey = "";
-                }
-                catch (Exception exception)
-                {
-                    if (!Current) return;
-                    status.Text = exception.Message;
-                    if (await client.BattleRecoverStateConflictAsync(exception, refresh: false)) Render();
-                }
-            };
+            allocation.update = allocation.refresh;
+            foreach (var input in inputs.Values) input.ValueChanged += (_, __) => { _ = allocation.update(); };
+            save.Click += allocation.save_Click;
             state.inventory.TryGetValue("point_reset", out var resetters);
             Button(actions, "重置加点", async () => await ResetPetPoints(pet), resetters > 0 && pet.allocated.Values.Sum() > 0);
-            Button(actions, "养成道具", () => ShowTonic((BattleTonic)null, pet, false), true);
             card.Controls.Add(Label("重置消耗：潜能重塑剂 ×1 · 持有 " + resetters, 24));
             // Runs once so the labels and save button reflect the draft values set above.
-            _ = update();
+            _ = allocation.update();
         }
 
         private void ShowPetCatalog()
@@ -396,226 +270,9 @@ namespace PowerDesktop
                 Name = "petCatalog", Text = "宠物图鉴", ClientSize = new Size(800, 730),
                 MinimumSize = new Size(640, 680), AllowResize = true, StartPosition = FormStartPosition.CenterParent
             };
-            var search = new TextBox
-            {
-                Name = "petCatalogSearch", AccessibleName = "搜索宠物名称", BorderStyle = BorderStyle.None,
-                Bounds = new Rectangle(8, 6, 158, 18)
-            };
-            var searchHost = new PowerBubble();
-            searchHost.Controls.Add(search);
-            var searchLabel = new Label { Text = "搜索宠物名称", ForeColor = PowerTheme.Muted };
-            var filter = new ComboBox
-            {
-                Name = "petCatalogFilter", DropDownStyle = ComboBoxStyle.DropDownList
-            };
-            filter.Items.Add("全部类型"); 
-            // Filter entries after the first are raw bias ids, compared directly with each
-            // species' bias when filtering.
-            foreach (var item in catalog.species.Select(s => s.bias).Distinct()) filter.Items.Add(item);
-            filter.SelectedIndex=0;
-            var count = new Label { Name = "petCatalogCount", ForeColor = PowerTheme.Muted };
-            var list = new BattleFlow { Name = "petCatalogList", AutoScroll = true };
-            var detail = new BattleFlow
-            {
-                Name = "petCatalogDetail", AutoScroll = true, FlowDirection = FlowDirection.TopDown,
-                WrapContents = false, Padding = new Padding(4)
-            };
-            dialog.Controls.AddRange(new Control[] { searchLabel, searchHost, filter, count, list, detail });
-            // Starts on the species of the selected pet, else of the first pet, else on the first
-            // catalogue species.
-            var selected = (catalog.species.FirstOrDefault(s => s.id == (state.pets.FirstOrDefault(p => p.id == state.selected)
-                ?? state.pets.FirstOrDefault() ?? new BattlePet()).species) ?? catalog.species.FirstOrDefault())?.id;
-            Action drawDetail = null, drawList = null, layout = null;
-            drawDetail = () =>
-            {
-                detail.SuspendLayout();
-                detail.Controls.Clear();
-                var species = catalog.species.FirstOrDefault(s => s.id == selected);
-                // An unknown selection leaves the detail pane empty.
-                if (species == null) { detail.ResumeLayout(); return; }
-                var bias = catalog.biases.FirstOrDefault(b => b.id == species.bias);
-                var type = bias?.name ?? species.bias;
-                // The detail content is never narrower than 260 px.
-                var width = Math.Max(260, detail.ClientSize.Width - 12);
-                detail.Controls.Add(new Label
-                {
-                    Width = width, Height = 30, BorderStyle = BorderStyle.FixedSingle, BackColor = PowerTheme.Bubble,
-                    Tag = species, Cursor = Cursors.Hand, Text = "  检查  ▾", TextAlign = ContentAlignment.MiddleLeft
-                });
-                var preview = new Label
-                {
-                    Width = width, Height = 158, BorderStyle = BorderStyle.FixedSingle, BackColor = PowerTheme.Bubble,
-                    Text = BattlePetArt.SpeciesName(catalog, species.id) + "\r\n" + type + " · 最高 " + species.levelCap + " 级" +
-                           (string.IsNullOrWhiteSpace(species.description) ? "" : "\r\n" + species.description),
-                    Font = new Font(Font.FontFamily,13),ForeColor=PowerTheme.Ink
-                };
-                detail.Controls.Add(preview);
-                var attributes = new TableLayoutPanel
-                {
-                    Width = width, Height = 128, ColumnCount = 2, RowCount = 3
-                };
-                attributes.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-                attributes.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-                for (var i = 0; i < AptKeys.Length; i++)
-                {
-                    var aptitude = AptKeys[i];
-                    // The cap is the sum of baseCap × coefficient over all contributions,
-                    // truncated. Example: 100×0.5 + 81×0.5 = 90.5 → 90.
-                    var cap = (int)species.geneContributions["gene_" + aptitude].Sum(item => item.baseCap * item.coefficient);
-                    attributes.Controls.Add(new BattleAptitudeBar
-                    {
-                        Name = "catalogAptitude-" + aptitude, Caption = AptNames[i], Value = 0,
-                        Maximum = cap, MaximumPreview = true, Width = width / 2 - 12, Margin = new Padding(0, 0, 0, 8),
-                        AccessibleName = AptNames[i] + "资质上限", AccessibleDescription = cap.ToString()
-                    }, i % 2, i / 2);
-                }
-                detail.Controls.Add(attributes);
-                Action<string, Dictionary<string, object>[]> addRoute = (title, items) =>
-                {
-                    if (items == null || items.Length == 0) return;
-                    detail.Controls.Add(new Label
-                    {
-                        Width = width, Height = 30, BorderStyle = BorderStyle.FixedSingle, BackColor = PowerTheme.Bubble,
-                        TextAlign = ContentAlignment.MiddleLeft, Text = "  " + title
-                    });
-                    for (var index = 0; index < items.Length; index++)
-                    {
-                        var kind = items[index];
-                        var id = Text(kind["id"]);
-                        var name = Text(kind["name"]);
-                        var revision = Text(kind["imageRevision"]);
-                        var combine = Text(kind["evolutionKind"]) == "use";
-                        // Stone and tonic items get a generic label and no image load; others load
-                        // their image by id and revision.
-                        var isBatu = id.StartsWith("stone_");
-                        var isTonic = id.StartsWith("tonic_");
-                        var itemBubble = new PowerBubble { Width = width, Height = 58, BackColor = Color.FromArgb(255, 253, 246) };
-                        if (isBatu || isTonic) itemBubble.Padding = new Padding(8);
-                        PictureBox itemImage = null;
-                        itemImage = new PictureBox
-                        {
-                            Bounds = new Rectangle(9, 9, 40, 40), SizeMode = PictureBoxSizeMode.Zoom,
-                            BackColor = Color.White
-                        };
-                        itemBubble.Controls.Add(itemImage);
-                        if (!isBatu && !isTonic) _ = LoadItemImageAsync(itemImage, id, revision, true);
-                        itemBubble.Controls.Add(new Label
-                        {
-                            Bounds = new Rectangle(57, 8, 320, 42),
-                            Text = (isBatu ? "化龙片" : isTonic ? "药水" : name) + (combine ? "（需合成）" : "") +
-                                   " → " + BattlePetArt.SpeciesName(catalog, Text(kind["speciesId"]))
-                        });
-                        detail.Controls.Add(itemBubble);
-                    }
-                };
-                var routes = new[]
-                {
-                    new{title="开局路线",value=species.routes.basic},
-                    new{title="高资质路线",value=species.routes.@long},
-                    new{title="低资质路线",value=species.routes.lower}
-                };
-                for (var index = 0; index < routes.Length; index++)
-                {
-                    var route = routes[index];
-                    // Routes with fewer than two forms are not shown.
-                    if (route.value.forms == null || route.value.forms.Length < 2) continue;
-                    detail.Controls.Add(new Label
-                    {
-                        Width = width, Height = 44, ForeColor = Color.FromArgb(87, 60, 42),
-                        Text = route.title + "\r\n50级 " + route.value.forms[0].name + " → 90级 " +
-                               route.value.finalSpeciesName + " · " + route.value.forms[0].level +
-                               "级尝试 · " + route.value.forms[0].probability
-                    });
-                    if (route.value.alternatives !=null) addRoute("50级进化路径", route.value.alternatives);
-                    addRoute("90级进化物", route.value.finalItems);
-                }
-                detail.Controls.Add(new Label
-                {
-                    Width = width, Height = 54, TextAlign = ContentAlignment.MiddleCenter,
-                    Text = "购入：金币 " + species.purchase.price + " · " + species.purchase.requiredLevel + "级起"
-                });
-                detail.ResumeLayout();
-            };
-            drawList = () =>
-            {
-                list.SuspendLayout();
-                list.Controls.Clear();
-                var keyword = search.Text.Trim();
-                var index = filter.SelectedIndex;
-                // Index 0 is "all types". A name must score above 0 in BattlePetArt.Search and,
-                // when a keyword is given, also contain it ignoring case.
-                var filtered = catalog.species.Where(item => (index <= 0 || item.bias == filter.SelectedItem?.ToString()) &&
-                                                              BattlePetArt.Search(BattlePetArt.SpeciesName(catalog, item.id), keyword, 3) > 0 &&
-                                                              (keyword.Length==0 ||
-                                                               BattlePetArt.SpeciesName(catalog, item.id)
-                                                                   .IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0))
-                    .OrderByDescending(item => item.levelCap)
-                    .ThenBy(item => PetNameLength(BattlePetArt.SpeciesName(catalog, item.id))).ToArray();
-                count.Text = $"{filtered.Length} / {catalog.species.Count} · 按最高可达等级降序，再按名称笔画升序";
-                if (filtered.Length == 0) list.Controls.Add(new Label { Width = 190, Text = "无匹配宠物" });
-                foreach (var item in filtered)
-                {
-                    var bubble = new BattleBubble(null, selected == item.id) { Size = new Size(190, 112), Tag = item };
-                    var typeName = catalog.biases.FirstOrDefault(type => type.id == item.bias)?.name ?? item.bias;
-                    var basic = item.routes?.basic?.finalSpeciesName ?? "";
-                    var basicImage = item.routes?.basic?.finalSpeciesImage;
-                    // "？？？" is treated as an unknown form: no name suffix and no sprite load.
-                    var basicKnown = !string.IsNullOrEmpty(basic) && basic != "？？？";
-                    var image = new PictureBox
-                    {
-                        Bounds = new Rectangle(8, 8, 42, 42), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(255, 253, 246)
-                    };
-                    bubble.Controls.Add(new Label { Bounds = new Rectangle(60, 6, 122, 52), Font = new Font(Font, FontStyle.Bold), Text = BattlePetArt.SpeciesName(catalog, item.id) + "\r\n" + typeName });
-                    bubble.Controls.Add(image);
-                    bubble.Controls.Add(new Label
-                    {
-                        Bounds = new Rectangle(8, 82, 174, 24), ForeColor = PowerTheme.Muted,
-                        Text = "Lv." + item.levelCap + (basicKnown ? " · " + basic : "")
-                    });
-                    if (basicKnown && !string.IsNullOrWhiteSpace(Text(basicImage)))
-                    {
-                        var future = avatars.PetSpritesAsync(new Dictionary<string, string[]> { { basic, new[] { Text(basicImage) } } }, true);
-                        // Runs on the UI thread; the tile's image may already be disposed by a
-                        // later redraw, which is why it is checked.
-                        _ = future.ContinueWith(task =>
-                        {
-                            if (task.Status != TaskStatus.RanToCompletion || !Current || IsDisposed || image.IsDisposed) return;
-                            if (task.Result.TryGetValue(basic, out var sprite) && sprite != null) image.Image = sprite.ToPetBitmap();
-                        }, TaskScheduler.FromCurrentSynchronizationContext());
-                    }
-                    // The list is redrawn so the highlight moves to the new selection.
-                    bubble.Click += (_, __) => { selected = item.id; drawList.Invoke(); drawDetail.Invoke(); };
-                    list.Controls.Add(bubble);
-                }
-                list.ResumeLayout();
-            };
-            layout = () =>
-            {
-                search.Bounds = new Rectangle(8, 6, searchHost.Width - 16, 18);
-                searchHost.Bounds = new Rectangle(16, 16, 178, 32);
-                searchLabel.Bounds = new Rectangle(searchHost.Bounds.Right + 8, 20, 130, 24);
-                filter.Bounds = new Rectangle(dialog.ClientSize.Width - 158, 17, 142, 32);
-                count.Bounds = new Rectangle(350, 22, dialog.ClientSize.Width - 526, 24);
-                // Usable width is held between 590 and 694; the list keeps at least 452 px or 44
-                // %, but the detail pane keeps 296 px of it. Example: client width 800 gives width
-                // 694, list 398, detail 280.
-                var width = Math.Max(590, Math.Min(694, dialog.ClientSize.Width - 16));
-                var leftWidth = Math.Min(Math.Max(452, width * 44 / 100), width - 296);
-                var rightX = 16 + leftWidth + 16;
-                var top = 56;
-                // The panes are never shorter than 66 px.
-                var availableHeight = Math.Max(66, dialog.ClientSize.Height - top - 16);
-                list.Bounds = new Rectangle(16, top, leftWidth, availableHeight);
-                detail.Bounds = new Rectangle(rightX, top, width - leftWidth - 16, availableHeight);
-                drawList.Invoke();
-                drawDetail.Invoke();
-            };
-            search.TextChanged += (_, __) => drawList.Invoke();
-            filter.SelectedIndexChanged += (_, __) => drawList.Invoke();
-            dialog.Resize += (_, __) => layout.Invoke();
-            PowerTheme.Style(dialog);
-            layout.Invoke();
-            dialog.ShowDialog(this);
+            // The search, type filter, species list and detail are built by RenderCatalog, which
+            // shows the dialog.
+            RenderCatalog(dialog);
         }
 
         /// <summary>
@@ -635,8 +292,8 @@ namespace PowerDesktop
 
         private void AddPetManagement(Panel stage, BattlePet pet, int width)
         {
-            var rename = new BattleButton { Name = "renamePet", Text = "改名", Bounds = new Rectangle(width - 138, 0, 64, 30) };
-            var release = new BattleButton { Name = "releasePet", Text = "放生", Bounds = new Rectangle(width - 68, 0, 64, 30) };
+            var rename = new BattleButton { Name = "renamePet", Text = "改名", Bounds = new Rectangle(width - 138, 12, 64, 30) };
+            var release = new BattleButton { Name = "releasePet", Text = "放生", Bounds = new Rectangle(width - 68, 12, 64, 30) };
             rename.Click += (_, __) => ManagePet(pet, false);
             release.Click += (_, __) => ManagePet(pet, true);
             stage.Controls.AddRange(new Control[] { rename, release });
@@ -681,13 +338,17 @@ namespace PowerDesktop
             };
             var cancel = new BattleButton { Text = "取消", Bounds = new Rectangle(26, 270, 180, 35) };
             var sending = false;
-            // The release phrase must match exactly; a new name is trimmed.
-            Func<string> name = () => release ? input.Text : input.Text.Trim();
+            // The release phrase must match exactly; a new name is trimmed and normalized to NFC, so
+            // validation and the request see the same string (an unpaired surrogate gives "").
+            Func<string> name = () => { if (release) return input.Text; try { return input.Text.Trim().Normalize(System.Text.NormalizationForm.FormC); } catch { return ""; } };
             Action update = () =>
             {
                 // Rename needs 1 to 7 code points; release needs the exact confirmation phrase.
                 // Everything is disabled while a request is in flight.
-                save.Enabled = !sending && (release ? name() == "你快滚吧" : name().Length > 0 && PetNameLength(name()) <= 7);
+                // Control, format and line/paragraph separator characters are refused, so no hidden
+                // or layout-changing character can pass.
+                save.Enabled = !sending && (release ? name() == "你快滚吧" : name().Length > 0 && PetNameLength(name()) <= 7 &&
+                    !System.Text.RegularExpressions.Regex.IsMatch(name(), "[\\p{Cc}\\p{Cf}\\p{Zl}\\p{Zp}]"));
                 cancel.Enabled = !sending;
                 dialog.ControlBox = !sending;
                 if (sending) return;
@@ -704,26 +365,30 @@ namespace PowerDesktop
                 sending = true;
                 feedback.Text = "正在保存…";
                 update();
+                // The name as it was when the dialog opened goes with the request, so a pet renamed
+                // meanwhile is refused (pet_name_changed) instead of overwritten.
+                var payload = With("petId", pet.id);
+                payload["expectedName"] = pet.name;
+                if (release) payload["confirmation"] = name(); else payload["name"] = name();
+                string error = null;
                 try
                 {
-                    var result = await client.BattlePostAsync(
-                        release ? "/api/desktop/battle/pets/" + Uri.EscapeDataString(pet.id) + "/release"
-                            : "/api/desktop/battle/pets/" + Uri.EscapeDataString(pet.id) + "/rename",
-                        release ? (object)new { confirmation = name(), revision = state.revision, version = state.version, petRevision = pet.allocationRevision, actionId = state.revision + ":pet:" + pet.id + ":" + name() } : new { name = name(), revision = state.revision, version = state.version, petRevision = pet.allocationRevision, actionId = state.revision + ":pet:" + pet.id + ":" + name() });
-                    if (!Current) return;
-                    ApplyResult(result, release ? "宠物已放生。" : "宠物名字已更新。");
-                    if (Current) dialog.DialogResult = DialogResult.OK;
-                }
-                catch (Exception exception)
-                {
-                    if (!Current) return;
-                    feedback.Text = exception.Message;
-                    if (await client.BattleRecoverStateConflictAsync(exception, refresh: false)) Render();
+                    if (await Send(release ? "release" : "rename", payload))
+                    {
+                        // Cleared first: the closing guard below refuses while a request is in flight.
+                        sending = false;
+                        if (!dialog.IsDisposed) dialog.DialogResult = DialogResult.OK;
+                        return;
+                    }
+                    error = notice.Text;
                 }
                 finally
                 {
                     sending = false;
-                    if (Current) update();
+                    if (Current && !dialog.IsDisposed) update();
+                    // The failure message goes in after update(), which would put the validation
+                    // text there.
+                    if (error != null && !dialog.IsDisposed) feedback.Text = error;
                 }
             };
             // The dialog cannot be closed while a request is in flight.
@@ -751,41 +416,34 @@ namespace PowerDesktop
             navigation.SetBounds(16,48,600,38);
             if (!combat)
             {
-                AddButton(navigation,"孵化",()=>{tab="hatch";content.AutoScrollPosition=Point.Empty;Render();},0);
-                AddButton(navigation,"宠物",()=>{tab="pets";content.AutoScrollPosition=Point.Empty;Render();},110);
+                AddButton(navigation,"孵化",ShowHatchTab,0);
+                AddButton(navigation,"宠物",ShowPetsTab,110);
             }
             else
             {
-                AddButton(navigation,"对战",()=>{ClosePlayback();favoritesPage=false;adventurePage=false;StopAdventureCountdown();Render();},0);
-                AddButton(navigation,"本地收藏",()=>{ClosePlayback();favoritesPage=true;adventurePage=false;StopAdventureCountdown();Render();},110);
+                AddButton(navigation,"对战",ShowAllPets,0);
+                AddButton(navigation,"本地收藏",ShowFavoritePets,110);
             }
-            AddButton(navigation,"刷新",async()=>{if(favoritesPage)Render();else await Refresh();},220);
+            AddButton(navigation,"刷新",async()=>{if(favoritesPage)Render();else await Poll();},220);
             notice.SetBounds(20,90,590,32);notice.ForeColor = PowerTheme.Accent;notice.Text = "正在读取…";
-            content.SetBounds(16,124,608,620);content.FlowDirection = FlowDirection.TopDown;
+            content.SetBounds(16,124,ClientSize.Width-32,ClientSize.Height-140);content.FlowDirection = FlowDirection.TopDown;
             content.WrapContents = false;content.AutoScroll = true;
             Controls.AddRange(new Control[]{navigation,notice,content});
-            Resize += (_,__)=>{
-                notice.Width = Math.Max(0,ClientSize.Width-40);
-                content.SetBounds(16,124,ClientSize.Width-32,ClientSize.Height-140);
-                // During playback only the playback control is resized; a full render would
-                // rebuild it.
-                if(playback!=null)playback.Size=new Size(content.ClientSize.Width-24,playback.PreferredHeight);
-                else if(state!=null)Render();
-            };
-            if (!combat) AddButton(navigation,"转盘",()=>Dispatch(),330);
+            // During playback only the playback control is resized; a full render would rebuild it.
+            Resize += WindowResized;
+            if (!combat) AddButton(navigation,"转盘",()=>OpenWheel(session),330);
             if (!combat) AddButton(navigation, "宠物图鉴", ShowPetCatalog, 440);
             if(!combat)AddButton(navigation,"派遣",OpenDispatch,550);
             // In the non-combat layout all navigation buttons are re-spaced at 94 px, overriding
             // the offsets passed above.
             if (!combat) { var index=0;foreach(var item in navigation.Controls.OfType<Button>()) {item.Left=index++*94;item.Width=88;} }
             InitAdventure();
-            Shown += async (_, __) => await Refresh();
+            Shown += (_, __) => RefreshNow();
             poll.Interval = 2000;
-            // Skips the state fetch while a purchase is pending. The response is applied only if
-            // no other update changed the state key during the request; poll errors are ignored so
-            // the timer keeps running.
-            poll.Tick += async (_, __) => { try { if (state == null || state.pendingBought < 1) { var baseline = stateKey; var current = await client.BattleGetAsync("/api/desktop/battle/state"); if (Current && !IsDisposed && stateKey == baseline) ApplyResult(current, ""); } } catch { } if (playback != null)playback.SetLatency(Text(client.ProfileSettings()["BattleLatency"]));else await PollEmojiAsync(); };
-            VisibleChanged += async(_,__)=>{if(Visible)await Refresh();};
+            // Poll skips while an action is sent or a poll runs, and reports its own errors, so the
+            // timer keeps running.
+            poll.Tick += (_, __) => RecoverPoll();
+            VisibleChanged += (_,__)=>RefreshIfVisible();
             poll.Start();
             PowerTheme.Style(this);
         }

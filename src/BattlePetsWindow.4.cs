@@ -53,23 +53,9 @@ namespace PowerDesktop {
         row.Controls.Add(new Label { Text = name + " ×" + pair.Value + "\r\n" + description, Bounds = new Rectangle(left, 0, 370 - left, 92) });
         var use = new BattleButton { Text = "使用", Primary = true, Bounds = new Rectangle(left, 96, 100, 32) };
         row.Controls.Add(use); items.Controls.Add(row);
-        // Each row has its own flag. For that item id with the hatching target, the first click
-        // only relabels the button and the second click sends the request.
-        var acceleratorConfirmed = false;
-        use.Click += async (unusedSender, unusedArgument) => {
-          if (target == "hatching" && itemId == "粉焰果" && !acceleratorConfirmed) {
-            acceleratorConfirmed = true;
-            use.Text = "再次确认";
-            return;
-          }
-          try {
-            var result = await this.client.UseBattleItemAsync(target, itemId, 1);
-            this.state = result.battle;
-            // Close and re-render are queued after the click handler finishes, and run only while
-            // this window is still current.
-            this.BeginInvoke(new Action(() => { if (Current) { dialog.Close(); Render(); } }));
-          } catch {}
-        };
+        // ItemUse sends the item (item, feed or learn) and closes the dialog once it went through.
+        // For the hatch accelerator, a use that would end the current phase asks once more first.
+        use.Click += new ItemUse { owner = this, type = type, id = id, target = target, pair = pair, items = items, dialog = dialog, itemId = itemId, name = name, itemRow = row, use = use }.Use;
       }
       // With no matching stock, a placeholder line is shown instead of an empty list.
       if (any == 0) items.Controls.Add(new Label { Text = "暂无可用道具。", Width = 370, Height = 40 });
@@ -100,7 +86,7 @@ namespace PowerDesktop {
             // Selection is updated first. Navigation is skipped if the button was torn down by a
             // re-render in the meantime.
             if (clicked.Disposing || clicked.IsDisposed || clicked.Parent == null) return;
-            Navigator.ShowBattlePet(choice.id);
+            _ = ChooseStarter(choice);
           };
           petRoster.Controls.Add(button);
           // Tracks the initially active pet's button so it can be deselected on another click and
@@ -128,8 +114,8 @@ namespace PowerDesktop {
         foreach (var owned in pet.skills) {
           var skill = catalog.skills.FirstOrDefault((x) => x.id == owned.id); if (skill == null) continue;
           var skillIcon = BattleImages.Load("skills/" + owned.id + ".png", 64);
-          var skillButton = new BattleButton { Text = skill.name, Tag = owned.id, Icon = skillIcon, Advanced = owned.tier == 2, Talent = BattlePetsWindow.IsTalent(pet.species, owned.id), Size = new Size(70, 70), Margin = new Padding(3) };
-          skillButton.Click += (unusedSender, unusedArgument) => ShowSkill(catalog.skills.First((x) => x.id == owned.id), owned);
+          var skillButton = new BattleButton { Text = skill.name, Tag = owned.id, Icon = skillIcon, Advanced = owned.tier == 2, Talent = IsTalent(pet.species, owned.id), Size = new Size(70, 70), Margin = new Padding(3) };
+          skillButton.Click += (unusedSender, unusedArgument) => ShowPopup(catalog.skills.First((x) => x.id == owned.id), owned);
           skills.Controls.Add(skillButton);
         }
         details.Controls.Add(skills);
@@ -143,20 +129,18 @@ namespace PowerDesktop {
     var invite = state.invites.FirstOrDefault((i) => i.sender == client.Snapshot().accountId && i.status == "pending");
     var action = Card("匹配对战");
     action.Controls.Add(Label(state.queue == null ? "单宠自动对战，按速度顺序行动。" : "正在寻找对手，超时会自动退出队列。", 26));
-    Button(action, state.queue == null ? "开始匹配" : "取消匹配", async () => {
-      try { state = state.queue == null ? await client.JoinBattleAsync(state.selected) : await client.LeaveBattleAsync(); PostRender(); } catch { notice.Text = "匹配状态已经更新。"; }
-    }, pet != null && invite == null);
+    Button(action, state.queue == null ? "开始匹配" : "取消匹配", Match, pet != null && invite == null);
     var invites = Card("邀请对战"); if (invite != null) {
       invites.Controls.Add(Label("邀请已发送，等待回应。", 26));
-      Button(invites, "取消邀请", async () => { try { state = await client.CancelBattleAsync(); PostRender(); } catch { notice.Text = "邀请已经被处理。"; } }, true);
+      Button(invites, "取消邀请", Cancel, true);
     } else foreach (var friend in client.Snapshot().friends.Where((f) => !f.blocked)) {
       var row = Row(invites);
-      var avatar = new PictureBox { Size = new Size(32, 32) }; avatar.Paint += (unusedSender, paintArgs) => avatars.Paint(paintArgs.Graphics, friend, 0, 0, 32);
+      var avatar = new PictureBox { Size = new Size(32, 32) }; avatar.Paint += (unusedSender, paintArgs) => avatars.Draw(paintArgs.Graphics, new Rectangle(0, 0, 32, 32), friend.account, avatar);
       row.Controls.Add(avatar); row.Controls.Add(new Label { Text = friend.Name, Width = 200, Height = 30 });
       // A 1v1 sparring invite needs an active pet. The 3v3 arena below only needs at least one
       // pet.
-      Button(row, "1v1 切磋", async () => { try { state = await client.InviteBattleAsync(friend.account, "sparring"); PostRender(); } catch { notice.Text = "发送邀请失败。"; } }, pet != null && state.queue == null);
-      Button(row, "3v3 擂台", async () => { try { state = await client.InviteBattleAsync(friend.account, "arena"); PostRender(); } catch { notice.Text = "发送邀请失败。"; } }, state.pets.Count > 0 && state.queue == null);
+      Button(row, "1v1 切磋", async () => await InviteFriend(friend), pet != null && state.queue == null);
+      Button(row, "3v3 擂台", async () => await InviteFormation(friend), state.pets.Count > 0 && state.queue == null);
     }
     var records = Card("对战记录");
     foreach (var item in state.battles) {
@@ -182,7 +166,7 @@ namespace PowerDesktop {
           card.Controls.Add(Label(item.title + " · " + DateTimeOffset.FromUnixTimeMilliseconds(item.created > 0 ? item.created : item.savedAt).LocalDateTime.ToString("MM-dd HH:mm"), 26));
           var row = Row(card);
           Button(row, "播放收藏", () => {
-            try { ShowResult(favorites.Read(item.id).result); } catch { notice.Text = "本地战报未能读取，请检查文件。"; }
+            try { LoadPlayback(favorites.Read(item.id).result); } catch { notice.Text = "本地战报未能读取，请检查文件。"; }
           }, true);
           Button(row, "取消收藏", () => {
             try { favorites.Remove(item.id); Render(); } catch { notice.Text = "取消收藏失败，请检查本地目录权限。"; }
@@ -206,45 +190,6 @@ namespace PowerDesktop {
       // The kof mode gets a taller player than the other modes.
       Size = new Size(content.ClientSize.Width - 24, result.mode == "kof" ? 668 : 610)
       };
-    }
-    async void ShowResult(BattleResult result) {
-      while (fetchingResult != null) await System.Threading.Tasks.Task.Delay(25);
-      BattleArtBundle art; try { art = result.art == null ? null : await BattleArtCache.LoadAsync(result.art); }
-      catch { notice.Text = "战报美术尚未同步，已使用本地美术播放。"; art = null; }
-      content.SuspendLayout();
-      ClosePlayback();
-      playback = CreatePlayback(result, false, art); content.Controls.Add(playback); content.ResumeLayout();
-    }
-    internal async void OpenResult(string id) {
-      // Each call claims a new generation. The checks after every await drop this result once a
-      // newer request, ClosePlayback or Dispose has run.
-      var generation = ++playbackGeneration;
-      while (fetchingResult != null) await System.Threading.Tasks.Task.Delay(25);
-      if (!Current || generation != playbackGeneration) return;
-      // Only one fetch runs at a time. Others poll until this is cleared.
-      fetchingResult = id;
-      try {
-        loadingPlayback = true;
-        var result = await client.BattleResultAsync(id);
-        if (!Current || generation != playbackGeneration) return;
-        BattleArtBundle art; try { art = result.art == null ? null : await BattleArtCache.LoadAsync(result.art); }
-        catch { notice.Text = "战报美术尚未同步，已使用本地美术播放。"; art = null; }
-        if (!Current || generation != playbackGeneration) return;
-        content.SuspendLayout();
-        ClosePlayback();
-        playback = CreatePlayback(result, false, art); content.Controls.Add(playback);
-        content.ResumeLayout();
-        // Forces an immediate repaint instead of waiting for the message loop.
-        Invalidate(true); Update();
-      } catch {
-        // Errors from a superseded request leave the newer playback untouched.
-        if (Current && generation == playbackGeneration) {
-          ClosePlayback(); notice.Text = "战报没有读取成功。";
-        }
-      } finally {
-        // Clears the marker only if it still belongs to this request.
-        if (fetchingResult == id) fetchingResult = null;
-      }
     }
     /// <summary>
     /// Times are in milliseconds. Example: start 0, readyAt 3,600,000, 3 phases gives phaseLength
@@ -286,154 +231,34 @@ namespace PowerDesktop {
     void ShowSkillBooks(string petId) {
       StopAdventureCountdown();
       using (var dialog = new PowerWindow { Text = "学习技能", Name = "skillBookDialog", ClientSize = new Size(720, 734), StartPosition = FormStartPosition.CenterParent }) {
-        // Polls every 400 ms so state changes made elsewhere show up. The key checks below skip
-        // rebuilding when nothing changed.
-        using (var refresh = new Timer { Interval = 400 }) {
-          var portrait = new PictureBox { Bounds = new Rectangle(20, 48, 50, 50), SizeMode = PictureBoxSizeMode.Zoom };
-          var petName = new Label { Bounds = new Rectangle(82, 52, 616, 42), UseMnemonic = false };
-          var ownedHeading = new Label { Name = "bookOwnedHeading", Bounds = new Rectangle(20, 106, 410, 22) };
-          var ownedGrid = new BattleFlow { Name = "bookOwnedGrid", Bounds = new Rectangle(18, 130, 684, 126), AutoScroll = true };
-          var filters = new FlowLayoutPanel { Bounds = new Rectangle(18, 278, 420, 36) };
-          var grid = new BattleFlow { Name = "bookGrid", Bounds = new Rectangle(18, 321, 420, 352) };
-          var previous = new BattleButton { Name = "booksPrevious", Text = "上一页", Bounds = new Rectangle(20, 688, 94, 30) };
-          var pageText = new Label { Name = "booksPage", Bounds = new Rectangle(121, 688, 209, 30), TextAlign = ContentAlignment.MiddleCenter };
-          var next = new BattleButton { Name = "booksNext", Text = "下一页", Bounds = new Rectangle(338, 688, 94, 30) };
-          var detail = new Panel { Bounds = new Rectangle(452, 278, 250, 440), BackColor = Color.FromArgb(255, 243, 233) };
-          var art = new PictureBox { Bounds = new Rectangle(93, 14, 64, 64), SizeMode = PictureBoxSizeMode.Zoom };
-          var title = new Label { Name = "bookTitle", Bounds = new Rectangle(10, 88, 230, 46), TextAlign = ContentAlignment.MiddleCenter, UseMnemonic = false };
-          var stock = new Label { Name = "bookStock", Bounds = new Rectangle(10, 134, 230, 25), TextAlign = ContentAlignment.MiddleCenter };
-          var description = new Label { Name = "bookDescription", Bounds = new Rectangle(14, 170, 222, 138), UseMnemonic = false };
-          var feedback = new Label { Name = "bookFeedback", Bounds = new Rectangle(14, 311, 222, 64), ForeColor = PowerTheme.Accent, UseMnemonic = false };
-          var use = new BattleButton { Name = "learnBook", Text = "学习技能", Primary = true, Bounds = new Rectangle(14, 386, 222, 38) };
-          detail.Controls.AddRange(new Control[] { art, title, stock, description, feedback, use });
-          dialog.Controls.AddRange(new Control[] { portrait, petName, ownedHeading, ownedGrid, filters, grid, previous, pageText, next, detail });
-          PowerTheme.Style(dialog);
-          var filter = 0;
-          var page = 0;
-          var selected = "";
-          var shownKey = "";
-          var ownedKey = "";
-          var sending = false;
-          var confirmed = false;
-          BookChoice chosen = null;
-          Action draw = null;
-          Action drawDetail = null;
-          Action drawOwned = null;
-          drawOwned = () => {
-            var pet = state.pets.FirstOrDefault((x) => x.id == petId);
-            // The owned grid is rebuilt only when the name or the skill id:tier list changes.
-            var key = pet == null ? "" : pet.name + "|" + string.Join(",", pet.skills.Select((x) => x.id + ":" + x.tier));
-            if (key == ownedKey) return;
-            ownedKey = key;
-            petName.Text = pet == null ? "" : pet.name + "  Lv." + pet.level;
-            ownedHeading.Text = "已有技能 " + (pet == null ? 0 : pet.skills.Count);
-            ownedGrid.SuspendLayout();
-            // Disposing a child also removes it from the panel.
-            foreach (var old in ownedGrid.Controls.Cast<Control>().ToArray()) old.Dispose();
-            if (pet != null)
-              foreach (var owned in pet.skills) {
-                var skill = catalog.skills.FirstOrDefault((x) => x.id == owned.id); if (skill == null) continue;
-                ownedGrid.Controls.Add(new BattleButton { Text = skill.name, Tag = owned.id, Icon = BattleImages.Load("skills/" + owned.id + ".png", 64), Advanced = owned.tier == 2, Talent = IsTalent(pet.species, owned.id), Size = new Size(70, 70), Margin = new Padding(3) });
-              }
-            ownedGrid.ResumeLayout();
-          };
-          Func<List<BookChoice>> books = () => {
-            var list = new List<BookChoice>();
-            foreach (var pair in state.inventory) {
-              if (pair.Value <= 0) continue;
-              var parts = pair.Key.Split(':');
-              if (parts.Length != 3) continue;
-              var skill = catalog.skills.FirstOrDefault((x) => x.id == parts[1]); if (skill == null) continue;
-              // Any tier text other than "2" counts as a normal book.
-              var tier = parts[2] == "2" ? 2 : 1;
-              // Filter 0 shows every book, 1 only normal books and 2 only advanced books, matching
-              // the filter buttons' tags.
-              if (filter != 0 && filter != tier) continue;
-              list.Add(new BookChoice { key = pair.Key, skill = skill, tier = tier, count = pair.Value });
-            }
-            return list;
-          };
-          drawDetail = () => {
-            chosen = books().FirstOrDefault((x) => x.key == selected);
-            // The sending and confirmed flags are part of the key, so the button text and enabled
-            // state refresh when either flips.
-            var key = chosen == null ? "" : chosen.key + "|" + chosen.count + "|" + sending + "|" + confirmed;
-            if (key == shownKey) return;
-            shownKey = key;
-            // The previous art is disposed before it is replaced or cleared.
-            if (art.Image != null) { art.Image.Dispose(); art.Image = null; }
-            if (chosen == null) {
-              title.Text = ""; stock.Text = ""; description.Text = "";
-              use.Enabled = false;
-              return;
-            }
-            art.Image = BattleImages.Load("skills/" + chosen.skill.id + ".png", 64);
-            title.Text = (chosen.tier == 2 ? "高级" : "") + chosen.skill.name;
-            stock.Text = "×" + chosen.count;
-            description.Text = chosen.skill.description;
-            use.Text = confirmed ? "再次确认" : "学习技能";
-            use.Enabled = !sending && chosen.count > 0;
-          };
-          draw = () => {
-            drawOwned();
-            var list = books();
-            // Twelve books per page. For example, 13 books make 2 pages, and 0 books still make 1
-            // page.
-            var pages = Math.Max(1, (list.Count + 11) / 12);
-            // Clamped because the list can shrink after learning or filtering.
-            page = Math.Max(0, Math.Min(page, pages - 1));
-            // Every filter button carries an int tag, so the cast holds.
-            foreach (BattleButton button in filters.Controls) button.Selected = (int)button.Tag == filter;
-            grid.SuspendLayout();
-            foreach (var old in grid.Controls.Cast<Control>().ToArray()) old.Dispose();
-            foreach (var entry in list.Skip(page * 12).Take(12)) {
-              var book = entry;
-              var button = new BattleButton { Text = book.skill.name, Tag = book.key, Icon = BattleImages.Load("skills/" + book.skill.id + ".png", 64), Advanced = book.tier == 2, Selected = book.key == selected, Size = new Size(96, 110), Margin = new Padding(3) };
-              // Picking another book cancels a pending confirmation.
-              button.Click += (unusedSender, unusedArgument) => { selected = book.key; confirmed = false; feedback.Text = ""; draw(); };
-              grid.Controls.Add(button);
-            }
-            grid.ResumeLayout();
-            pageText.Text = (page + 1) + " / " + pages;
-            previous.Enabled = page > 0;
-            next.Enabled = page < pages - 1;
-            drawDetail();
-          };
-          for (var value = 0; value < 3; value++) {
-            var choice = value;
-            var button = new BattleButton { Text = new[] { "全部", "普通", "高级" }[value], Name = "booksFilter" + value, Tag = value, Size = new Size(90, 30), Margin = new Padding(3, 0, 4, 0) };
-            button.Click += (unusedSender, unusedArgument) => { filter = choice; page = 0; draw(); };
-            filters.Controls.Add(button);
-          }
-          previous.Click += (unusedSender, unusedArgument) => { page--; draw(); };
-          next.Click += (unusedSender, unusedArgument) => { page++; draw(); };
-          use.Click += async (unusedSender, unusedArgument) => {
-            if (chosen == null || sending) return;
-            // Learning takes two clicks. The first only arms the confirmation.
-            if (!confirmed) { confirmed = true; drawDetail(); return; }
-            // Confirmation is cleared before sending, so a failure needs a fresh double click.
-            sending = true; confirmed = false; drawDetail();
-            try {
-              var result = await client.UseBattleItemAsync(petId, chosen.key, 1);
-              state = result.battle;
-              feedback.Text = "";
-            } catch { feedback.Text = "学习失败。"; }
-            finally { sending = false; }
-            // The dialog may have been disposed while the request was awaited.
-            if (!dialog.IsDisposed) draw();
-          };
-          // The dialog cannot be closed while a request is in flight.
-          dialog.FormClosing += (unusedSender, closing) => { if (sending) closing.Cancel = true; };
-          refresh.Tick += (unusedSender, unusedArgument) => { drawOwned(); drawDetail(); };
-          var current = state.pets.FirstOrDefault((x) => x.id == petId);
-          if (current != null) portrait.Image = BattleImages.Portrait(current.species);
-          draw();
-          refresh.Start();
-          dialog.ShowDialog(this);
-          refresh.Stop();
-          if (portrait.Image != null) portrait.Image.Dispose();
-          if (art.Image != null) art.Image.Dispose();
-        }
+        var portrait = new PictureBox { Bounds = new Rectangle(20, 48, 50, 50), SizeMode = PictureBoxSizeMode.Zoom };
+        var petName = new Label { Bounds = new Rectangle(82, 52, 616, 42), UseMnemonic = false };
+        var ownedHeading = new Label { Name = "bookOwnedHeading", Bounds = new Rectangle(20, 106, 410, 22) };
+        var ownedGrid = new BattleFlow { Name = "bookOwnedGrid", Bounds = new Rectangle(18, 130, 684, 126), AutoScroll = true };
+        var filters = new FlowLayoutPanel { Name = "skillBookRail", Bounds = new Rectangle(18, 278, 420, 36) };
+        var grid = new BattleFlow { Name = "bookGrid", Bounds = new Rectangle(18, 321, 420, 352) };
+        var previous = new BattleButton { Name = "booksPrevious", Text = "上一页", Bounds = new Rectangle(20, 688, 94, 30) };
+        var pageText = new Label { Name = "booksPage", Bounds = new Rectangle(121, 688, 209, 30), TextAlign = ContentAlignment.MiddleCenter };
+        var next = new BattleButton { Name = "booksNext", Text = "下一页", Bounds = new Rectangle(338, 688, 94, 30) };
+        var detail = new Panel { Bounds = new Rectangle(452, 278, 250, 440), BackColor = Color.FromArgb(255, 243, 233) };
+        var art = new PictureBox { Bounds = new Rectangle(93, 14, 64, 64), SizeMode = PictureBoxSizeMode.Zoom };
+        var title = new Label { Name = "bookTitle", Bounds = new Rectangle(10, 88, 230, 46), TextAlign = ContentAlignment.MiddleCenter, UseMnemonic = false };
+        var stock = new Label { Name = "bookStock", Bounds = new Rectangle(10, 134, 230, 25), TextAlign = ContentAlignment.MiddleCenter };
+        var description = new Label { Name = "bookDescription", Bounds = new Rectangle(14, 170, 222, 138), UseMnemonic = false };
+        var feedback = new Label { Name = "bookFeedback", Bounds = new Rectangle(14, 311, 222, 64), ForeColor = PowerTheme.Accent, UseMnemonic = false };
+        var use = new BattleButton { Name = "learnBook", Text = "学习技能", Primary = true, Bounds = new Rectangle(14, 386, 222, 38) };
+        detail.Controls.AddRange(new Control[] { art, title, stock, description, feedback, use });
+        dialog.Controls.AddRange(new Control[] { portrait, petName, ownedHeading, ownedGrid, filters, grid, previous, pageText, next, detail });
+        PowerTheme.Style(dialog);
+        // The current pet's portrait; BuildBookUi wires the grid, filters, paging and the two-click
+        // learn, and redraws when the window's state changes until the dialog closes.
+        var current = state.pets.FirstOrDefault((x) => x.id == petId);
+        if (current != null) portrait.Image = BattleImages.Portrait(current.species);
+        EventHandler redraw = BuildBookUi(petId, dialog, petName, ownedHeading, ownedGrid, filters, grid, previous, pageText, next, art, title, stock, description, feedback, use);
+        dialog.ShowDialog(this);
+        changed -= redraw;
+        if (portrait.Image != null) portrait.Image.Dispose();
+        if (art.Image != null) art.Image.Dispose();
       }
       ArmAdventureCountdown();
     }

@@ -9,33 +9,13 @@ using System.Web.Script.Serialization;
 
 namespace PowerDesktop {
     internal sealed partial class BattlePetsWindow : PowerWindow {
-        private void OpenSelection() {
-            // The id is captured now, so Start uses the task selected when the dialog opened.
-            string id = selectedTask != null ? selectedTask.id : null;
-            if (id == null || state == null || state.activeSelection != null) return;
-            StopAdventureCountdown();
-            PowerWindow dialog = new PowerWindow(session) { Text = "选择出战专注线程", LogicalWidth = 360, LogicalHeight = 300 };
-            FancyButton start = new FancyButton("开始探险", Power.Accent, null);
-            start.Click += async delegate {
-                dialog.Close();
-                await OpenAdventureResult(id, false);
-            };
-            FancyButton cancel = new FancyButton("取消", Color.FromArgb(219, 228, 240), null);
-            dialog.AddContent(new BattleIcon(BattleIconKind.Sword), state.task, "25 分钟后开始计算奖励");
-            dialog.AddContent(SelectedBadge());
-            dialog.AddContent(start);
-            dialog.AddContent(cancel);
-            dialog.ShowDialog(this);
-            ArmAdventureCountdown();
-        }
-
         private async System.Threading.Tasks.Task AdventureGrowth() {
             StopAdventureCountdown();
             adventureGrowing = true;
             try {
                 using (BattlePetsWindow view = new BattlePetsWindow(session, false)) { view.tab = "pets"; view.petId = state.selected; view.ShowDialog(this); }
                 // Growing pets may change state, so it is reloaded after the pets view closes.
-                await RefreshState();
+                await Poll();
             } finally {
                 adventureGrowing = false;
                 if (Current) ArmAdventureCountdown();
@@ -54,7 +34,7 @@ namespace PowerDesktop {
                 // Reads the run from state again, not the local copy, so the battle id is taken
                 // from the state after the fight request succeeds.
                 if (await Send("adventure-fight", body)) await OpenAdventureResult(state.adventure.run.battleId, true);
-                else await RefreshState();
+                else await Poll();
             } finally {
                 adventureTransition = false;
                 // Render is skipped while a playback is shown because it would replace the

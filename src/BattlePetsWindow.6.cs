@@ -140,15 +140,15 @@ namespace PowerDesktop {
                 if (pet == null) { dialogScope.dialog.Close(); return; }
                 petTitle.Text = pet.name + " · " + BattlePetArt.Origin(pet) + " · Lv." + pet.level + "\r\n选择道具，查看使用效果";
                 if (portrait.Image == null) portrait.Image = BattlePetArt.Portrait(pet.species);
-                cf scope = new cf { bti = this, btj = dialogScope, btk = petScope, pet = pet };
-                var items=petScope.window.state.inventory.Where(pair => pair.Value > 0 && petScope.window.catalog.items.ContainsKey(pair.Key) && new[]{"experience","aptitude","growth","skillReset","pointReset"}.Contains(petScope.window.catalog.items[pair.Key].effect)).Where(scope.btm).ToList();
+                PetEntry scope = new PetEntry { items = this, scope = petScope, pet = pet };
+                var items=petScope.window.state.inventory.Where(pair => pair.Value > 0 && petScope.window.catalog.items.ContainsKey(pair.Key) && new[]{"experience","aptitude","growth","skillReset","pointReset"}.Contains(petScope.window.catalog.items[pair.Key].effect)).Where(scope.matchesFilter).ToList();
                 // The current selection is kept if it is still listed. Otherwise the first item is
                 // chosen, or "" when none remain.
                 if (!items.Any(pair=>pair.Key==selected)) selected=items.Count>0?items[0].Key:"";
                 list.SuspendLayout(); while(list.Controls.Count>0){ Control old=list.Controls[0]; list.Controls.RemoveAt(0); old.Dispose(); }
                 foreach(var itemPair in items){ string itemId=itemPair.Key;
                     var tile=new BattleItemTile(itemId,petScope.window.catalog.items[itemId].name,itemPair.Value,false,itemId==selected){Name="item-"+itemId,Size=new Size(202,65),Margin=new Padding(0,0,0,7)};
-                    tile.Click+=delegate{selected=itemId;confirmingReset=false;feedback.Text="";draw();}; list.Controls.Add(tile);
+                    tile.Click+=new ItemChoice{items=this,itemId=itemId}.choose_Click; list.Controls.Add(tile);
                 } list.ResumeLayout();
                 // The previous item image is disposed before each redraw loads a new one.
                 if(art.Image!=null){art.Image.Dispose();art.Image=null;}
@@ -172,7 +172,7 @@ namespace PowerDesktop {
                 // The maximum is the stock count but never below 1. Lowering it pulls the amount
                 // down too, e.g. stock 3 turns 5 into 3. The adjusting flag is set around these
                 // writes.
-                use.Text=confirmingReset?"确认洗宠":"使用 1 个"; use.Enabled=false; adjusting=true; amount.Maximum=Math.Max(1,petScope.window.state.inventory[selected]); amount.Value=Math.Min(amount.Value,amount.Maximum); adjusting=false; updateQuantity();
+                use.Text=confirmingReset?"确认洗宠":"使用 1 个"; use.Enabled=false; adjusting=true; amount.Maximum=Math.Max(1,petScope.window.state.inventory[selected]); amount.Value=Math.Min(amount.Value,amount.Maximum); adjusting=false; _=updateQuantity();
             }
             public void ResetConfirmation(object sender, EventArgs e) { confirmingReset=false; draw(); }
             public bool IsPet(BattlePet p) {

@@ -14,167 +14,28 @@ namespace PowerDesktop
 {
     internal sealed partial class BattlePetsWindow : PowerWindow
     {
-        private async void OpenRelease(BattlePet pet)
-        {
-            PowerWindow dialog = new PowerWindow(){Text = "放生宠物", Width = 440, Height = 204, StartPosition = FormStartPosition.CenterParent, Themed = false, MinimizeBox = false, MaximizeBox = false, SurfaceColor = PowerTheme.Surface};
-            Label prompt = new Label(){Text = "请输入“你快滚吧”确认放生。", Left = 26, Top = 48, Width = 388, Height = 26};
-            TextBox input = new TextBox(){Left = 26, Top = 82, Width = 194, Height = 30, BorderStyle = BorderStyle.None, BackColor = PowerTheme.Surface, ForeColor = PowerTheme.Ink, Font = Font};
-            BattleButton submit = new BattleButton(){Text = "确认放生", Top = 124, Width = 104, Height = 34, Color = Color.FromArgb(232, 61, 65)};
-            BattleButton cancel = BattleButton.CreateFeedback("取消", 148, 124, 104, 34);
-            dialog.Controls.Add(new BattleRoundedPanel(){Left = 18, Top = 74, Width = 204, Height = 46, Radius = 14, Color = BattleTheme.Surface, BorderColor = BattleTheme.Soft, BorderWidth = 3, Feather = 3});
-            DisableToolTip(input);
-            Label feedback = new Label(){Text = "放生后将永久移除这只宠物", Left = 234, Top = 70, Width = 180, Height = 54, ForeColor = BattleTheme.Weak};
-            dialog.Controls.AddRange(new Control[] { prompt, input, feedback, submit, cancel });
-            dialog.CancelButton = cancel;
-            cancel.Click += (sender, e) => dialog.Close();
-            bool sending = false;
-            void Update()
-            {
-                // This is an exact comparison with no trimming, so extra spaces around the phrase
-                // keep submit disabled.
-                bool confirmed = input.Text == "你快滚吧";
-                submit.Enabled = !sending && confirmed;
-                feedback.Text = confirmed ? "确认后将永久移除这只宠物。" : "请输入指定文字后确认放生。";
-            }
-            input.TextChanged += (sender, e) => Update();
-            async void Submit(object sender, EventArgs e)
-            {
-                // Stops a second send when Submit fires again before the first request finishes.
-                if (sending || !submit.Enabled)
-                {
-                    return;
-                }
-                sending = true;
-                input.Enabled = cancel.Enabled = submit.Enabled = false;
-                Dictionary<string, object> payload = With("petId", pet.id);
-                // Sends the name as it was when the dialog opened, along with the typed phrase.
-                payload["expectedName"] = pet.name;
-                payload["confirmation"] = input.Text;
-                if (await Send("release", payload))
-                {
-                    // The dialog may already be closed and disposed by the time the request
-                    // returns. Its controls must not be touched then.
-                    if (dialog.IsDisposed)
-                    {
-                        return;
-                    }
-                    dialog.DialogResult = DialogResult.OK;
-                    dialog.Close();
-                    return;
-                }
-                if (dialog.IsDisposed)
-                {
-                    return;
-                }
-                sending = false;
-                input.Enabled = cancel.Enabled = true;
-                Update();
-                // This must come after Update(), because Update() rewrites feedback.Text and would
-                // hide the failure message.
-                feedback.Text = notice.Text;
-            }
-            submit.Click += Submit;
-            // While a request is in flight, closing is refused unless Current is false or the
-            // result is already OK. The IsDisposed checks after the await cover the cases where
-            // the window still closes.
-            dialog.FormClosing += (sender, e) => { if (sending && Current && dialog.DialogResult != DialogResult.OK){e.Cancel=true;} };
-            dialog.Shown += (sender, e) => { input.Focus(); };
-            // ShowDialog blocks until the dialog closes. State is refreshed only after a
-            // successful release.
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-            {
-                await RefreshState();
-            }
-        }
-
-
-        private async void OpenRename(BattlePet pet)
-        {
-            PowerWindow dialog = new PowerWindow(){Text = "重命名", Width = 440, Height = 206, StartPosition = FormStartPosition.CenterParent, Themed = false, MinimizeBox = false, MaximizeBox = false, SurfaceColor = PowerTheme.Surface};
-            Label prompt = new Label(){Text = "输入 1 至 7 个字符。", Left = 26, Top = 48, Width = 388, Height = 26};
-            TextBox input = new TextBox(){Text = pet.name, Left = 26, Top = 82, Width = 194, Height = 30, BorderStyle = BorderStyle.None, BackColor = PowerTheme.Surface, ForeColor = PowerTheme.Ink, Font = Font};
-            BattleButton submit = new BattleButton(){Text = "修改", Top = 124, Width = 104, Height = 34};
-            BattleButton cancel = BattleButton.CreateFeedback("取消", 148, 124, 104, 34);
-            dialog.Controls.Add(new BattleRoundedPanel(){Left = 18, Top = 74, Width = 204, Height = 46, Radius = 14, Color = BattleTheme.Surface, BorderColor = BattleTheme.Soft, BorderWidth = 3, Feather = 3});
-            DisableToolTip(input);
-            Label feedback = new Label(){Left = 234, Top = 70, Width = 180, Height = 54, ForeColor = BattleTheme.Weak};
-            dialog.Controls.AddRange(new Control[] { prompt, input, feedback, submit, cancel });
-            dialog.CancelButton = cancel;
-            cancel.Click += (sender, e) => dialog.Close();
-            bool sending = false;
-            // The name is trimmed and normalized to NFC, so validation and the payload see the
-            // same string. If Normalize throws (for example on an unpaired surrogate), the result
-            // is an empty string.
-            Func<string> name = () => { try { return input.Text.Trim().Normalize(NormalizationForm.FormC); } catch { return ""; } };
-            void Update()
-            {
-                string value = name();
-                int length = PetNameLength(value);
-                // The name must be 1 to 7 long as counted by PetNameLength. Control, format,
-                // line-separator and paragraph-separator characters are rejected, so invisible or
-                // layout-changing characters cannot pass.
-                submit.Enabled = !sending && length > 0 && length <= 7 && !Regex.IsMatch(value, "[\\p{Cc}\\p{Cf}\\p{Zl}\\p{Zp}]");
-                feedback.Text = length + " / 7 字";
-            }
-            input.TextChanged += (sender, e) => Update();
-            async void Submit(object sender, EventArgs e)
-            {
-                if (sending || !submit.Enabled)
-                {
-                    return;
-                }
-                sending = true;
-                input.Enabled = cancel.Enabled = submit.Enabled = false;
-                Dictionary<string, object> payload = With("petId", pet.id);
-                payload["expectedName"] = pet.name;
-                payload["name"] = name();
-                if (await Send("rename", payload))
-                {
-                    if (dialog.IsDisposed)
-                    {
-                        return;
-                    }
-                    dialog.DialogResult = DialogResult.OK;
-                    dialog.Close();
-                    return;
-                }
-                if (dialog.IsDisposed)
-                {
-                    return;
-                }
-                sending = false;
-                input.Enabled = cancel.Enabled = true;
-                Update();
-                // This must follow Update(), which resets feedback to the length counter and would
-                // overwrite the error.
-                feedback.Text = notice.Text;
-            }
-            submit.Click += Submit;
-            // Same close guard as the release dialog: no close while the rename request runs,
-            // unless Current is false or the result is OK.
-            dialog.FormClosing += (sender, e) => { if (sending && Current && dialog.DialogResult != DialogResult.OK){e.Cancel=true;} };
-            dialog.Shown += (sender, e) => { input.Focus(); input.SelectAll(); };
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-            {
-                await RefreshState();
-            }
-        }
-
-        private async void Render(PowerWindow dialog)
+        /// <summary>
+        /// The pet catalog inside dialog (built by ShowPetCatalog): name search, type filter, the
+        /// species tiles and the selected species' growth cap, aptitude caps and birth skills.
+        /// Shows the dialog.
+        /// </summary>
+        private void RenderCatalog(PowerWindow dialog)
         {
             Label searchLabel = new Label(){Text = "搜索", Left = 18, Top = 54, Width = 174, Height = 20};
             PowerBubble searchHost = new PowerBubble();
-            TextBox search = PowerBubble.Editor(searchHost, "输入宠物名称");
+            TextBox search = new TextBox(){BorderStyle = BorderStyle.None, Bounds = new Rectangle(6, 6, 160, 18), AccessibleName = "搜索宠物名称"};
+            searchHost.Controls.Add(search);
             ComboBox filter = new ComboBox(){Left = 18, Top = 118, Width = 174, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList};
-            filter.Items.Add("all");
-            foreach (string type in new[] { "金", "木", "水", "火", "土" })
+            filter.Items.Add("全部类型");
+            // The types are the catalog's own species biases, in catalog order.
+            foreach (string type in catalog.species.Select(s => s.bias).Where(b => !string.IsNullOrEmpty(b)).Distinct())
             {
                 filter.Items.Add(type);
             }
             filter.SelectedIndex = 0;
             Label count = new Label(){Left = 18, Top = 156, Width = 174, Height = 24, ForeColor = PowerTheme.Muted};
-            BattleFlow list = new BattleFlow(){Left = 15, Top = 184, BackColor = PowerTheme.Panel};
-            BattleFlow detail = new BattleFlow(){Left = 213, Top = 54, BackColor = PowerTheme.Field};
+            BattleFlow list = new BattleFlow(){Left = 15, Top = 184, BackColor = PowerTheme.Panel, AutoScroll = true};
+            BattleFlow detail = new BattleFlow(){Left = 213, Top = 54, BackColor = PowerTheme.Field, AutoScroll = true};
             string selected = null;
             void RenderDetail()
             {
@@ -226,7 +87,7 @@ namespace PowerDesktop
                     detail.Controls.Add(new Label(){Text = "资质上限  暂无数据", Width = innerWidth, Height = 30});
                 }
                 detail.Controls.Add(new Label(){Text = "天生技能", Width = innerWidth, Height = 23, Font = new Font(Font, FontStyle.Bold)});
-                BattleFlow skills = new BattleFlow(){Width = innerWidth, AutoSize = true, WrapContents = true, Margin = Padding.Empty};
+                BattleFlow skills = new BattleFlow(){Width = innerWidth, AutoSize = true, MaximumSize = new Size(innerWidth, 0), WrapContents = true, Margin = Padding.Empty};
                 Label description = new Label(){Name = "catalogPetSkillDetail", Width = innerWidth, Height = 92, ForeColor = PowerTheme.Ink, UseMnemonic = false};
                 foreach (BattleBirth birth in species.birth)
                 {
@@ -254,7 +115,7 @@ namespace PowerDesktop
             }
             void Draw()
             {
-                // Index 0 ("all") skips the element test. The search matches the trimmed text
+                // Index 0 (all types) skips the type test. The search matches the trimmed text
                 // anywhere in the name, ignoring case, and a null name counts as empty.
                 BattleSpecies[] species = catalog.species.Where(s => (filter.SelectedIndex == 0 || s.bias == Convert.ToString(filter.SelectedItem)) && (string.IsNullOrWhiteSpace(search.Text) || (s.name ?? "").IndexOf(search.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
                 // Keeps the current selection if it is still in the filtered set; otherwise it
@@ -294,13 +155,10 @@ namespace PowerDesktop
                 Draw();
             }
             void DrawList(object sender, EventArgs e) { Draw(); }
-            search.TextChanged += DrawList; filter.SelectedIndexChanged += DrawList; dialog.Layout += (sender,e)=>Layout();
+            search.TextChanged += DrawList; filter.SelectedIndexChanged += DrawList; dialog.Resize += (sender,e)=>Layout();
             // This first call populates the list and detail before the dialog is shown.
             dialog.Controls.AddRange(new Control[]{searchLabel,searchHost,filter,count,list,detail}); Layout();
             dialog.ShowDialog(this);
-            // ShowDialog blocks, so these lines run only after the catalogue dialog has closed.
-            toolTip.Active = true;
-            ApplyUiText();
         }
 
         private async void OpenWheel(MessengerSession session)
@@ -311,7 +169,7 @@ namespace PowerDesktop
             {
                 dialog.ShowDialog(this);
             }
-            await RefreshState();
+            await Poll();
         }
     }
 }

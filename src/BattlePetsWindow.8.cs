@@ -12,17 +12,17 @@ namespace PowerDesktop
     {
         private async void RecoverPoll()
         {
-            await RefreshState();
+            await Poll();
         }
 
         private async void RefreshNow()
         {
-            await RefreshState();
+            await Poll();
         }
 
         private async void RefreshIfVisible()
         {
-            if (Visible) await RefreshState();
+            if (Visible) await Poll();
         }
 
         // サーバーの状態を取り込み、孵化表示を進めて、変化があれば描き直す
@@ -68,6 +68,7 @@ namespace PowerDesktop
                     {
                         stateKey = key;
                         if (playback == null) Render();
+                        changed?.Invoke(this, EventArgs.Empty);
                     }
                     if (notice.Text == "正在读取…") notice.Text = "";
                     if (combat && !adventurePage && !favoritesPage && playback == null && !string.IsNullOrEmpty(state.pendingBattle)) OpenResult(state.pendingBattle);
@@ -107,6 +108,7 @@ namespace PowerDesktop
                 if (action == "claim" || action == "start") content.AutoScrollPosition = Point.Empty;
                 notice.Text = next.outcome != null && next.outcome.ContainsKey("message") ? Convert.ToString(next.outcome["message"]) : "已完成";
                 if (playback == null) Render();
+                changed?.Invoke(this, EventArgs.Empty);
                 return true;
             }
             catch (Exception error)

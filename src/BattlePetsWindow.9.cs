@@ -38,7 +38,8 @@ namespace PowerDesktop {
                         // avoids dividing by zero when readyAt equals start.
                         int phase = (int)Math.Floor((double)(owner.state.serverNow + 60L * 60L * 1000L - start) /
                                                     Math.Max(1L, egg.readyAt - start) * owner.catalog.phaseCount);
-                        if (phase > egg.phase) {
+                        // Only worth asking while this phase still has cultivation left to lose.
+                        if (phase > egg.phase && egg.preview != null && egg.preview.actions.Any(a => a.remaining > 0)) {
                             acceleratorConfirmed = true;
                             itemRow.Controls.OfType<Label>().First().Text =
                                 name + " ×" + pair.Value + "\r\n加速将进入下一阶段或完成孵化，当前阶段剩余的培养次数将无法使用。";
@@ -100,7 +101,7 @@ namespace PowerDesktop {
         private async void Match() {
             // Toggles between joining and leaving the queue.
             await Send(state.queue == null ? "match" : "cancel", BattlePetArt.Body());
-            await RefreshState();
+            await Poll();
         }
 
         private async void Cancel() {
@@ -112,7 +113,11 @@ namespace PowerDesktop {
             await Send("select", With("petId", p.id));
         }
 
-        private async void LoadResult(string id) {
+        /// <summary>
+        /// Opens a PvP replay (lobby records, a pending battle, the chat's 查看战斗, tests): fetches
+        /// it, acknowledges it so a pending battle is not opened again, and plays it.
+        /// </summary>
+        internal async void OpenResult(string id) {
             // Ignores the call while a playback is loading, another report is being fetched, or
             // this report is already showing.
             if (loadingPlayback || fetchingResult != null || playback != null && playback.ResultId == id) return;
@@ -120,7 +125,7 @@ namespace PowerDesktop {
             fetchingResult = id;
             try {
                 notice.Text = "正在读取战报…";
-                BattleResult loaded = await client.BattlePets<BattleResult>("/battles/" + Uri.EscapeDataString(id));
+                BattleResult loaded = await client.BattlePets<BattleResult>("/battles/" + Uri.EscapeDataString(id), null);
                 // A LoadPlayback started during the await bumps playbackGeneration, and this stale
                 // result is then dropped.
                 if (!Current || version != playbackGeneration) return;
@@ -130,7 +135,7 @@ namespace PowerDesktop {
                 stateKey = StateKey(acked);
                 favoritesPage = false;
                 fetchingResult = null;
-                ShowResult(loaded);
+                LoadPlayback(loaded);
             } catch (Exception ex) {
                 if (Current && version == playbackGeneration)
                     notice.Text = ex is MailApiException api && (api.Status == 404 || api.Status == 410)
@@ -174,7 +179,7 @@ namespace PowerDesktop {
                         notice.Text = "收藏失败，请检查本地存储空间和目录权限。";
                     }
                 };
-                playback.Return += ShowList;
+                playback.Return += ReturnFromPlayback;
             }
             catch {
                 if (art != null) art.Dispose();

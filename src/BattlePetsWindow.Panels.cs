@@ -13,16 +13,12 @@ sealed partial class BattlePetsWindow : PowerWindow {
   /// </summary>
   private void ShowAllPets() { ClosePlayback(); favoritesPage = false; adventurePage = false; StopAdventureCountdown(); Render(); }
   private void ShowFavoritePets() { ClosePlayback(); favoritesPage = true; adventurePage = false; StopAdventureCountdown(); Render(); }
-  private async void CreateFusion() { await Do(() => Send("fusion-create", With("components", FusionComponents()))); }
 
   /// <summary>
   /// While playback is open, only the playback control follows the new size and the page is not
   /// rebuilt. Render runs only once state exists.
   /// </summary>
   private void WindowResized(object param0, EventArgs param1) { notice.Width = Math.Max(0, ClientSize.Width - 40); content.SetBounds(16, 124, ClientSize.Width - 32, ClientSize.Height - 140); if (playback != null) { playback.Size = new Size(content.ClientSize.Width - 24, playback.PreferredHeight); return; } if (state != null) Render(); }
-  private async void AddEggClick(object param0, EventArgs param1) { await Do(() => Send("egg-add")); }
-  private async void BuyHatchingSlotClick(object param0, EventArgs param1) { await Do(() => Send("hatching-slot-buy")); }
-  private async void BuyLearningSlotClick(object param0, EventArgs param1) { await Do(() => Send("learning-slot-buy")); }
 
   /// <summary>
   /// An egg counts as started only when startedAt is positive.
@@ -61,15 +57,15 @@ sealed partial class BattlePetsWindow : PowerWindow {
     container.Controls.Add(card);
     Panel header = new Panel { Width = width - 36, Height = 90 };
     PictureBox art = new PictureBox { Image = BattlePetArt.Portrait(pet.species), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(0, 0, 100, 70) };
-    art.Disposed += delegate { BattlePetArt.Release(); };
+    art.Disposed += delegate { if (art.Image != null) art.Image.Dispose(); };
     header.Controls.Add(art);
     header.Controls.Add(new Label { Text = "发现野生宠物\r\n" + pet.name + " · 野生 · Lv." + pet.level + "\r\n" + BattlePetArt.Quality(pet.quality) + "品质 · 成长 " + pet.growth.ToString("F3"), Bounds = new Rectangle(112, 0, width - 155, 78) });
     card.Controls.Add(header);
     card.Controls.Add(new Label { Text = "今日可收留 " + state.adventure.wildRemaining + " / " + state.adventure.wildLimit + " 只", Width = width - 40, Height = 24 });
     // A stat missing from attributes is shown as 0.
-    card.Controls.Add(FusionValues(new[] { "气血", "魔法", "伤害", "防御", "灵力", "速度" }, new[] { "hp", "mp", "attack", "defense", "spirit", "speed" }.Select(delegate(string key) { return pet.attributes.ContainsKey(key) ? Convert.ToString(pet.attributes[key]) : "0"; }).ToArray(), width - 40));
+    card.Controls.Add(FusionValues(new[] { "气血", "魔法", "伤害", "防御", "灵力", "速度" }, new[] { "hp", "mp", "attack", "defense", "spirit", "speed" }.Select(delegate(string key) { return pet.stats.ContainsKey(key) ? Convert.ToString(pet.stats[key]) : "0"; }).ToArray(), width - 40));
     card.Controls.Add(new Label { Text = "资质", Width = width - 40, Height = 22 });
-    card.Controls.Add(FusionValues(AptNames, AptKeys.Select(delegate(string key) { return pet.apts == null ? "0" : Convert.ToString(pet.apts[key]); }).ToArray(), width - 40));
+    card.Controls.Add(FusionValues(AptNames, AptKeys.Select(delegate(string key) { return !pet.aptitudes.ContainsKey(key) ? "0" : Convert.ToString(pet.aptitudes[key]); }).ToArray(), width - 40));
     card.Controls.Add(FusionSkills(pet.skills, width - 40, pet.species));
     BattleFlow actions = new BattleFlow { Height = 44, Padding = new Padding(8, 0, 0, 0) };
     container.Controls.Add(actions);
@@ -89,7 +85,7 @@ sealed partial class BattlePetsWindow : PowerWindow {
       actions.Controls.Add(button);
       // Each button's handler keeps its own choice value. done runs only after Send reports
       // success, so a failed request leaves the card in place.
-      button.Click += async delegate { Dictionary<string, object> body = AdventureBody(); body["wildId"] = encounter.wildId; body["choice"] = choice; AdventureWind(); if (!await Send("adventure-wild", body)) return; if (done != null) done(); };
+      button.Click += async delegate { Dictionary<string, object> body = AdventureBody(); body["wildId"] = encounter.wildId; body["choice"] = choice; StopAdventureCountdown(); if (!await Send("adventure-wild", body)) return; if (done != null) done(); };
     }
     if (state.pets.Count >= 100) card.Controls.Add(new Label { Text = "宠物背包已满，可先腾出空位再收留。", Width = width - 40, Height = 30 });
     return container;

@@ -19,7 +19,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
     private bool adventureGrowing;
     private bool adventureOpening;
     private bool adventureCompleting;
-    private readonly System.Windows.Forms.Timer adventureTimer;
+    private readonly System.Windows.Forms.Timer adventureTimer = new System.Windows.Forms.Timer();
     private DateTime adventureDeadline;
     private string adventureCountdownKey;
     private Button adventureChallenge;
@@ -31,10 +31,10 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
     private readonly int generation;
     private readonly bool combat;
     private readonly ChatAvatar avatars;
-    private readonly FlowLayoutPanel content;
-    private readonly Panel navigation;
-    private readonly Label notice;
-    private readonly System.Windows.Forms.Timer poll;
+    private readonly FlowLayoutPanel content = new FlowLayoutPanel();
+    private readonly Panel navigation = new Panel();
+    private readonly Label notice = new Label();
+    private readonly System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer();
     private string petShellKey;
     private FlowLayoutPanel petTabs;
     private BattleState state;
@@ -62,13 +62,10 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
                 return;
             }
             // Stop before awaiting, so later ticks cannot start a second challenge while this one
-            // is in flight.
+            // is in flight. AdventureFight marks the transition before its first await, which the
+            // check above reads.
             adventureTimer.Stop();
-            // Set busy before the await because the tick handler is async and other handlers check
-            // busy.
-            busy = true;
             try { await Challenge(true, true); } finally {
-                busy = false;
                 if (Current) Render();
             }
         };
@@ -82,7 +79,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
     private void ArmAdventureCountdown() {
         // Auto-continue never starts the first floor (cleared == 0) and only runs for an active
         // run in the "ready" phase.
-        AdventureRun run = state.adventure.run;
+        AdventureRun run = state == null || state.adventure == null ? null : state.adventure.run;
         if (!adventureAuto || adventureGrowing || adventureReportsOpen || run == null ||
             run.phase != "ready" || run.status != "active" || run.cleared == 0) return;
         // The key ties the deadline to one floor of one run. For example, run "a" on floor 3 gives
@@ -170,7 +167,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
                 // example, 7 items give (7/3+1)*25 = 75.
                 if(r.items.Count>0)report.Controls.Add(Label(string.Join("　",r.items.Select(i=>i.name+" ×"+i.quantity)),Math.Max(50,(r.items.Count/3+1)*25)));
                 AdventureBuffs(report,r.finalBuffs);
-                if(r.pendingItems.Count>0)Button(report,"领取暂存奖励",async()=>{busy=true;try{state=await client.AdventureClaim(AdventureBody());await ApplyProtocols(true);Render();}finally{busy=false;if(Current)Render();}},true);
+                if(r.pendingItems.Count>0)Button(report,"领取暂存奖励",async()=>await Send("adventure-claim",AdventureBody()),true);
             }
             var pet=state.pets.FirstOrDefault(p=>p.id==state.selected);var box=Card("准备出发");
             if(pet!=null){Picture(box,pet.species);box.Controls.Add(Label(pet.name+" · "+BattlePetArt.Origin(pet)+"  Lv."+pet.level+" · "+BattlePetArt.Quality(pet.quality),26));}else box.Controls.Add(Label("请先在宠物屋选择一只宠物。",26));
@@ -186,17 +183,17 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
         // the ready screen.
         if(r.phase=="battle"){
             StopAdventureCountdown();
-            heading.Controls.Add(Label("本场战斗已就绪，可继续观看。",26));Button(heading,"继续观看战斗",()=>playback=BattlePlayback.Live(r.battle),true);
+            heading.Controls.Add(Label("本场战斗已就绪，可继续观看。",26));Button(heading,"继续观看战斗",async()=>await OpenAdventureResult(r.battleId,true),true);
         } else if(r.phase=="wild") {
             StopAdventureCountdown();
             var panel=Card("发现野生宠物");
             panel.Controls.Add(WildEncounterControl(r.wildEncounter,Math.Max(360,panel.Width-30),null));
-            Button(panel,"整理宠物背包",async()=>{busy=true;try{state=await client.AdventureWildClaim(AdventureBody());await ApplyProtocols(true);Render();}finally{busy=false;if(Current)Render();}},true);
+            Button(panel,"整理宠物背包",async()=>await AdventureGrowth(),true);
         } else if(r.phase=="reward") {
             StopAdventureCountdown();
             var panel=Card("奖励暂存");panel.Controls.Add(Label("背包已满，请先使用道具，再领取本场奖励。",42));
             Button(panel,"宠物养成",async()=>await AdventureGrowth(),true);
-            Button(panel,"领取奖励",async()=>{busy=true;try{state=await client.AdventureClaim(AdventureBody());await ApplyProtocols(true);Render();}finally{busy=false;if(Current)Render();}},true);
+            Button(panel,"领取奖励",async()=>await Send("adventure-claim",AdventureBody()),true);
         } else if(r.phase=="buff") {
             StopAdventureCountdown();
             var reward=Card("首领已击败 · 第 "+r.cleared+" 层");reward.Controls.Add(Label(RewardText(r.lastReward),80));
@@ -206,7 +203,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
             var row=Row(choice);int width=Math.Max(130,(content.ClientSize.Width-90)/3);
             foreach(var item in r.offers){
                 var buff=item;var button=new AdventureChoice(buff){Name="adventureBuff-"+buff.id,Size=new Size(width,205),Margin=new Padding(3)};
-                button.Click+=async(_,_)=>{busy=true;try{state=await client.AdventureBuff(With("runId",r.id,"buff",buff.id));await ApplyProtocols(true);Render();}finally{busy=false;if(Current)Render();}};row.Controls.Add(button);
+                button.Click+=async(_,_)=>await Send("adventure-buff",With("runId",r.id,"buff",buff.id));row.Controls.Add(button);
             }
             AdventureBuffs(Card("已获得的增益"),r.buffs);
         } else {
@@ -231,7 +228,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
             ArmAdventureCountdown();
         }
         // Only an active run can be ended. Ended or lost runs show no end button.
-        if(r.status=="active")Button(Card(""),"结束本轮",async()=>{busy=true;try{state=await client.AdventureEnd(AdventureBody());await ApplyProtocols(true);Render();}finally{busy=false;if(Current)Render();}},true);
+        if(r.status=="active")Button(Card(""),"结束本轮",AdventureAbandon,true);
     }
     private void AdventureReports() {
         // adventureReportsOpen also blocks the timer tick while this modal dialog is up.

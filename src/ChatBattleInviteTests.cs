@@ -30,7 +30,7 @@ namespace PowerDesktop {
      Responds++; await Task.Delay(60,token);
      // A non-null Error answers 409 with that code; otherwise the outcome carries
      // "fixture-battle", which the success check expects to be opened.
-     if(Error!=null){status=HttpStatusCode.Conflict;data=new Dictionary<string,object>{{"error",Error}};}
+     if(Error!=null){status=HttpStatusCode.Conflict;data=new Dictionary<string,object>{{"code",Error}};}
      else data=new BattleState{outcome=new Dictionary<string,object>{{"battleId","fixture-battle"}}};}
     else if(!path.EndsWith("/receipts") && !path.EndsWith("/event-cursor"))
      throw new Exception("Unexpected offline request "+path);

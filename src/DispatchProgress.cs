@@ -25,7 +25,7 @@ internal sealed class DispatchProgress : Control {
         Rectangle b = new Rectangle(1, 31, Width - 3, 10);
         using (GraphicsPath tr = PowerTheme.Round(b, 5f))
         using (var trBrush = new SolidBrush(Color.FromArgb(247, 215, 207)))
-        using (var fill = new LinearGradientBrush(b, Color.FromArgb(210, 120, 128), PowerTheme.Accent, 0)) {
+        using (var fill = new LinearGradientBrush(b, Color.FromArgb(210, 120, 128), PowerTheme.Accent, 0f)) {
             g.FillPath(trBrush, tr);
             // Clipping to the rounded track gives the square fill rectangle rounded ends; the
             // saved state is restored so the clip does not affect later drawing.

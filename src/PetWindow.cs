@@ -30,7 +30,8 @@ namespace PowerDesktop
         private readonly Timer timer = new Timer { Interval = 30 };
         private readonly MessengerSession session = new MessengerSession(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowerDesktop", "messenger"));
         private readonly GardenUI garden;
-        private MailManager manager;
+        private readonly MessengerUI messenger;
+        private readonly BattlePetsUI battlePets;
         private PokerWindow poker;
         private readonly Stopwatch clock = Stopwatch.StartNew();
         /// <summary>
@@ -60,8 +61,11 @@ namespace PowerDesktop
             spin = new HammerSpinRenderer(assets, sprites);
             speech.Owner = this;
             garden = new GardenUI(this, () => session, (text, mood) => { dialogue.SayGarden(text, Now); brain.Trigger(mood); });
-            // The session reports from worker threads; an open settings window refreshes on ours.
-            session.Changed += () => { try { BeginInvoke(new Action(() => { if (manager != null && !manager.IsDisposed) manager.RefreshStatus(); })); } catch (InvalidOperationException) { } };
+            messenger = new MessengerUI(this, session);
+            battlePets = new BattlePetsUI(this, () => session);
+            messenger.GiftRequested += garden.OpenGift;
+            messenger.PokerJoinRequested += (table, small, big) => Poker().ShowInvite(table, small, big);
+            messenger.BattleViewRequested += id => battlePets.Open(true, id);
             speech.ChoiceSelected += choice => { dialogue.Respond(choice, Now); ShowLine(); speech.Follow(PetBounds, brain.Bounds, brain.Scale); };
             brain.SetMonitors(WorkAreas());
             Apply();
@@ -77,7 +81,7 @@ namespace PowerDesktop
             tray.DoubleClick += (sender, e) => { brain.Trigger("emerge"); Act("wave"); };
             if (args.Length == 3 && args[0] == "--diagnose") Diagnose(args[1], args[2], out diagnoseBefore, out diagnoseAfter);
             timer.Tick += (sender, e) => Frame();
-            Shown += (sender, e) => { session.Start(); garden.Start(args); last = Now; Frame(); timer.Start(); };
+            Shown += (sender, e) => { session.Start(); garden.Start(args); last = Now; Frame(); messenger.Refresh(); timer.Start(); };
         }
 
         private double Now { get { return clock.Elapsed.TotalSeconds; } }
@@ -127,7 +131,9 @@ namespace PowerDesktop
             menu.Items.Add(actions);
             garden.AddMenu(menu.Items);
             menu.Items.Add("德州扑克", null, (sender, e) => { try { PokerWindow table = Poker(); if (!table.IsSeated) table.ShowLobby(); } catch (InvalidOperationException error) { MessageBox.Show(error.Message, "帕瓦 · 德州扑克"); } });
-            menu.Items.Add("信使设置", null, (sender, e) => { if (manager == null || manager.IsDisposed) manager = new MailManager(session); manager.Show(); manager.Activate(); });
+            battlePets.AddMenu(menu.Items);
+            menu.Items.Add("聊天", null, (sender, e) => messenger.OpenInbox());
+            menu.Items.Add("信使设置", null, (sender, e) => messenger.OpenSettings());
             menu.Items.Add("检查更新", null, (sender, e) => UpdateInstaller.Check(this, text => MessageBox.Show(text, "帕瓦")));
             ToolStripMenuItem options = new ToolStripMenuItem("设置");
             options.DropDownItems.Add(Choice("活跃度", settings.Activity, new[] { "安静", "Quiet", "平衡", "Balanced", "活泼", "Lively" }, v => settings.Activity = v));
@@ -197,6 +203,8 @@ namespace PowerDesktop
                 if (boss.Enabled) speech.Hide(); else speech.Follow(PetBounds, brain.Bounds, brain.Scale);
                 if (speech.Visible && speech.PlacedBounds.Contains(Cursor.Position)) dialogue.KeepAlive(now);
                 garden.Tick();
+                // In boss mode the envelope badge stays with the hidden pet, off screen; the hand shows the mail.
+                messenger.Follow(boss.Enabled ? new Rectangle((int)Math.Round(boss.X), PetBounds.Y, brain.Width, brain.Height) : PetBounds, brain.Bounds);
                 if (diagnoseAfter != null && diagnoseAfter(now, frame, Left, Top)) { timer.Stop(); Close(); }
             }
             catch (Exception error) when (diagnoseAfter != null)
@@ -230,7 +238,7 @@ namespace PowerDesktop
             Bitmap image = null;
             if (boss.Enabled)
             {
-                boss.Update(Now, 0, s);
+                boss.Update(Now, messenger.Unread, s);
                 x = (int)Math.Round(boss.X);
                 if (boss.Phase == "mail") image = Own(BossHand.Draw(Now, boss.Unread, s, boss.Left));
                 else if (boss.Phase == "peek") image = sprites.Frame(boss.Left ? "peek-left" : "peek-right", Now, 0, s, out key);
@@ -340,7 +348,7 @@ namespace PowerDesktop
             if (disposing)
             {
                 timer.Stop(); timer.Dispose();
-                garden.Dispose(); if (manager != null) manager.Dispose(); if (poker != null) poker.Dispose(); session.Dispose();
+                garden.Dispose(); battlePets.Dispose(); if (poker != null) poker.Dispose(); messenger.Dispose(); session.Dispose();
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= DisplayChanged;
                 tray.Dispose(); menu.Dispose(); trayIcon.Dispose(); speech.Dispose();
                 spin.Dispose(); hammerV2.Dispose(); hammer.Dispose(); sleep.Dispose(); sprites.Dispose();

@@ -9,10 +9,10 @@ using System.IO.Compression;
 
 namespace PowerDesktop {
     sealed partial class BattlePetsWindow : PowerWindow {
-        sealed partial class ItemsDialog {
+        sealed partial class ItemForm {
             internal sealed class PetEntry {
-                public ItemsDialog items;
-                public PetScope scope;
+                public ItemForm items;
+                public ItemPetScope scope;
                 public BattlePet pet;
                 public BattleGenePreview gp;
                 public bool isPet(BattlePet p) {
@@ -40,7 +40,7 @@ namespace PowerDesktop {
                 }
             }
             internal sealed class ItemChoice {
-                public ItemsDialog items;
+                public ItemForm items;
                 public string itemId;
                 public void choose_Click(object sender, EventArgs e) {
                     items.selected = itemId;
@@ -60,6 +60,19 @@ namespace PowerDesktop {
                     // 5".
                     return num(a) + (a == b ? "" : " – " + num(b));
                 }
+            }
+            /// <summary>
+            /// Subscribes the dialog's controls to this form's handlers and sets the two delegates
+            /// the handlers call.
+            /// </summary>
+            internal void Bind() {
+                updateQuantity = refreshPreview;
+                draw = Draw;
+                amount.ValueChanged += quantityChanged;
+                less.Click += Decrease;
+                more.Click += Increase;
+                filter.SelectedIndexChanged += ResetConfirmation;
+                use.Click += use_Click;
             }
             async Task refreshPreview() {
                 if (adjusting || sending || selected == "" || dialogScope.dialog.IsDisposed) return;
@@ -105,6 +118,12 @@ namespace PowerDesktop {
             }
             async void use_Click(object sender, EventArgs e) {
                 if (sending || selected == "" || batch == null) return;
+                // Both resets confirm in a modal dialog. Yielding first lets the click return, so
+                // the confirmation runs its loop from the window's loop, not inside the click.
+                if (new[] { "skillReset", "pointReset" }.Contains(petScope.window.catalog.items[selected].effect)) {
+                    await Task.Yield();
+                    if (sending || selected == "" || batch == null || dialogScope.dialog.IsDisposed) return;
+                }
                 if (petScope.window.catalog.items[selected].effect == "skillReset") {
                     var current = petScope.window.state.pets.FirstOrDefault(p => p.id == petScope.id);
                     // A skill reset needs both the previewed reset data and the user's
@@ -135,7 +154,7 @@ namespace PowerDesktop {
             }
         }
         sealed class QuickAmount {
-            public ItemsDialog items;
+            public ItemForm items;
             public int chosen;
             public void quick_Click(object sender, EventArgs e) {
                 // A chosen value of 0 means the largest allowed quantity; other values are capped
@@ -224,6 +243,20 @@ namespace PowerDesktop {
                     status.Text = "预览中，确认后生效";
                     save.Enabled = true;
                 } catch (Exception error) { if (window.Current && !card.IsDisposed && serial == sequence) status.Text = BattlePetArt.Error(error); }
+            }
+            /// <summary>
+            /// Saves the previewed points; the revision ties the save to the preview on screen.
+            /// The draft is dropped first, so the page redrawn after the save starts from zero.
+            /// </summary>
+            public async void save_Click(object sender, EventArgs e) {
+                if (preview == null) return;
+                save.Enabled = false;
+                status.Text = "正在保存…";
+                var body = window.With("petId", pet.id);
+                body["points"] = inputs.ToDictionary(p => p.Key, p => (int)p.Value.Value);
+                body["revision"] = preview.revision;
+                window.allocationKey = "";
+                if (!await window.Send("allocate", body) && !card.IsDisposed) { status.Text = window.notice.Text; save.Enabled = true; window.allocationKey = key; }
             }
             public void openFood() {
                 window.ShowItems("food", pet.id, null);

@@ -25,6 +25,10 @@
 //        /adventure-review {runId, battleId}  /adventure-buff {runId, buff}
 //        /adventure-wild {runId, wildId, choice accept|release}  /adventure-claim {runId}
 //        /adventure-wild-claim {runId}  /adventure-abandon {runId}
+// Rules worth knowing: a new account gets a starter 栗栗, three eggs (90 min to hatch) and a few
+// items; skipping a replay (canSkipBattle) opens after clearing adventure floor 10; invites close
+// after 10 min, the match queue after 60 s; only the last five battles of each kind stay viewable;
+// adventure floors 8+ are the abyss, far harder than the first seven.
 // Test fixtures: POST /setup/battle/{suite} answers {connection, files}; with --connections DIR
 // every suite is written to DIR/battle/{suite}/battle-test-connection.json (+ battle.json,
 // draw.json, catalog.json, cue-cases.json beside it; DIR/battle/effects holds showcase.json and
@@ -89,7 +93,7 @@ namespace PowerServer {
         public List<List<Pet>> teams = new(); public List<Bout> bouts = new(); public List<Pet> pets = new();
         public List<AccountRef> accounts = new(); public List<Event> events = new(); public AdventureTag adventure;
     }
-    sealed class History { public string id, outcome, opponent, defeatReason, name, quality; public int floor, rounds; public long at, created; }
+    sealed class History { public string id, outcome, opponent, defeatReason, name; public int floor, rounds; public long at, created; }
     sealed class Invite {
         public string id, sender, recipient, status, battleId, petName, species, mode; public long expires; public int level;
         [JsonIgnore] public string ConversationId, MessageId; [JsonIgnore] public List<string> PetIds = new();
@@ -791,7 +795,7 @@ namespace PowerServer {
             if (egg.startedAt <= 0 || now >= egg.readyAt) throw new ApiError(409, "egg_not_active");
             if (Owned(p, itemId) < 1) throw new ApiError(409, "item_required");
             Give(p, itemId, -1);
-            egg.readyAt -= 3600_000L; egg.startedAt -= 0;
+            egg.readyAt -= 3600_000L;
             egg.records.Add(new Cultivation { at = now, phase = EggPhase(egg, now), action = "item", text = "使用孵化加速剂，孵化提前 1 小时", cost = "孵化加速剂 ×1" });
             o["message"] = now >= egg.readyAt ? "孵化完成，可以领取宠物。" : "孵化提前了 1 小时。"; o["eggId"] = egg.id;
         }
@@ -826,7 +830,7 @@ namespace PowerServer {
 
         // ---------- dispatch ----------
         static readonly (string Name, string Art, long Minutes, string[] Base, string[] Bonus)[] TaskPool = {
-            ("采集晨露", "dew", 30, new[] { "exp_snack:2" }, new[] { "exp_snack:2", "growth_fruit:1", "gene_health:1" }),
+            ("采集晨露", "dew", 2, new[] { "exp_snack:2" }, new[] { "exp_snack:2", "growth_fruit:1", "gene_health:1" }),
             ("巡逻林间小道", "forest", 60, new[] { "exp_snack:3", "experience:200" }, new[] { "point_reset:1", "exp_snack:3", "gene_speed:1" }),
             ("探索山洞", "cave", 120, new[] { "exp_feast:1" }, new[] { "gene_attack:1", "hatch_accelerator:1", "growth_fruit:2" }),
             ("护送商队", "caravan", 240, new[] { "exp_feast:1", "experience:600" }, new[] { "skill_reset:1", "gene_defense:1", "exp_feast:1" }),
@@ -837,10 +841,10 @@ namespace PowerServer {
             if (spec == "book") { var s = Skills.Where(x => x.Book).ElementAt(rng.Next(Skills.Count(x => x.Book))); return new Reward { id = "book:" + s.Id + ":1", name = s.Name + "技能书", quantity = 1 }; }
             var parts = spec.Split(':'); return new Reward { id = parts[0], name = ItemName(parts[0]), quantity = int.Parse(parts[1]) };
         }
-        /// <summary>Four tasks a day, chosen and conditioned by the day and the account.</summary>
+        /// <summary>Four tasks a day (a short one first), chosen and conditioned by the day and the account.</summary>
         static List<DispatchTask> Tasks(Player p, int day) {
             var rng = new Random(day * 7919 + p.Id.GetHashCode());
-            return TaskPool.OrderBy(_ => rng.Next()).Take(4).Select((t, n) => new DispatchTask {
+            return TaskPool.Take(1).Concat(TaskPool.Skip(1).OrderBy(_ => rng.Next()).Take(3)).Select((t, n) => new DispatchTask {
                 id = day + "-" + n, name = t.Name, art = t.Art, durationMs = p.DispatchTaskMs ?? t.Minutes * 60_000L,
                 baseRewards = t.Base.Select(x => RewardOf(x, rng)).ToList(), bonusRewards = t.Bonus.Select(x => RewardOf(x, rng)).ToList(),
                 conditions = new List<Condition> {
@@ -1341,7 +1345,8 @@ namespace PowerServer {
                 while (level < LevelCap && xp >= NextExperience(level)) { xp -= NextExperience(level); level++; }
                 reward.levelAfter = level; reward.freePoints = (level - pet.level) * 4;
                 r.adventure.reward = reward; run.lastReward = reward;
-                if (wild ?? (p.WildTaken < WildLimit && run.floor % 3 == 1 && rng.NextDouble() < .6)) {
+                // The first floor always meets a wild pet (while today's take-ins last), every third floor after it sometimes.
+                if (wild ?? (p.WildTaken < WildLimit && run.floor % 3 == 1 && (run.floor == 1 || rng.NextDouble() < .6))) {
                     var sp = Species[rng.Next(Species.Length)];
                     run.wildEncounter = new Wild { wildId = Guid.NewGuid().ToString(), status = "pending", pet = NewPet(rng, sp.Id, rng.NextDouble() < .3 ? "blue" : "white", Math.Max(1, run.floor * 2), "wild") };
                 }
@@ -1485,7 +1490,7 @@ namespace PowerServer {
 
         sealed record Suite(string Name, bool HatchReveal, bool Defeat, Action<Player[], Random, long> Setup);
         static readonly Suite[] Suites = {
-            new("run", true, false, (ps, rng, now) => ReadyEggs(ps[2], rng, now)),
+            new("run", true, false, (ps, rng, now) => { ps[0].Admin = ps[1].Admin = true; ReadyEggs(ps[2], rng, now); }),
             new("performance", false, false, null), new("management", false, false, null), new("batch", false, false, null),
             new("catalog", false, false, null), new("fusion", false, false, null), new("inventory", false, false, null),
             new("hatch", true, false, (ps, rng, now) => ReadyEggs(ps[2], rng, now)),
