@@ -38,6 +38,7 @@ namespace PowerDesktop
             { "garden-fertilizer-wire", a => { GardenFertilizerTests.Wire(a[0]).GetAwaiter().GetResult(); return "PASS: " + a[0]; } },
             { "messenger-session", a => MessengerSessionTests.Run() },
             { "messenger", a => MessengerTests.Run() },
+            { "emoji-picker", a => EmojiPickerTests.Run() },
             { "chat-switch", a => { ChatSwitchTests.Run(); return "PASS: chat switching"; } },
             { "chat-boss", a => ChatBossTests.Run() },
             { "chat-refresh", a => ChatRefreshTests.Run() },

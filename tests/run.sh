@@ -23,7 +23,7 @@ suite() {
   out=$(cd /tmp && HOME=$(mktemp -d) timeout 300 xvfb-run -a mono "$OLDPWD/$exe" --self-test "$@" 2>&1); rc=$?
   result "$1" $rc "$(echo "$out" | grep -m1 -E 'FAIL|Exception' || echo "exit $rc: $(echo "$out" | tail -n 3)")"
 }
-for s in brain hammer-behavior dialogue drag-facing speech sprites renderers garden-main garden-catalog messenger-session messenger chat-switch chat-boss gift-cards chat-battle-invite; do suite $s; done
+for s in brain hammer-behavior dialogue drag-facing speech sprites renderers garden-main garden-catalog messenger-session messenger emoji-picker chat-switch chat-boss gift-cards chat-battle-invite; do suite $s; done
 # The server writes the messenger and battle fixtures once it listens: wait for the last ones.
 for i in $(seq 120); do [ -f "$conn/messenger/group-fixture.json" ] && [ -f "$conn/battle/effects/showcase.json" ] && break; sleep 0.5; done
 # GroupChatTests reads group-fixture.json beside the exe (three friends on the live server).
