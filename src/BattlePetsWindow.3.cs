@@ -14,11 +14,11 @@ namespace PowerDesktop
             StopAdventureCountdown();
             // Any status other than "lost" counts as a win.
             var win = run.status != "lost";
-            // Disposed when the method returns, after ShowDialog.
-            using var dialog = new PowerWindow
+            // Disposed when the method returns, after ShowDialog. The shared dialog type carries
+            // the name adventureRewardDialog and the centred start position.
+            using var dialog = new SharedAdventureRewardDialog
             {
-                Name = "adventureRewardDialog", Text = win ? "恭喜获得" : "本轮探险结束",
-                ClientSize = new Size(510, 470), StartPosition = FormStartPosition.CenterParent
+                Text = win ? "恭喜获得" : "本轮探险结束", ClientSize = new Size(510, 470)
             };
             var title = new Label
             {

@@ -166,7 +166,8 @@ namespace PowerDesktop {
           card.Controls.Add(Label(item.title + " · " + DateTimeOffset.FromUnixTimeMilliseconds(item.created > 0 ? item.created : item.savedAt).LocalDateTime.ToString("MM-dd HH:mm"), 26));
           var row = Row(card);
           Button(row, "播放收藏", () => {
-            try { LoadPlayback(favorites.Read(item.id).result); } catch { notice.Text = "本地战报未能读取，请检查文件。"; }
+            // A local replay opens at once: its art is decoded here, on the click.
+            try { var result = favorites.Read(item.id).result; LoadPlayback(result, BattleArtBundle.Load(result)); } catch { notice.Text = "本地战报未能读取，请检查文件。"; }
           }, true);
           Button(row, "取消收藏", () => {
             try { favorites.Remove(item.id); Render(); } catch { notice.Text = "取消收藏失败，请检查本地目录权限。"; }

@@ -146,15 +146,20 @@ namespace PowerDesktop {
             }
         }
 
-        private async void LoadPlayback(BattleResult result) {
-            if (loadingPlayback) return;
+        /// <summary>
+        /// Plays a replay. Art decoded already (a local favourite, read from disk on the click) is
+        /// used as it is, so the playback is shown before this returns; otherwise the art is
+        /// decoded off the UI thread first.
+        /// </summary>
+        private async void LoadPlayback(BattleResult result, BattleArtBundle ready = null) {
+            if (loadingPlayback) { if (ready != null) ready.Dispose(); return; }
             // Wrapping is harmless because generations are only compared for equality.
             int version = unchecked(++playbackGeneration);
             loadingPlayback = true;
             notice.Text = "正在准备战斗…";
-            BattleArtBundle art = null;
+            BattleArtBundle art = ready;
             try {
-                art = await BattleArtBundle.LoadAsync(result, () => Current && version == playbackGeneration);
+                if (art == null) art = await BattleArtBundle.LoadAsync(result, () => Current && version == playbackGeneration);
                 if (art == null) return;
                 loadingPlayback = false;
                 if (playback != null) {

@@ -630,6 +630,8 @@ namespace PowerDesktop
             b.Join.Visible = poker && !item.Mine;
             if (!battle) b.BattleAccept.Visible = b.BattleReject.Visible = false;
             b.Battle = item.Battle;
+            // A battle card is named by its invite id, so it can be found again (and tested).
+            b.Box.Name = battle ? item.Battle.id : "";
             if (battle)
             {
                 MailBattleInvite invite = item.Battle;
@@ -834,6 +836,11 @@ string meta = item.System ? "" : stamp + (item.Mine ? "  " + item.Status : ""); 
                     if (state.outcome == null || !state.outcome.TryGetValue("battleId", out object id) || string.IsNullOrEmpty(Convert.ToString(id))) throw new InvalidOperationException("Missing battle result");
                     if (BattleViewRequested != null) BattleViewRequested(Convert.ToString(id));
                 }
+                // The server has rewritten the invite card (rejected, or accepted with its battle):
+                // it is pulled now, so this card stops offering an answer without waiting for the
+                // next sync pass. A failed pull leaves that to the next pass.
+                try { await client.SyncOnce(); } catch (Exception) { }
+                if (!IsDisposed && client.Snapshot().accountId == account && conversation == target) RefreshMail();
             }
             catch (Exception x)
             {

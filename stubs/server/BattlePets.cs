@@ -334,6 +334,7 @@ namespace PowerServer {
         internal static readonly ItemInfo[] Items = {
             new("exp_snack", "宠物口粮", "experience", 120, "喂给宠物，获得 120 点经验。"),
             new("exp_feast", "营养大餐", "experience", 1000, "喂给宠物，获得 1000 点经验。"),
+            new("growth_food", "养成口粮", "experience", 300, "喂给宠物，获得 300 点经验。"),
             new("gene_health", "基因药·体质", "aptitude", 30, "永久提升体质资质，每年可用 30 次。"),
             new("gene_magic", "基因药·法力", "aptitude", 30, "永久提升法力资质，每年可用 30 次。"),
             new("gene_attack", "基因药·攻击", "aptitude", 30, "永久提升攻击资质，每年可用 30 次。"),
@@ -795,7 +796,9 @@ namespace PowerServer {
             if (egg.startedAt <= 0 || now >= egg.readyAt) throw new ApiError(409, "egg_not_active");
             if (Owned(p, itemId) < 1) throw new ApiError(409, "item_required");
             Give(p, itemId, -1);
-            egg.readyAt -= 3600_000L;
+            // An hour of incubation passes: the timeline (the phases' origin) moves with readyAt,
+            // as the client projects it before asking to confirm a skipped phase.
+            egg.readyAt -= 3600_000L; egg.timelineStartedAt = (egg.timelineStartedAt > 0 ? egg.timelineStartedAt : egg.startedAt) - 3600_000L;
             egg.records.Add(new Cultivation { at = now, phase = EggPhase(egg, now), action = "item", text = "使用孵化加速剂，孵化提前 1 小时", cost = "孵化加速剂 ×1" });
             o["message"] = now >= egg.readyAt ? "孵化完成，可以领取宠物。" : "孵化提前了 1 小时。"; o["eggId"] = egg.id;
         }
@@ -1491,8 +1494,21 @@ namespace PowerServer {
         sealed record Suite(string Name, bool HatchReveal, bool Defeat, Action<Player[], Random, long> Setup);
         static readonly Suite[] Suites = {
             new("run", true, false, (ps, rng, now) => { ps[0].Admin = ps[1].Admin = true; ReadyEggs(ps[2], rng, now); }),
-            new("performance", false, false, null), new("management", false, false, null), new("batch", false, false, null),
-            new("catalog", false, false, null), new("fusion", false, false, null), new("inventory", false, false, null),
+            new("performance", false, false, null), new("management", false, false, null),
+            // RunBatch feeds five growth_food, uses five then up to seven more gene_attack (12 in
+            // stock) and ends on point_reset, which needs points allocated on the selected pet.
+            new("batch", false, false, (ps, rng, now) => {
+                var p = ps[0]; p.Inventory["growth_food"] = 20; p.Inventory["gene_attack"] = 12;
+                Allot(p.Pets.First(x => x.id == p.Selected), 8);
+            }),
+            new("catalog", false, false, null),
+            // RunFusion ends with one click of the accelerator on the incubating egg: this phase's
+            // cultivation is spent, so the hour it skips loses none and the window asks nothing.
+            new("fusion", false, false, (ps, rng, now) => {
+                var egg = ps[0].Eggs.First(e => e.startedAt > 0);
+                egg.UsedPhase = EggPhase(egg, now); foreach (var op in Operations) egg.used[op.Id] = OpsPerPhase;
+            }),
+            new("inventory", false, false, null),
             new("hatch", true, false, (ps, rng, now) => ReadyEggs(ps[2], rng, now)),
             new("controls", false, false, null),
             new("wheel", false, false, null),
