@@ -199,9 +199,6 @@ namespace PowerDesktop
 						new WindowsFormsSynchronizationContext());
 						Button button = All(wheel).OfType<Button>().First(
 							b => b.Name == "petWheelSpin");
-						// The button stays disabled while the window loads and while the previous
-						// spin turns; a click before then would be ignored.
-						Pump(delegate { return button.Enabled; });
 						button.PerformClick();
 						int count = i + 1;
 						Pump(delegate

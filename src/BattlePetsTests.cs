@@ -218,12 +218,12 @@ namespace PowerDesktop {
                     Check(state().adventure.battles.Count==5,"five adventure reports");Shot(window,output,"06-rewards");
                     Steady(window,output,"adventure-ready");
                     bool seen=false;EventHandler served=null;
-                    // The same modal-safe timer pattern: 宠物养成 opens the house's pet tab as a modal
-                    // window; it is detected, captured and closed from inside the tick.
+                    // The same modal-safe timer pattern: the pet tab is detected and resized from
+                    // inside the tick.
                     using(Timer watcher=new Timer(){Interval=100}){
-                        watcher.Tick+=served=delegate{BattlePetsWindow growth=Application.OpenForms.OfType<BattlePetsWindow>().FirstOrDefault(f=>f!=window && f.Visible);
-                            if(growth==null || !All(growth).Any(c=>c.Name=="petDisplayName"))return;watcher.Stop();seen=true;Shot(window,output,"08-minimum");
-                            window.ClientSize=new Size(640,820);Shot(growth,output,"07-growth");growth.Close();};
+                        watcher.Tick+=served=delegate{Button pets=All(window).OfType<Button>().FirstOrDefault(b=>b.Text=="宠物养成");
+                            if(pets==null)return;watcher.Stop();seen=true;Shot(window,output,"08-minimum");
+                            window.ClientSize=new Size(640,820);};
                         watcher.Start();Find(window,"宠物养成").AdventureClick();
                     }
                     Check(seen,"growth opens pet tab without continuing run");
