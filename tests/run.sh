@@ -28,7 +28,7 @@ for s in brain hammer-behavior dialogue drag-facing speech sprites renderers gar
 for i in $(seq 120); do [ -f "$conn/messenger/group-fixture.json" ] && [ -f "$conn/battle/effects/showcase.json" ] && break; sleep 0.5; done
 # GroupChatTests reads group-fixture.json beside the exe (three friends on the live server).
 cp "$conn/messenger/group-fixture.json" out/PowerDesktop/ && suite group-chat
-for s in management hatch catalog controls performance dispatch kof cues wild; do
+for s in run management hatch batch catalog fusion controls performance dispatch kof cues wild; do
   BATTLE_TEST_CONNECTION="$conn/battle/$s/battle-test-connection.json" suite battle-$s
 done
 BATTLE_FX_TEST_ROOT="$conn/battle/effects" suite battle-effects
