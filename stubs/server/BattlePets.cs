@@ -737,7 +737,9 @@ namespace PowerServer {
             e.phase = EggPhase(e, now);
             if (e.UsedPhase != e.phase) { e.used.Clear(); e.UsedPhase = e.phase; }
             bool ready = e.startedAt > 0 && now >= e.readyAt;
-            e.qualityProgress = e.startedAt <= 0 ? 0 : (int)Math.Min(100, 100.0 * (now - e.startedAt) / Math.Max(1, e.readyAt - e.startedAt));
+            // Progress toward the preview's goal (the client shows 品质进度 n / goal): the cultivation
+            // done so far, not elapsed time, so an idle egg's state stays the same between polls.
+            e.qualityProgress = Math.Min(Phases * OpsPerPhase, e.records.Count(r => r.action == "care" || r.action == "warm"));
             var sp = SpeciesOf(e.Species);
             e.preview = new EggPreview {
                 goal = Phases * OpsPerPhase, tendency = sp.Bias, growth = $"+{e.care:0.000}", skill = string.Join("、", sp.Required.Select(SkillName)),
