@@ -74,8 +74,9 @@ static class MessengerMedia {
         for(int i=0;i<Ids.Length;i++){string id=Ids[i];Bitmap source=Sticker(id);Button b=new PowerButton{Width=76,Height=86,Image=source,ImageAlign=ContentAlignment.TopCenter,Text=Names[i],TextAlign=ContentAlignment.BottomCenter,Margin=new Padding(3)};Bitmap thumb=new Bitmap(source,58,58);source.Dispose();b.Image=thumb;b.Disposed+=delegate{thumb.Dispose();};b.Click+=delegate{if(picked||popup.IsDisposed||!popup.Visible)return;picked=true;popup.Close();selected(id);};panel.Controls.Add(b);}
         popup.Items.Add(new ToolStripControlHost(panel){Margin=Padding.Empty,Padding=Padding.Empty,AutoSize=false,Size=panel.Size});
         // Disposal is queued with BeginInvoke so it runs after the Closed handler returns;
-        // releaseQueued stops a second close from queuing it again.
-        popup.Closed+=delegate{if(releaseQueued||popup.IsDisposed||popup.Disposing)return;releaseQueued=true;popup.BeginInvoke(new Action(popup.Dispose));};
+        // releaseQueued stops a second close from queuing it again. Mono's Close keeps the popup as
+        // the keyboard capture, and a key after disposal would then crash its message loop.
+        popup.Closed+=delegate{if(releaseQueued||popup.IsDisposed||popup.Disposing)return;releaseQueued=true;if(Type.GetType("Mono.Runtime")!=null)typeof(ToolStrip).GetProperty("KeyboardActive",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).SetValue(popup,false,null);popup.BeginInvoke(new Action(popup.Dispose));};
         try{popup.Show(anchor,new Point(0,-panel.Height-8));return popup;}catch{popup.Dispose();throw;}
     }
     internal static void View(Control owner,Image image){

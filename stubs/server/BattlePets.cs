@@ -122,7 +122,7 @@ namespace PowerServer {
         public List<string> Battles = new(); public int Highest, AdventureDay, RunsToday, WildTaken, WheelDay, DispatchDay;
         public Run Run; public List<string> AdventureBattles = new(); public List<WheelSpin> Spins = new();
         public List<DispatchTask> Tasks = new(); public List<DispatchJob> Jobs = new(); public List<Receipt> Receipts = new();
-        public int MaxTeams = 2; public long? DispatchTaskMs; public bool Admin;
+        public int MaxTeams = 2; public long? DispatchTaskMs; public bool Admin; public Dictionary<string, object> LastOutcome;
         public readonly RequestLog<Dictionary<string, object>> Log = new();
     }
 
@@ -138,7 +138,7 @@ namespace PowerServer {
 
         // ---------- routes ----------
         public static void Map(WebApplication app, string connections = null) {
-            app.MapGet("/v1/battle-pets", (HttpContext c) => Read(c, p => StateView(p, null)));
+            app.MapGet("/v1/battle-pets", (HttpContext c) => Read(c, p => StateView(p, p.LastOutcome)));
             app.MapGet("/v1/battle-pets/catalog", (HttpContext c) => Read(c, p => CatalogView()));
             app.MapGet("/v1/battle-pets/preparation", (HttpContext c) => Read(c, Preparation));
             app.MapGet("/v1/battle-pets/battles/{id}", (HttpContext c, string id) => Read(c, p => Battle(p, id, false)));
@@ -159,6 +159,7 @@ namespace PowerServer {
                             outcome = Run(p, action, body, requestId, now);
                             p.Log.Add(requestId, fingerprint, outcome);
                         }
+                        p.LastOutcome = outcome;
                         reply = JsonSerializer.Serialize(StateView(p, outcome), Api.Json);
                     }
                 }
