@@ -63,7 +63,7 @@ namespace PowerDesktop
         string logKey = "";
         long eventId;
         PokerSnapshot state;
-        string joinId = "", friendKey = "", pendingNote = "", holeSig = "", boardSig = "";
+        string joinId = "", friendKey = "", pendingNote = "", pollError = "", holeSig = "", boardSig = "";
         int received, raiseShown = -1, lastSb = 1, ticks;
         int epoch, lastPing = -1, holeTick, boardTick, boardBefore;
         bool acting, polling, leaving, left;
@@ -403,6 +403,7 @@ namespace PowerDesktop
                 return;
             }
             joinId = "";
+            errorLabel.Text = "";
             Bind();
         }
 
@@ -419,6 +420,7 @@ namespace PowerDesktop
             // Auto-ready is switched off while an invite is being considered.
             autoReady.Checked = false;
             joinId = tableId;
+            errorLabel.Text = "";
             joinTitle.Text = "好友牌桌，盲注 " + smallBlind + "/" + bigBlind + "。";
             joinBuy.Text = (bigBlind * 20).ToString();
             joinRange.Text = "买入 " + (bigBlind * 20) + " 到 " + (bigBlind * 100) + "。";
@@ -536,7 +538,7 @@ namespace PowerDesktop
                         return;
                     }
                     lastPing = measured;
-                    Apply(next);
+                    Apply(next, true);
                 });
             } catch (Exception ex) {
                 string message = ex.Message;
@@ -546,7 +548,7 @@ namespace PowerDesktop
                         return;
                     }
                     errorLabel.ForeColor = PowerTheme.Accent;
-                    errorLabel.Text = message;
+                    errorLabel.Text = pollError = message;
                 });
             }
         }
@@ -567,7 +569,7 @@ namespace PowerDesktop
             }
         }
 
-        void Apply(PokerSnapshot next)
+        void Apply(PokerSnapshot next, bool polled = false)
         {
             if (next == null) {
                 return;
@@ -597,9 +599,12 @@ namespace PowerDesktop
                 joinId = "";
             }
             // A success note from Send is shown in muted colour. Without one, the label is set to
-            // empty, which also clears an earlier error.
-            errorLabel.ForeColor = pendingNote.Length > 0 ? PowerTheme.Muted : PowerTheme.Accent;
-            errorLabel.Text = pendingNote;
+            // empty, which also clears an earlier error. A poll clears only an error of a failed
+            // poll, so an action's error or note stays until the next action.
+            if (!polled || errorLabel.Text == pollError) {
+                errorLabel.ForeColor = pendingNote.Length > 0 ? PowerTheme.Muted : PowerTheme.Accent;
+                errorLabel.Text = pendingNote;
+            }
             pendingNote = "";
             Bind();
             felt.Invalidate();
