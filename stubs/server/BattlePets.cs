@@ -425,11 +425,13 @@ namespace PowerServer {
             pet.allocationRevision = Revision(); Compute(pet);
         }
 
-        static GenePreview Gene(Pet pet, string item, long now) {
-            var info = ItemOf(item); string stat = item["gene_".Length..];
+        static GenePreview Gene(Pet pet, string item, long now, int quantity = 1) {
+            var info = ItemOf(item);
+            if (info.Effect == "growth") { double gcap = GrowthCap(SpeciesOf(pet.species)), gain = Math.Max(0, Math.Round(Math.Min(gcap, pet.growth + info.Amount / 1000.0 * quantity), 3) - pet.growth); return new GenePreview { name = info.Name, stat = "growth", blocked = pet.growth >= gcap ? "growth_capped" : "", current = pet.growth, cap = gcap, minGain = gain, maxGain = gain, afterMin = pet.growth + gain, afterMax = pet.growth + gain }; }
+            string stat = item["gene_".Length..];
             var cap = Caps(SpeciesOf(pet.species))[stat]; int current = pet.aptitudes[stat];
             int year = YearOf(now), used = pet.GeneUses.GetValueOrDefault(year);
-            double min = Math.Min(10, cap - current), max = Math.Min(info.Amount, cap - current);
+            double min = Math.Min(10 * quantity, cap - current), max = Math.Min(info.Amount * quantity, cap - current);
             string blocked = used >= GeneLimit ? "gene_limit" : current >= cap ? "aptitude_capped" : "";
             long resetAt = new DateTimeOffset(year + 1, 1, 1, 0, 0, 0, TimeSpan.FromHours(8)).ToUnixTimeMilliseconds();
             return new GenePreview { name = info.Name, stat = stat, blocked = blocked, current = current, cap = cap, minGain = Math.Max(0, min), maxGain = Math.Max(0, max), afterMin = current + Math.Max(0, min), afterMax = current + Math.Max(0, max), used = used, limit = GeneLimit, remaining = GeneLimit - used, year = year, resetAt = resetAt };
@@ -437,7 +439,7 @@ namespace PowerServer {
 
         /// <summary>The pet as the client sees it, with the gene previews of the genes the player holds.</summary>
         static Pet View(Player p, Pet pet, long now) {
-            pet.genePreviews = Items.Where(i => i.Effect == "aptitude" && Owned(p, i.Id) > 0).ToDictionary(i => i.Id, i => Gene(pet, i.Id, now));
+            pet.genePreviews = Items.Where(i => (i.Effect == "aptitude" || i.Effect == "growth") && Owned(p, i.Id) > 0).ToDictionary(i => i.Id, i => Gene(pet, i.Id, now));
             return pet;
         }
     }
@@ -599,7 +601,7 @@ namespace PowerServer {
             return new {
                 itemId, quantity, maxQuantity = string.IsNullOrEmpty(blocked) ? max : 0, experience = info.Effect == "experience" ? info.Amount * quantity : 0,
                 levelBefore = pet.level, levelAfter, blocked,
-                gene = info.Effect == "aptitude" ? Gene(pet, itemId, now) : null,
+                gene = info.Effect == "aptitude" || info.Effect == "growth" ? Gene(pet, itemId, now, quantity) : null,
                 reset = info.Effect == "skillReset" ? new {
                     revision = ResetRevision(pet), origin = "baby", level = 0, growthMin = 1.0, growthMax = Math.Round(Math.Min(GrowthCap(sp), 1.18), 3),
                     aptitudeRanges = AptKeys.Select((k, i) => (k, new[] { (int)(sp.Apt[i] * .86), Math.Min(Caps(sp)[k], (int)(sp.Apt[i] * 1.15)) })).ToDictionary(x => x.k, x => x.Item2),
