@@ -1282,12 +1282,12 @@ namespace PowerServer {
         // ---------- the adventure: 100 floors, a boss every 5, buffs, rewards, wild pets ----------
         const int Floors = 100, StackCap = 999;
         static readonly Buff[] BuffPool = {
-            new() { id = "might", name = "力量祝福", category = "攻击", description = "本轮探险中攻击提高 8%", icon = "sharpen", amount = .08 },
-            new() { id = "bulwark", name = "守护祝福", category = "防御", description = "本轮探险中防御提高 8%", icon = "iron_skin", amount = .08 },
-            new() { id = "haste", name = "迅捷祝福", category = "速度", description = "本轮探险中速度提高 8%", icon = "swift", amount = .08 },
-            new() { id = "vigor", name = "生命祝福", category = "气血", description = "本轮探险中气血提高 8%", icon = "vitality", amount = .08 },
-            new() { id = "insight", name = "智慧祝福", category = "法术", description = "本轮探险中灵力提高 8%", icon = "wisdom", amount = .08 },
-            new() { id = "fortune", name = "幸运祝福", category = "幸运", description = "本轮探险中全属性提高 5%", icon = "lucky", amount = .05 },
+            new() { id = "might", name = "力量祝福", category = "攻击", description = "本轮探险中攻击提高", icon = "sharpen", amount = .08 },
+            new() { id = "bulwark", name = "守护祝福", category = "防御", description = "本轮探险中防御提高", icon = "iron_skin", amount = .08 },
+            new() { id = "haste", name = "迅捷祝福", category = "速度", description = "本轮探险中速度提高", icon = "swift", amount = .08 },
+            new() { id = "vigor", name = "生命祝福", category = "气血", description = "本轮探险中气血提高", icon = "vitality", amount = .08 },
+            new() { id = "insight", name = "智慧祝福", category = "法术", description = "本轮探险中灵力提高", icon = "wisdom", amount = .08 },
+            new() { id = "fortune", name = "幸运祝福", category = "幸运", description = "本轮探险中全属性提高", icon = "lucky", amount = .05 },
         };
 
         static Run OwnRun(Player p, JsonObject body) {
@@ -1373,6 +1373,8 @@ namespace PowerServer {
         }
         static void AdventureReview(Player p, JsonObject body, Dictionary<string, object> o, long now) {
             var run = OwnRun(p, body);
+            // The client reviews a lost floor when its replay ends and again on 返回对战: the repeat is answered as done.
+            if (run.status == "lost" && run.phase == "ended" && run.battleId == Api.Str(body, "battleId")) { o["message"] = "挑战失败 · 第 " + run.floor + " 层"; return; }
             if (run.phase != "battle" || run.battleId != Api.Str(body, "battleId")) throw new ApiError(409, "adventure_changed");
             if (!run.Won) {
                 run.phase = "ended"; run.endedAt = now; run.finalBuffs = run.buffs.ToList();
