@@ -126,7 +126,9 @@ namespace PowerServer {
         }
         static GardenAccount New(string id, GardenStart start) =>
             gardens[id] = new GardenAccount { Id = id, Wallet = start.Wallet, Experience = start.Experience, Growth = start.GrowthSeconds, Stock = new(start.Stock), Day = DayOf(Api.Now()) };
-        internal static GardenAccount For(string id) => gardens.TryGetValue(id, out var g) ? g : New(id, Starts["player"]);
+        /// <summary>--garden-growth: the growth time of the gardens that accounts get on first use.</summary>
+        internal static int? Growth;
+        internal static GardenAccount For(string id) => gardens.TryGetValue(id, out var g) ? g : New(id, Starts["player"] with { GrowthSeconds = Growth });
 
         static Outcome Run(GardenAccount g, string[] path, JsonObject body, string requestId, long now) => path switch {
             ["plant"] => Plant(g, body, now),

@@ -5,6 +5,7 @@
 //
 //   dotnet run --project stubs/server -- [--http-port 7080] [--https-port 7443]
 //                                        [--cert-dir stubs/server/.cert] [--connections DIR]
+//                                        [--garden-growth SECONDS]  (a new account's crops ripen in SECONDS)
 //
 // Both ports bind 127.0.0.1 only: HTTPS for the programs (certificate from setup.sh), plain HTTP for
 // the test fixtures whose transports demand http://127.0.0.1:PORT/. With --connections the areas
@@ -49,6 +50,7 @@ app.Use(async (context, next) => {
     catch (ApiError e) { await Api.Write(context, e.Status, new { code = e.Code }); }
     catch (JsonException) { await Api.Write(context, 400, new { code = "invalid_request" }); }
 });
+if (options.TryGetValue("garden-growth", out var growth)) Garden.Growth = int.Parse(growth);
 Garden.Map(app);
 Messenger.Map(app, options.GetValueOrDefault("connections"));
 BattlePets.Map(app, options.GetValueOrDefault("connections"));
