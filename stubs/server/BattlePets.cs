@@ -152,13 +152,8 @@ namespace PowerServer {
                     var p = For(account); long now = Api.Now(); Roll(p, now);
                     if (action is "allocation-preview" or "feed-preview") reply = JsonSerializer.Serialize(action == "feed-preview" ? FeedPreview(p, body) : AllocationPreview(p, body), Api.Json);
                     else {
-                        string requestId = Api.Str(body, "requestId");
-                        if (string.IsNullOrEmpty(requestId)) throw new ApiError(400, "request_id_required");
-                        string fingerprint = action + "\n" + Api.Canonical(body);
-                        if (!p.Log.TryReplay(requestId, fingerprint, out var outcome)) {
-                            outcome = Run(p, action, body, requestId, now);
-                            p.Log.Add(requestId, fingerprint, outcome);
-                        }
+                        string requestId = Api.RequestId(body);
+                        var outcome = p.Log.Once(requestId, action + "\n" + Api.Canonical(body), () => Run(p, action, body, requestId, now));
                         p.LastOutcome = outcome;
                         reply = JsonSerializer.Serialize(StateView(p, outcome), Api.Json);
                     }

@@ -90,18 +90,17 @@ namespace PowerServer {
             app.MapPost("/v1/garden/{**path}", async (HttpContext c, string path) => {
                 string account = Accounts.Require(c);
                 var body = await Api.Body(c);
-                string requestId = Api.Str(body, "requestId");
-                if (string.IsNullOrEmpty(requestId)) throw new ApiError(400, "request_id_required");
+                string requestId = Api.RequestId(body);
                 string reply;
                 lock (Gate) {
                     var g = For(account); long now = Api.Now(); Roll(g, now);
-                    string fingerprint = path + "\n" + Api.Canonical(body);
-                    if (!g.Log.TryReplay(requestId, fingerprint, out var outcome)) {
-                        outcome = Run(g, path.Split('/'), body, requestId, now);
-                        g.Revision++; g.Log.Add(requestId, fingerprint, outcome);
+                    var outcome = g.Log.Once(requestId, path + "\n" + Api.Canonical(body), () => {
+                        var first = Run(g, path.Split('/'), body, requestId, now);
+                        g.Revision++;
                         int eaten = g.Crops.Count(x => x.Status == "eaten");
                         if (eaten > KeptEaten) g.Crops.RemoveAll(x => x.Status == "eaten" && eaten-- > KeptEaten);
-                    }
+                        return first;
+                    });
                     reply = Reply(g, now, outcome);
                 }
                 await Api.Write(c, 200, reply);

@@ -580,8 +580,7 @@ namespace PowerServer {
         static string Who(Conversation g, Account a) => SenderName(g, a.Id);
 
         static object CreateGroup(Account a, JsonObject body) {
-            string requestId = Api.Str(body, "requestId");
-            if (string.IsNullOrEmpty(requestId)) throw new ApiError(400, "request_id_required");
+            string requestId = Api.RequestId(body);
             string fingerprint = "create\n" + Api.Canonical(body);
             if (a.Creates.TryReplay(requestId, fingerprint, out string done)) return GroupOf(a, conversations[done]);
             var members = Ids(body, "members").Where(id => id != a.Id).Select(id => Friend(a, id)).ToList();
@@ -601,8 +600,7 @@ namespace PowerServer {
         /// leave. A requestId seen before (same body) answers the group as it is now.</summary>
         static object GroupAction(Account a, Conversation g, JsonObject body) {
             if (g.Kind != "group" || !g.Members.TryGetValue(a.Id, out var me)) throw new ApiError(404, "group_not_found");
-            string requestId = Api.Str(body, "requestId"), action = Api.Str(body, "action");
-            if (string.IsNullOrEmpty(requestId)) throw new ApiError(400, "request_id_required");
+            string requestId = Api.RequestId(body), action = Api.Str(body, "action");
             string key = a.Id + "\n" + requestId, fingerprint = Api.Canonical(body);
             if (g.Log.TryReplay(key, fingerprint, out _)) return GroupOf(a, g);
             if (g.Closed) throw new ApiError(409, "group_closed");

@@ -72,18 +72,13 @@ namespace PowerServer {
             app.MapPost("/v1/poker/{**path}", async (HttpContext c, string path) => {
                 string account = Accounts.Require(c);
                 var body = await Api.Body(c);
-                string requestId = Api.Str(body, "requestId");
-                if (string.IsNullOrEmpty(requestId)) throw new ApiError(400, "request_id_required");
+                string requestId = Api.RequestId(body);
                 string reply;
                 lock (Gate) {
                     long now = Api.Now();
                     foreach (var t in tables.Values.ToArray()) Advance(t, now);
                     var log = logs.TryGetValue(account, out var l) ? l : logs[account] = new RequestLog<bool>();
-                    string fingerprint = path + "\n" + Api.Canonical(body);
-                    if (!log.TryReplay(requestId, fingerprint, out _)) {
-                        Run(account, path.Split('/'), body, now);
-                        log.Add(requestId, fingerprint, true);
-                    }
+                    log.Once(requestId, path + "\n" + Api.Canonical(body), () => { Run(account, path.Split('/'), body, now); return true; });
                     reply = Snapshot(account, now);
                 }
                 await Api.Write(c, 200, reply);

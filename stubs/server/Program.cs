@@ -106,6 +106,11 @@ namespace PowerServer {
             result = first.Result; return true;
         }
         public void Add(string requestId, string fingerprint, T result) => done[requestId] = (fingerprint, result);
+        /// <summary>The first result for this id (run once and kept), or its replay.</summary>
+        public T Once(string requestId, string fingerprint, Func<T> run) {
+            if (TryReplay(requestId, fingerprint, out var result)) return result;
+            result = run(); Add(requestId, fingerprint, result); return result;
+        }
     }
 
     static class Api {
@@ -125,6 +130,12 @@ namespace PowerServer {
         }
         /// <summary>A member by any of its names, case-insensitive (the clients' serializer is).</summary>
         static JsonNode Get(JsonObject o, string[] names) => o.FirstOrDefault(p => names.Any(n => string.Equals(p.Key, n, StringComparison.OrdinalIgnoreCase))).Value;
+        /// <summary>The body's requestId, which every mutating request must carry.</summary>
+        public static string RequestId(JsonObject body) {
+            string id = Str(body, "requestId");
+            if (string.IsNullOrEmpty(id)) throw new ApiError(400, "request_id_required");
+            return id;
+        }
         public static string Str(JsonObject o, params string[] names) {
             var v = Get(o, names) as JsonValue;
             return v == null ? null : v.TryGetValue(out string s) ? s : v.ToJsonString();
