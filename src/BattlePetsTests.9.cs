@@ -17,6 +17,10 @@ internal static partial class BattlePetsTests
         /// </summary>
         public bool Invoke() { return !All(cmf.w).OfType<BattlePlayback>().Any() && cme.state().adventure.run.cleared >= n; }
     }
+    private sealed partial class gm { public gk cmf; public gk cme; public int n; }
+    private sealed class gl { public bool seen; }
+    private sealed class gk { public BattlePetsWindow w; public Func<BattleState> state; }
+    private sealed class gj { public string output; }
 
     private sealed class GeneItemCheck
     {
