@@ -49,7 +49,7 @@ namespace PowerDesktop {
       Shot(battle,cueOutput,c+"-impact");
       BattleSkillLog log=All(play).OfType<BattleSkillLog>().Single();
       Check(log.RenderedIconCount>0,"log contains rendered skill icons"); Check(log.Text.Contains(impact.cues[0].name),"log names the real skill");
-      int cast=result.events.FindIndex(e=>e.type=="cast" && e.cues.Any(v=>v.phase=="before"));
+      int cast=result.events.FindIndex(e=>e.type=="cast" && e.cues!=null && e.cues.Any(v=>v.phase=="before"));
       if(cast>=0){
        play.PreviewAt(cast,200);
        Shot(battle,cueOutput,c+"-windup");

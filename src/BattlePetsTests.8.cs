@@ -167,7 +167,7 @@ namespace PowerDesktop {
   /// Start events never count, even when they carry an impact cue.
   /// </summary>
   static bool HasImpactCue(BattleEvent e){return e.cues!=null && e.cues.Any(c=>c.phase=="impact") && e.type!="start";}
-  static bool IsCastWithBeforeCue(BattleEvent e){return e.type=="cast" && e.cues.Any(c=>c.phase=="before");}
+  static bool IsCastWithBeforeCue(BattleEvent e){return e.type=="cast" && e.cues!=null && e.cues.Any(c=>c.phase=="before");}
   static bool HasStatuses(BattleEvent e){return e.state.Any(v=>v.statuses!=null && v.statuses.Count>0);}
   static bool IsNeurotoxin(BattleSkill s){return s.id=="neurotoxin";}
   static int SkillTier(BattleSkill s){return s.tier;}
