@@ -81,6 +81,7 @@ internal sealed class MessengerSession : IDisposable {
   server=MessengerClient.NormalizeServer(server);username=username.Trim();
   if(string.IsNullOrWhiteSpace(username)||username.Length>64||string.IsNullOrEmpty(password)||password.Length>1024)throw new ArgumentException("请输入账号和密码。");
   await transition.WaitAsync().ConfigureAwait(false);
+  MessengerClient previous=null;
   try{
    MailAuthResult result=null;
    if(disposed)throw new ObjectDisposedException("MessengerSession");
@@ -88,7 +89,7 @@ internal sealed class MessengerSession : IDisposable {
    lifetime.Token.ThrowIfCancellationRequested();
    if(result==null||result.account==null||result.device==null||string.IsNullOrEmpty(result.account.id)||string.IsNullOrEmpty(result.account.username)||string.IsNullOrEmpty(result.account.friendCode)||string.IsNullOrEmpty(result.deviceToken))throw new InvalidDataException("登录响应不完整，请重试登录。");
    string key=ProfileKey(server,result.account.id),directory=ProfileDirectory(key);
-   var previous=Current;
+   previous=Current;
    if(previous!=null){
     // Unhook and stop the old client before opening the next store, so its late events never reach
     // Changed.
@@ -113,6 +114,10 @@ internal sealed class MessengerSession : IDisposable {
    }catch{next.Dispose();throw;}
    next.Changed+=Notify;
    if(previous!=null)previous.Dispose();error="未登录";if(started)next.Start();Notify();
+  }catch{
+   // A stopped client cannot start again, so one on the same profile takes its place.
+   if(previous!=null){var again=NewClient(previous.ProfileDirectory);bool restore;lock(gate){restore=!disposed&&client==previous;if(restore)client=again;}if(restore){again.Changed+=Notify;previous.Dispose();if(started)again.Start();Notify();}else again.Dispose();}
+   throw;
   }finally{
    password=null;
    transition.Release();

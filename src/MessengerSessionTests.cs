@@ -163,6 +163,14 @@ namespace PowerDesktop
                 MailCode issued = await session.Current.FriendCode();
                 MailCode code = issued;
                 Check(code.code == "FIXED-alpha", "permanent code GET");
+
+                // gamma's folder holds another account's mailbox, so the switch is refused after
+                // alpha's client was stopped; alpha must still answer.
+                new MessengerStore(Path.Combine(directory, "accounts", MessengerSession.ProfileKey("https://test.invalid", "test-account-gamma"))).Change(delegate (MailState s) { s.accountId = "test-account-other"; });
+                bool mismatched = false;
+                try { await session.Login("https://test.invalid", "gamma", "fake-test-password"); }
+                catch (InvalidDataException) { mismatched = true; }
+                Check(mismatched && (await session.Current.FriendCode()).code == "FIXED-alpha", "refused switch keeps the current account working");
             }
 
             using (MessengerSession restarted = new MessengerSession(directory, fake.Transport))
