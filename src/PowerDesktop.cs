@@ -166,7 +166,7 @@ internal static string Roster(BattleResult r,BattleEvent e,int side)
 {
 // Side 1's future names show as "？". The current fighter gets " · 出战". Earlier fighters, and the
 // current one if it withdrew at the result, get " ×".
-var at=e.fighters[side];return string.Join("  ",r.teams[side].Select((p,n)=>(n+1)+" "+(side==1&&n>at?"？":p.name)+(n>=at&&(e.type!="result"||!e.retired[side]||n!=at)?(n==at?" · 出战":""):" ×")));
+var at=e.fighters[side];return string.Join("  ",r.teams[side].Select((p,n)=>(n+1)+" "+(side==1&&n>at?"？":p.name)+(n>=at&&(e.type!="result"||e.retired==null||!e.retired[side]||n!=at)?(n==at?" · 出战":""):" ×")));
 }
 }
 }
