@@ -10,21 +10,21 @@ namespace PowerDesktop;
 
 internal static partial class BattlePetsTests
 {
-    private sealed partial class gm
+    private sealed partial class AdventureClearedCheck
     {
         /// <summary>
         /// True only once no BattlePlayback remains and cleared has reached n.
         /// </summary>
-        public bool Invoke() { return !All(cmf.w).OfType<BattlePlayback>().Any() && cme.state().adventure.run.cleared >= n; }
+        public bool Invoke() { return !All(ui.w).OfType<BattlePlayback>().Any() && battle.state().adventure.run.cleared >= n; }
     }
-    private sealed partial class gm { public gk cmf; public gk cme; public int n; }
-    private sealed class gl { public bool seen; }
-    private sealed class gk { public BattlePetsWindow w; public Func<BattleState> state; }
-    private sealed class gj { public string output; }
+    private sealed partial class AdventureClearedCheck { public AdventureScope ui; public AdventureScope battle; public int n; }
+    private sealed class GeneProgress { public bool seen; }
+    private sealed class AdventureScope { public BattlePetsWindow w; public Func<BattleState> state; }
+    private sealed class EvolutionRun { public string output; }
 
     private sealed class GeneItemCheck
     {
-        public gl state; public gk ui; public gj evolution; public Timer timer;
+        public GeneProgress state; public AdventureScope ui; public EvolutionRun evolution; public Timer timer;
 
         public void Invoke(object sender, EventArgs args)
         {
@@ -261,7 +261,7 @@ internal static partial class BattlePetsTests
 
         public bool HasPendingResult() { return All(wheel).Any(c => c.Text == "确认上次抽奖结果"); }
     }
-    private sealed partial class kt
+    private sealed partial class WheelScope
     {
         public WheelSession session; public WheelRun run; public BattleWheelWindow wheel;
     }
