@@ -43,7 +43,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
 namespace PowerServer {
-    // ---------- wire shapes: the client's field names (src/BattlePetsWindow.11.cs, BattleModels.cs,
+    // ---------- wire shapes: the client's field names (src/BattlePetsUI.cs, BattleModels.cs,
     // AdventureModels.cs, PowerDesktop.cs) ----------
     sealed class PetSkill { public string id; public int tier = 1; }
     sealed class GenePreview {
