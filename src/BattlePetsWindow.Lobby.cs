@@ -73,10 +73,9 @@ namespace PowerDesktop {
     var petActionsBusy = state.queue != null ||
       state.invites.Any((i) => i.sender == client.Snapshot().accountId && i.status == "pending");
       var selectedWidth = roster.Width - 30;
-      var selectedButton = (BattleButton)null;
+      BattleButton selectedButton = null;
       var petRoster = new BattleFlow { Name = "battleRoster", Width = selectedWidth, Height = 110, AutoScroll = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, Margin = Padding.Empty };
-        foreach (var item in state.pets) {
-          var choice = item;
+        foreach (var choice in state.pets) {
           var button = new BattleButton { Text = choice.name, OriginTag = BattlePetArt.Origin(choice), Name = "battlePet-" + choice.id, Icon = BattleImages.Portrait(choice.species), Selected = choice.id == pet.id, Size = new Size(76, 86), Margin = new Padding(3), Enabled = !petActionsBusy && choice.id != pet.id };
           button.Click += (sender, unusedArgument) => {
             var clicked = (BattleButton)sender;
@@ -160,8 +159,7 @@ namespace PowerDesktop {
       card.Controls.Add(Label("完整战报保存在这台设备，按账号独立存放。", 28));
       try {
         var items = favorites.List();
-        foreach (var saved in items) {
-          var item = saved;
+        foreach (var item in items) {
           // Falls back to the save time when the battle's creation time is zero or negative.
           card.Controls.Add(Label(item.title + " · " + DateTimeOffset.FromUnixTimeMilliseconds(item.created > 0 ? item.created : item.savedAt).LocalDateTime.ToString("MM-dd HH:mm"), 26));
           var row = Row(card);

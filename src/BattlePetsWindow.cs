@@ -141,8 +141,7 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
     private void AdventureBuffs(Control parent, List<AdventureBuff> buffs) {
         if (buffs.Count == 0) { parent.Controls.Add(Label("暂无本轮增益", 26)); return; }
         var flow = Row(parent);
-        foreach (var item in buffs) {
-            var buff=item;
+        foreach (var buff in buffs) {
             var button = new BattleButton { Text=buff.name + (buff.count>1?" ×"+buff.count:""), Icon=BattleImages.Load("skills/"+buff.icon+".png",48), Width=108, Height=80, Margin=new Padding(3) };
             // amount is a fraction shown as a percent with at most one decimal. For example, 0.15
             // shows as 15 and 0.125 shows as 12.5.
@@ -201,8 +200,8 @@ internal sealed partial class BattlePetsWindow : PowerWindow {
             // Three choices share the row, each at least 130 px wide. For example, a width of 600
             // gives (600-90)/3 = 170.
             var row=Row(choice);int width=Math.Max(130,(content.ClientSize.Width-90)/3);
-            foreach(var item in r.offers){
-                var buff=item;var button=new AdventureChoice(buff){Name="adventureBuff-"+buff.id,Size=new Size(width,205),Margin=new Padding(3)};
+            foreach(var buff in r.offers){
+                var button=new AdventureChoice(buff){Name="adventureBuff-"+buff.id,Size=new Size(width,205),Margin=new Padding(3)};
                 button.Click+=async(_,_)=>await Send("adventure-buff",With("runId",r.id,"buff",buff.id));row.Controls.Add(button);
             }
             AdventureBuffs(Card("已获得的增益"),r.buffs);

@@ -160,8 +160,7 @@ namespace PowerDesktop
 
                 await session.Login("https://test.invalid", "alpha", "fake-test-password");
                 Check(session.Snapshot().outbox.Single().text == "only alpha sees this", "switch back restores own durable outbox");
-                MailCode issued = await session.Current.FriendCode();
-                MailCode code = issued;
+                MailCode code = await session.Current.FriendCode();
                 Check(code.code == "FIXED-alpha", "permanent code GET");
 
                 // gamma's folder holds another account's mailbox, so the switch is refused after
