@@ -105,7 +105,7 @@ namespace PowerDesktop
                 pet.Show(); badge.Owner = pet;
                 // GetUninitializedObject skips the constructor, so this MessengerUI holds only the
                 // fields set below, and Refresh must work from those alone.
-                object ui = FormatterServices.GetUninitializedObject(typeof(MessengerUI));
+                MessengerUI ui = (MessengerUI)FormatterServices.GetUninitializedObject(typeof(MessengerUI));
                 SetField(ui, "owner", pet); SetField(ui, "session", session);
                 SetField(ui, "badge", badge); SetField(ui, "reader", reader);
                 SetField(ui, "anchor", new Rectangle(-10000, -10000, 192, 208));
@@ -177,16 +177,16 @@ namespace PowerDesktop
                         Check(backgroundUnread > 0, "notification fixture has unread incoming messages");
                         client.FriendPreference("peer", true, false).GetAwaiter().GetResult();
                         refresh.Invoke(ui, null); Application.DoEvents();
-                        Check(!badge.Visible && ((MessengerUI)ui).Unread == 0, "muting immediately hides envelope and boss hint");
+                        Check(!badge.Visible && ui.Unread == 0, "muting immediately hides envelope and boss hint");
                         Check(MessengerStore.Unread(client.Snapshot(), "thread") == backgroundUnread, "muting never marks messages read");
                         // DND is turned on before unmuting, so the next refresh shows DND alone
                         // keeps the badge hidden.
                         client.SetDnd(true);
                         client.FriendPreference("peer", false, false).GetAwaiter().GetResult();
                         refresh.Invoke(ui, null); Application.DoEvents();
-                        Check(!badge.Visible && ((MessengerUI)ui).Unread == 0, "global DND overrides unmuted friends");
+                        Check(!badge.Visible && ui.Unread == 0, "global DND overrides unmuted friends");
                         client.SetDnd(false); refresh.Invoke(ui, null); Application.DoEvents();
-                        Check(badge.Visible && ((MessengerUI)ui).Unread == backgroundUnread, "unmuting restores existing unread notification");
+                        Check(badge.Visible && ui.Unread == backgroundUnread, "unmuting restores existing unread notification");
                         // The UI was built without its constructor, so the badge's open event is
                         // wired to OpenInbox by hand here.
                         badge.OpenRequested += delegate { typeof(MessengerUI).GetMethod("OpenInbox", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ui, null); };

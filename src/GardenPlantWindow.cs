@@ -216,9 +216,9 @@ internal sealed class GardenBackpack : PowerWindow {
  internal void RefreshState(){
   // Remembers the selection by its key (fertiliser item id, seed item id or fruit id), because the
   // rows are rebuilt as new objects on each refresh.
-  object previous=list.SelectedItem as GardenBagRow;
-  string previousId=previous is GardenBagRow ?
-   (((GardenBagRow)previous).Fertilizer!=null?((GardenBagRow)previous).Fertilizer.ItemId:(((GardenBagRow)previous).Seed!=null?((GardenBagRow)previous).Seed.SeedItemId:((GardenBagRow)previous).Fruit.Id)):null;
+  GardenBagRow previous=list.SelectedItem as GardenBagRow;
+  string previousId=previous!=null ?
+   (previous.Fertilizer!=null?previous.Fertilizer.ItemId:(previous.Seed!=null?previous.Seed.SeedItemId:previous.Fruit.Id)):null;
   wallet.Text=controller.Model.ProgressText;
   GardenBagRow[] rows=fertilizers?controller.Model.ShopCatalog().Where(p=>p.Kind=="fertilizer"&&p.Stock>0)
    .Select(p=>new GardenBagRow{Fertilizer=p}).ToArray():(seeds?controller.Model.SeedCatalog().Where(p=>p.Seeds>0)

@@ -62,7 +62,7 @@ namespace PowerDesktop {
             // ignoring the edited cache.
             File.WriteAllText(Path.Combine(cache,"garden.json"),"{\"Wallet\":1000000,\"Seeds\":1000000}");GardenModel tampered=new GardenModel(cache,desktop,transport);await tampered.RefreshAsync();if(tampered.State.Wallet!=10||tampered.State.Seeds!=1)throw new Exception("wire local tampering accepted");
             File.WriteAllText(Path.Combine(root,"authority-wire-result.txt"),"PASS: actual C# HTTP client → authenticated Node/SQLite authority. Seed consumption, forged local maturity rejection, harvest, warehouse, feed and restart after edited local balances.");
-            }finally{if(transport!=null)((IDisposable)transport).Dispose();}}
+            }finally{if(transport!=null)transport.Dispose();}}
     }
     internal sealed class GardenSeedPicker : PowerWindow {
         readonly GardenController controller; readonly Action<string> open; readonly int? plot; readonly Label summary, detail, status; readonly ComboBox choices = new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList}; readonly PictureBox picture = new PictureBox{SizeMode=PictureBoxSizeMode.Zoom}; readonly PowerButton plant;
